@@ -1,0 +1,13 @@
+namespace MasterOpc.T17
+{
+	/// <summary>
+	/// Empty class with no members.
+	/// </summary>
+	internal class Tlocker
+	{
+		public Tlocker()
+		{
+			
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using InSAT.MasterOpc.Common;
+using FirebirdSql.Data.Firebird;
+using System.Windows.Forms;
+using SerialStreamReader;
+
+
+using MasterOpc.T19;
+using MasterOpc.T17;
+
+namespace MasterOpc.Torvonix
+{
+}

@@ -5,7 +5,7 @@ using System.Collections;
 
 using InSAT.OPC;
 using InSAT.MasterOpc.Common;
-using FirebirdSql.Data.Firebird;
+using FirebirdSql.Data.FirebirdClient;
 using System.Windows.Forms;
 
 namespace MasterOpc.Iskra

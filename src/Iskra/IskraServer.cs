@@ -6,13 +6,11 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Data;
 
-using Insat.Opc;
-
 using InSAT.OPC;
 using InSAT.MasterOpc.Common;
 using SerialStreamReader;
 
-using FirebirdSql.Data.Firebird;
+using FirebirdSql.Data.FirebirdClient;
 
 namespace MasterOpc.Iskra
 {
@@ -274,7 +272,7 @@ namespace MasterOpc.Iskra
 				try
 				{
 					// Licence check: if it throws, Start returns and Started stays false.
-					MasterOpc.Torvonix.fghjuytre.fghjuytrehh(1);
+					MasterOpc.Torvonix.HaspGuard.CheckKey(1);
 				}
 				catch (Exception)
 				{

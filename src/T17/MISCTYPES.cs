@@ -1,6 +1,6 @@
 using System;
 using InSAT.MasterOpc.Common;
-using FirebirdSql.Data.Firebird;
+using FirebirdSql.Data.FirebirdClient;
 using System.Windows.Forms;
 using SerialStreamReader;
 

@@ -33,7 +33,6 @@ namespace MasterOpc.T17
         public bool[] SensorFailsGoMin = new bool[64];
         public bool[] PipeFails = new bool[16];
         public bool[] BlockFails = new bool[58];
-        private int NormalTimerInterval = 1000;
 		/// <summary>
 		/// A missing Password property leaves WritePassword at whatever the base class set.
 		/// </summary>
@@ -142,7 +141,7 @@ namespace MasterOpc.T17
 		public void Start() {
 			if (!Started) {
                 try {
-                    Torvonix.fghjuytre.fghjuytrehh(2);
+                    Torvonix.HaspGuard.CheckKey(2);
                 }
                 catch (Exception) {
                     Services.Logger.AddMessage("В вашем ключе защиты нет разрешения на работу с ТЭКОН-17");
@@ -264,7 +263,7 @@ namespace MasterOpc.T17
 	/// </summary>
 	public static void SaveConfigToLib(string config){
         try {
-            Torvonix.fghjuytre.fghjuytrehh(3);
+            Torvonix.HaspGuard.CheckKey(3);
         }
         catch (Exception) {
             MessageBox.Show("В вашем ключе защиты нет разрешения на редактор-конвертор", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -381,7 +380,7 @@ namespace MasterOpc.T17
 	/// </summary>
 	public void ImportConfigFromDialog() {
             try {
-                Torvonix.fghjuytre.fghjuytrehh(3);
+                Torvonix.HaspGuard.CheckKey(3);
             }
             catch (Exception) {
                 Services.Logger.AddMessage("В вашем ключе защиты нет разрешения на редактор-конвертор");

@@ -655,9 +655,9 @@ namespace MasterOpc.T17
                 if (Parent.WriteParam(adr2, 8, val2))
                 {
                     wa.OnWrite(0);
-                    // With the ModySeparate scheduler the channel is polled again right after a
+                    // With the Scada scheduler the channel is polled again right after a
                     // successful write.
-                    if (Parent.Parent.GetSchedulerType() == SchedulerType.ModySeparate) OnTime();
+                    if (Parent.Parent.GetSchedulerType() == Torvonix.TSchedulerType.Scada) OnTime();
                     return;
                 }
                 // 0x80004005 is E_FAIL.
@@ -711,7 +711,7 @@ namespace MasterOpc.T17
                                 {
                                     // Успешно!!!
                                     wa.OnWrite(0);
-                                    if (Parent.Parent.GetSchedulerType() == SchedulerType.ModySeparate) OnTime();
+                                    if (Parent.Parent.GetSchedulerType() == Torvonix.TSchedulerType.Scada) OnTime();
                                     return;
                                 }
                             }
@@ -754,7 +754,7 @@ namespace MasterOpc.T17
                     if (Parent.WriteParam(adr2, 4, val2))
                     {
                         wa.OnWrite(0);
-                        if (Parent.Parent.GetSchedulerType() == SchedulerType.ModySeparate) OnTime();
+                        if (Parent.Parent.GetSchedulerType() == Torvonix.TSchedulerType.Scada) OnTime();
                         return;
                     }
                     wa.OnWrite(unchecked((int)0x80004005));
@@ -801,7 +801,7 @@ namespace MasterOpc.T17
                 if (Parent.WriteParam(16405, 2, new byte[] { h, m }))
                 {
                     // Успешно!!!
-                    if (Parent.Parent.GetSchedulerType() == SchedulerType.ModySeparate) OnTime();
+                    if (Parent.Parent.GetSchedulerType() == Torvonix.TSchedulerType.Scada) OnTime();
                 }
             }
         }

@@ -441,7 +441,7 @@ namespace MasterOpc.T19
                             wa.OnWrite(0);
                             // In direct-access mode the value is read back at once. Otherwise the
                             // write is only queued, and a re-read here would show the old value.
-                            if (Parent.Parent.Parent.GetSchedulerType() == OptionsMtpAdditionalScheduler.SchedulerType.DirectAccess)
+                            if (Parent.Parent.Parent.GetSchedulerType() == TSchedulerType.Scada)
                             {
                                 OnTime(); //Сразу чтобы обновить значения
                             }

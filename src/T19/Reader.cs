@@ -213,7 +213,7 @@ namespace MasterOpc.T19
         {
             string ReadAccessLevel = "<Property name=\"ReadAccessLevel\" displayName=\"Уровень доступа\" defaultValue=\"" + ReadAccesSLevel + "\"><Type valueType=\"integer\"/></Property>";
             string WriteAccessLevel = "<Property name=\"WriteAccessLevel\" displayName=\"Уровень доступа для записи\" defaultValue=\"" + WriteAccesSLevel + "\"><Type valueType=\"integer\"/></Property>";
-            if (ArchType == TArchType.Task)
+            if (ArchType == TArchType.None)
             {
                 if (ArrayFlag) return "";
                 if (ReadAccesSLevel > 2) return "";
@@ -404,7 +404,7 @@ namespace MasterOpc.T19
                         td.FormatType = Param.FormatType;
                         td.Len = Param.Len;
                         td.ArrayFlag = Param.ArrayFlag;
-                        if (td.ArchType != TArchType.Task) ImArchTask = true;
+                        if (td.ArchType != TArchType.None) ImArchTask = true;
                     }
                 }
             }

@@ -21,10 +21,6 @@ namespace MasterOpc.T19
         private bool IntervalReaded = false;
         private bool InPriorityParamsProcess = false;
         public bool NeedReadT19Params = true;
-        /// <summary>
-        /// Hides the base interval; updated from subscribing channels in OnChange.
-        /// </summary>
-        private new int NormalTimerInterval = 1000;
 
         public ServerT19(IElementOptions options, IItemCallback callback, MasterOpc.Torvonix.CommunicationChannel ss)
             : base(options, callback, ss)
@@ -86,7 +82,7 @@ namespace MasterOpc.T19
                 {
                     // The licence is checked only when starting. On failure Started stays false,
                     // so OnTime does nothing.
-                    HardwareKey.CheckLicense(4);
+                    HaspGuard.CheckKey(4);
                 }
                 catch (Exception ex)
                 {
@@ -260,7 +256,7 @@ namespace MasterOpc.T19
         {
             // Direct access writes immediately, with up to ten attempts. Other schedulers queue
             // the write and report success before it is sent.
-            if (Parent.GetSchedulerType() == OptionsMtpAdditionalScheduler.SchedulerType.DirectAccess)
+            if (Parent.GetSchedulerType() == TSchedulerType.Scada)
             {
                 // Requested per write here, because the per-tick level-2 request does not run in
                 // this mode.

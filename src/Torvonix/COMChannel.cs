@@ -4,14 +4,14 @@ using System.Text;
 using System.IO.Ports;
 using System.Threading;
 using System.Diagnostics;
-using Insat.OPC;
+using InSAT.OPC;
 using InSAT.MasterOpc.Common;
 using SerialStreamReader;
 using System.Windows.Forms;
 
 namespace MasterOpc.Torvonix
 {
-	public class COMChannel : CommunicationChannel, IDriverElement
+	public class COMChannel : CommunicationChannel, IDriverElement, ICANChannel
 	{
 		private SerialStreamReader.SerialStream SS = new SerialStreamReader.SerialStream();
 		private uint ComPortSpeed;
@@ -1198,7 +1198,7 @@ namespace MasterOpc.Torvonix
 				{
 					// In Continuous mode the port stays open for the life of the channel. In any
 					// other mode InReadThreadProcess opens and closes it on each pass.
-					if( SchedulerType == SchedulerType.Continuous )
+					if( SchedulerType == TSchedulerType.FixedInterval )
 					{
 						SS.Open( ComPortName );
 						ConfigutePort();
@@ -1229,7 +1229,7 @@ namespace MasterOpc.Torvonix
 					runner.Abort();
 					runner.Join();
 				}
-				if( SchedulerType == SchedulerType.Continuous )
+				if( SchedulerType == TSchedulerType.FixedInterval )
 					SS.Close();
 				if( Verbose )
 					Services.Logger.AddMessage( "Остановлен канал: " + Options.Context.ConfigurationName );
@@ -1246,7 +1246,7 @@ namespace MasterOpc.Torvonix
 		/// </summary>
 		public override bool InReadThreadProcess()
 		{
-			if( SchedulerType != SchedulerType.Continuous )
+			if( SchedulerType != TSchedulerType.FixedInterval )
 			{
 				SS.Open( ComPortName );
 				ConfigutePort();
@@ -1372,7 +1372,7 @@ namespace MasterOpc.Torvonix
 				}
 				catch( ThreadAbortException ex )
 				{
-					if( SchedulerType != SchedulerType.Continuous )
+					if( SchedulerType != TSchedulerType.FixedInterval )
 						SS.Close();
 					// Rethrowing with "throw ex" resets the stack trace. The port is closed first
 					// so that an aborted per-pass open does not leak.
@@ -1383,7 +1383,7 @@ namespace MasterOpc.Torvonix
 					Services.Logger.AddMessage( "Exception" + ex.Message + ", канал: " + Options.Context.ConfigurationName );
 				}
 			}
-			if( SchedulerType != SchedulerType.Continuous )
+			if( SchedulerType != TSchedulerType.FixedInterval )
 				SS.Close();
 
 			return true;
@@ -1412,7 +1412,7 @@ namespace MasterOpc.Torvonix
 					Thread.Sleep( 1000 );
 				}
 			}
-			if( SchedulerType != SchedulerType.Continuous )
+			if( SchedulerType != TSchedulerType.FixedInterval )
 				SS.Close();
 		}
 	}

@@ -12,7 +12,7 @@ using MasterOpc.T17;
 
 namespace MasterOpc.Torvonix
 {
-	public class EthChannel : CommunicationChannel, IDriverElement, IDynamicGroupElement
+	public class EthChannel : CommunicationChannel, IDriverElement, IDynamicGroupElement, ICANChannel
 	{
 		
 		private string SocketIPString = "";

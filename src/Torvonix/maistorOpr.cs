@@ -1,7 +1,7 @@
 using System;
 using InSAT.MasterOpc.Common;
 using System.Collections;
-using FirebirdSql.Data.Firebird;
+using FirebirdSql.Data.FirebirdClient;
 using System.Windows.Forms;
 using SerialStreamReader;
 
@@ -46,7 +46,7 @@ namespace MasterOpc.Torvonix
         public enum TeconLinkType { RS232, RS485, Hayes, ISM1200, IRPS2, IRPS4, MIRPS2, CAN = 8, GSM = 9, Radio_Nevod = 10, Radio_Gamma = 11, MTP73=12 };
         public enum TeconProtocol { Old, FT11, FT12 };
         public enum TeconChannelType { Main, Module };
-        public enum TSchedulerType { Scada, Interval, OnDay, OnAutorityRequest };
+        public enum TSchedulerType { Scada, Interval, OnDay, OnAutorityRequest, FixedInterval };
         public enum TeconCRC { Standart, InData, InCRC };
         public enum TSocketType { TCP=1, UDP=2 }
 
@@ -91,6 +91,9 @@ namespace MasterOpc.Torvonix
             protected bool AddChannels = false;
 
             public string AutoChannels = "";
+
+            // Период опроса по подписке, мс; канал берёт его при расписании Scada
+            public int NormalTimerInterval = 1000;
 
             /// <summary>
             /// Each option is read on its own and any missing or unparsable value keeps the field's

@@ -1,5 +1,5 @@
 using InSAT.MasterOpc.Common;
-using FirebirdSql.Data.Firebird;
+using FirebirdSql.Data.FirebirdClient;
 using System.Windows.Forms;
 using SerialStreamReader;
 

@@ -215,9 +215,7 @@ namespace MasterOpc.Iskra
 								sval1,
 								InSAT.OPC.OpcQuality.Good,
 								sdate.ToUniversalTime()));
-							// EndTimeHDA stays in database local time, while live values compare
-							// against it in UTC.
-							EndTimeHDA = sdate;
+							EndTimeHDA = sdate.ToUniversalTime();
 						}
 						
 						// With no rows found, the answer is not called at all.

@@ -406,7 +406,10 @@ namespace MasterOpc.Iskra
 					iskraChannel.Cancel();
 				}
 
-				fbConnection.Close();
+				if (fbConnection != null)
+				{
+					fbConnection.Close();
+				}
 			}
 		}
 

@@ -1,7 +1,7 @@
 // Stand-in for the host program: the OPC server that loads this driver (namespaces InSAT.MasterOpc.Common
 // and InSAT.OPC). Only the members the driver uses, and the plain objects a host hands to a driver:
-// element options with a property bag, an item callback that keeps what it is given, and services whose
-// logger writes messages and frames to the console and keeps them.
+// element options with a property bag, an item callback and a history advise answer that keep what they
+// are given, and services whose logger writes messages and frames to the console and keeps them.
 using System;
 using System.Collections.Generic;
 
@@ -213,6 +213,16 @@ namespace InSAT.MasterOpc.Common
 		public OpcValue Last
 		{
 			get { lock (Values) return Values.Count > 0 ? Values[Values.Count - 1] : null; }
+		}
+	}
+
+	public class AdviseAnswer : IHistoricAdviseAnswer
+	{
+		public readonly List<OpcValue[]> Reads = new List<OpcValue[]>();
+
+		public void OnRead(OpcValue[] values)
+		{
+			lock (Reads) Reads.Add(values);
 		}
 	}
 

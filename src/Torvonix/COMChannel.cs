@@ -1019,18 +1019,19 @@ namespace MasterOpc.Torvonix
 		}
 
 		/// <summary>
-		/// Reads one 256-byte block and decodes all of it. The unread tail stays zero bytes, so an
-		/// exact match also compares against those zero characters.
+		/// Reads one 256-byte block and decodes all of it. An exact match compares the last line of
+		/// the reply, without the zero bytes of the unread tail and the CR LF a modem puts around it;
+		/// the block can also hold the reply to an earlier command.
 		/// </summary>
 		private bool ControlModem( string awaiting, bool exact )
 		{
 			Byte[] b = new Byte[ 256 ];
 			SS.Read( b, 0, b.Length ); // считать ответ модема
 
-			String s = Encoding.Default.GetString( b );
+			String s = Encoding.Default.GetString( b ).TrimEnd( '\0', '\r', '\n' );
 			if( exact )
 			{
-				if( s != awaiting )
+				if( s.Substring( s.LastIndexOf( '\n' ) + 1 ) != awaiting )
 					throw new Exception( "Модем не выполняет AT-команды" );
 			}
 			else
@@ -1250,6 +1251,7 @@ namespace MasterOpc.Torvonix
 			{
 				SS.Open( ComPortName );
 				ConfigutePort();
+				connected = false; // closing the port after the last pass hung the modem up
 			}
 
 			foreach( ITickElement t in Servers )

@@ -174,6 +174,8 @@ namespace MasterOpc.T19
                                     IntervalReaded = true;
                                 }
                             }
+                            // The clock offset is kept until a restart or a date or time write.
+                            TimeReaded = true;
                         }
                         catch (Exception exc)
                         {

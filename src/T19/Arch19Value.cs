@@ -173,17 +173,20 @@ namespace MasterOpc.T19
           // Slot in the device's hour ring: (dayP mod days in ring) * 24 + hour. With Size 1440
           // the ring is 60 days, so 367 % 60 = 7 and 10:00 gives slot 178.
           int num_hour = dayP % (Size / 24) * 24 + ThisHour.Hour;
+          // A run is read at its last hour: the newest, the last of a read window, or the last slot
+          // of the ring, so that a run never passes slot 0.
+          bool last = i == 1 || num_hour == Size - 1 || (ReadProcess && ThisHour.AddHours(1) >= ReadEndTime.AddHours(-1));
           // The first matching hour opens a run. Later hours extend it until a read is triggered.
-          // When the only match is the last iteration, the read happens at once.
+          // When the first match is also the run's last hour, the read happens at once.
           if (flag)
           {
             flag = false;
             RecordNumber = num_hour;
             RecordDate = ThisHour;
-            if (i != 1)
+            if (!last)
               continue;
           }
-          if (i == 1)
+          if (last)
           {
             // Hours from the run start to this hour, inclusive. It is passed to the device as a
             // byte, so one read covers at most 255 records.
@@ -227,11 +230,11 @@ namespace MasterOpc.T19
         for (int ii = 0; ii < iCount; ii++)
         {
           ToSend[ii] = Values[ii];
-          // For Advise, the last value's time, converted back to local, becomes the new start. The
-          // next tick then sends only newer hours.
+          // For Advise, the last value's time, converted back to local and to host time, becomes
+          // the new start. The next tick then sends only newer hours.
           if (ii == iCount - 1)
             if (!ReadProcess)
-              AdviseStartTime = Values[ii].Time.AddHours(UTC);
+              AdviseStartTime = Values[ii].Time.AddHours(UTC).AddSeconds(Parent.Parent.DeltaTimeContr.TotalSeconds);
         }
         if (ReadProcess)
         {
@@ -521,17 +524,18 @@ namespace MasterOpc.T19
           // Slot = (60/interval) * (hour-of-ring * 24 + hour) + minute/interval. The day part uses
           // dayP % interval, as the code computes.
           int num_interval = (60/interval) * (dayP % interval * 24 + ThisHour.Hour) + (ThisHour.Minute / interval);
+          // A run is read at its last slot: the newest, the last of a read window, or the last slot
+          // of the ring.
+          bool last = i == 0 || num_interval == Size - 1 || (ReadProcess && ThisHour.AddMinutes(interval) >= ReadEndTime);
           if (flag)
           {
             flag = false;
             RecordNumber = num_interval;
             RecordDate = ThisHour;
-            if (i != 0)
+            if (!last)
               continue;
           }
-          // When the window ends at the newest slot, the open run must be read here. Otherwise the
-          // collected start is never fetched.
-          if (i == 0)//иначе во время чтения произойдёт эксепшен ( ссылка в ніл)
+          if (last)//иначе во время чтения произойдёт эксепшен ( ссылка в ніл)
           {
             hour = num_interval - RecordNumber + 1;
             ByteArchieveRecord = Parent.ReadIndexedParams(Number, (ushort)RecordNumber, (byte)hour);// Читаем данные из стенда
@@ -637,15 +641,17 @@ namespace MasterOpc.T19
           // Two slots per hour: 2 * (day-in-ring * 24 + hour) + minute/30. Example: day 7, 10:30
           // gives 2 * 178 + 1 = 357.
           int num_interval = (60 / TimeInterval) * (dayP % day * 24 + ThisHour.Hour) + (ThisHour.Minute / TimeInterval);
+          // A run is read at its last slot, as in the interval archive.
+          bool last = i == 0 || num_interval == Size - 1 || (ReadProcess && ThisHour.AddMinutes(TimeInterval) >= ReadEndTime);
           if (flag)
           {
             flag = false;
             RecordNumber = num_interval;
             RecordDate = ThisHour;
-            if (i != 0)
+            if (!last)
               continue;
           }
-          if (i == 0)//иначе во время чтения произойдёт эксепшен ( ссылка в ніл)
+          if (last)//иначе во время чтения произойдёт эксепшен ( ссылка в ніл)
           {
             hour = num_interval - RecordNumber + 1;
             ByteArchieveRecord = Parent.ReadIndexedParams(Number, (ushort)RecordNumber, (byte)hour);// Читаем данные из стенда

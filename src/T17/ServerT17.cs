@@ -164,8 +164,9 @@ namespace MasterOpc.T17
                     
                 }
 			    if ((string)Options.Properties.Find("AutoReadChannels").Value.ToString() == "True") {
-			        // This scan runs synchronously on the calling thread. ConfigReading is not set
-			        // here, so the loops run only if the flag is already true.
+			        // This scan runs synchronously on the calling thread. ConfigReading is set first,
+			        // as Execute does, so that its loops run.
+			        ConfigReading = true;
 			        ReadConfigFromTecon(false);
 			    }
 			    

@@ -741,7 +741,7 @@ namespace MasterOpc.T17
                     if (v.IsFailure)
                     {
                         //отказы - сброс
-                        Parent.ResetFails();
+                        wa.OnWrite(Parent.ResetFails() ? 0 : unchecked((int)0x80004005));
                         return;
                     }
                 else

@@ -87,7 +87,7 @@ namespace Stubs
 							break;
 						if (online)
 						{
-							// the escape: guard time, +++, guard time (a fifth less, for the line's jitter)
+							// the escape: guard time, +++, guard time (a fifth less before, half after: the line's jitter)
 							int guard = s[12] * 16;
 							bool plus = Array.TrueForAll(Sub(buf, n), b => b == '+') && pluses + n <= 3
 								&& (pluses > 0 || (DateTime.Now - last).TotalMilliseconds >= guard);
@@ -98,7 +98,7 @@ namespace Stubs
 								if (pluses < 3)
 									continue;
 								pluses = 0;
-								if (!host.Poll(guard * 1000, SelectMode.SelectRead))
+								if (!host.Poll(guard * 500, SelectMode.SelectRead))
 								{
 									online = false;
 									Reply("OK");

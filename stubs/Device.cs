@@ -372,7 +372,7 @@ namespace Stubs
 			return r.ToArray();
 		}
 
-		private void Run(ThreadStart body)
+		internal static void Run(ThreadStart body)
 		{
 			Thread t = new Thread(() => { try { body(); } catch (Exception) { } });
 			t.IsBackground = true;
@@ -386,7 +386,7 @@ namespace Stubs
 					d.Dispose();
 		}
 
-		private class Closer : IDisposable
+		internal class Closer : IDisposable
 		{
 			private readonly Action close;
 			public Closer(Action close) { this.close = close; }

@@ -33,8 +33,8 @@ namespace Stubs
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
-			lock (open) open.Add(new Closer(listener.Stop));
-			Run(() =>
+			lock (open) open.Add(new Device.Closer(listener.Stop));
+			Device.Run(() =>
 			{
 				while (true)
 				{
@@ -42,7 +42,7 @@ namespace Stubs
 					s.NoDelay = true;
 					lock (open) open.Add(s);
 					Connections++;
-					Run(() => new Session(this, s).Serve());
+					Device.Run(() => new Session(this, s).Serve());
 				}
 			});
 			return ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -223,7 +223,7 @@ namespace Stubs
 				lock (modem.open) modem.open.Add(c);
 				Reply("CONNECT 9600");
 				online = true;
-				modem.Run(() =>
+				Device.Run(() =>
 				{
 					byte[] buf = new byte[1024];
 					int n;
@@ -264,25 +264,11 @@ namespace Stubs
 			}
 		}
 
-		private void Run(ThreadStart body)
-		{
-			Thread t = new Thread(() => { try { body(); } catch (Exception) { } });
-			t.IsBackground = true;
-			t.Start();
-		}
-
 		public void Dispose()
 		{
 			lock (open)
 				foreach (IDisposable d in open)
 					d.Dispose();
-		}
-
-		private class Closer : IDisposable
-		{
-			private readonly Action close;
-			public Closer(Action close) { this.close = close; }
-			public void Dispose() { close(); }
 		}
 	}
 }

@@ -76,11 +76,6 @@ public class IskraTests
 		return callback;
 	}
 
-	static void Set(IskraServer server, string name, object value)
-	{
-		typeof(IskraServer).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, value);
-	}
-
 	// Start refuses without the key; this sets what it sets right after the check. The connection is
 	// left to the reader, which opens it from the fb_* fields as after a failure.
 	static void Started(IskraServer server)
@@ -90,10 +85,10 @@ public class IskraTests
 		server.fb_ip = (string)p["IP"];
 		foreach (string name in new[] { "fb_base", "fb_login", "fb_password", "fb_role" })
 			typeof(IskraServer).GetField(name).SetValue(server, p[name]);
-		Set(server, "Started", true);
-		Set(server, "fbConnection", null);
+		Rig.SetField(server, "Started", true);
+		Rig.SetField(server, "fbConnection", null);
 		Thread runner = new Thread(server.ReadThreadProcess) { IsBackground = true };
-		Set(server, "runner", runner);
+		Rig.SetField(server, "runner", runner);
 		runner.Start();
 	}
 

@@ -33,18 +33,28 @@ static class Rig
 	// What ServerT17.Start / ServerT19.Start set right after the licence check
 	public static void Started(TTecon server)
 	{
-		typeof(TTecon).GetField("Started", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, true);
+		SetField(server, "Started", true);
+	}
+
+	private static FieldInfo FieldOf(object o, string name)
+	{
+		for (Type t = o.GetType(); t != null; t = t.BaseType)
+		{
+			FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+			if (f != null)
+				return f;
+		}
+		throw new MissingFieldException(name);
 	}
 
 	public static object Field(object o, string name)
 	{
-		for (Type t = o.GetType(); t != null; t = t.BaseType)
-		{
-			FieldInfo f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-			if (f != null)
-				return f.GetValue(o);
-		}
-		throw new MissingFieldException(name);
+		return FieldOf(o, name).GetValue(o);
+	}
+
+	public static void SetField(object o, string name, object value)
+	{
+		FieldOf(o, name).SetValue(o, value);
 	}
 
 	public static bool WaitFor(Func<bool> condition, int ms = 15000)

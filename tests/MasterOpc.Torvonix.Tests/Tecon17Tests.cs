@@ -208,11 +208,6 @@ public class Tecon17Tests
 		}
 	}
 
-	static void SetField(ServerT17 server, string name, object value)
-	{
-		typeof(ServerT17).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, value);
-	}
-
 	// J14: a .t_cfg tree named without its extension, the library made from it, the import's parsing
 	[Fact]
 	public void ConfigurationFilesLoadConvertAndImport()
@@ -239,9 +234,9 @@ public class Tecon17Tests
 		Encoding.Default.GetBytes("Supply").CopyTo(nam, 3 * 17 + 1);      // names of sensor 3, pipe 1, hour archive 0
 		Encoding.Default.GetBytes("Return").CopyTo(nam, 1089 + 17);
 		Encoding.Default.GetBytes("Flow").CopyTo(nam, 1361);
-		SetField(server, "ImportFileContent", bfm);
-		SetField(server, "ImportNameFileContent", nam);
-		SetField(server, "ConfigReading", true);
+		Rig.SetField(server, "ImportFileContent", bfm);
+		Rig.SetField(server, "ImportNameFileContent", nam);
+		Rig.SetField(server, "ConfigReading", true);
 		typeof(ServerT17).GetMethod("ReadConfigFromTecon", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, new object[] { true });
 		XmlDocument tree = new XmlDocument();
 		tree.LoadXml(server.ChildElementsDescription);

@@ -1197,9 +1197,9 @@ namespace MasterOpc.Torvonix
 				Started = true;
 				try
 				{
-					// In Continuous mode the port stays open for the life of the channel. In any
+					// Under Scada the port stays open for the life of the channel. In any
 					// other mode InReadThreadProcess opens and closes it on each pass.
-					if( SchedulerType == TSchedulerType.FixedInterval )
+					if( SchedulerType == TSchedulerType.Scada )
 					{
 						SS.Open( ComPortName );
 						ConfigutePort();
@@ -1230,7 +1230,7 @@ namespace MasterOpc.Torvonix
 					runner.Abort();
 					runner.Join();
 				}
-				if( SchedulerType == TSchedulerType.FixedInterval )
+				if( SchedulerType == TSchedulerType.Scada )
 					SS.Close();
 				if( Verbose )
 					Services.Logger.AddMessage( "Остановлен канал: " + Options.Context.ConfigurationName );
@@ -1247,7 +1247,7 @@ namespace MasterOpc.Torvonix
 		/// </summary>
 		public override bool InReadThreadProcess()
 		{
-			if( SchedulerType != TSchedulerType.FixedInterval )
+			if( SchedulerType != TSchedulerType.Scada )
 			{
 				SS.Open( ComPortName );
 				ConfigutePort();
@@ -1374,7 +1374,7 @@ namespace MasterOpc.Torvonix
 				}
 				catch( ThreadAbortException ex )
 				{
-					if( SchedulerType != TSchedulerType.FixedInterval )
+					if( SchedulerType != TSchedulerType.Scada )
 						SS.Close();
 					// Rethrowing with "throw ex" resets the stack trace. The port is closed first
 					// so that an aborted per-pass open does not leak.
@@ -1385,7 +1385,7 @@ namespace MasterOpc.Torvonix
 					Services.Logger.AddMessage( "Exception" + ex.Message + ", канал: " + Options.Context.ConfigurationName );
 				}
 			}
-			if( SchedulerType != TSchedulerType.FixedInterval )
+			if( SchedulerType != TSchedulerType.Scada )
 				SS.Close();
 
 			return true;
@@ -1414,7 +1414,7 @@ namespace MasterOpc.Torvonix
 					Thread.Sleep( 1000 );
 				}
 			}
-			if( SchedulerType != TSchedulerType.FixedInterval )
+			if( SchedulerType != TSchedulerType.Scada )
 				SS.Close();
 		}
 	}

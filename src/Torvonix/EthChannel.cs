@@ -1523,7 +1523,7 @@ namespace MasterOpc.Torvonix
 							Services.Logger.AddMessage("Запущен канал: " + this.Options.Context.ConfigurationName);
 						}
 					} else {
-						if(this.SchedulerType == TSchedulerType.FixedInterval || this.SocketT == TSocketType.UDP) {
+						if(this.SchedulerType == TSchedulerType.Scada || this.SocketT == TSocketType.UDP) {
 							try	{
 								SocketIP = IPAddress.Parse(this.SocketIPString);
 							} catch(Exception)
@@ -1896,7 +1896,7 @@ namespace MasterOpc.Torvonix
 				runner.Abort();
 				runner.Join();
 				runner = null;
-				if(SchedulerType == TSchedulerType.FixedInterval || GPRSMode) {
+				if(SchedulerType == TSchedulerType.Scada || GPRSMode) {
 					S.Shutdown(SocketShutdown.Both);
 					S.Close();
 					connected = false;
@@ -1908,7 +1908,7 @@ namespace MasterOpc.Torvonix
 		// Основная функция обмена
 		public override bool InReadThreadProcess()
 		{
-			if((this.SchedulerType != TSchedulerType.FixedInterval && SocketT != TSocketType.UDP) || !connected) {
+			if((this.SchedulerType != TSchedulerType.Scada && SocketT != TSocketType.UDP) || !connected) {
 				if(!connected) {
 					// если нет связи
 					int td = DialRetry; // попыток дозвона
@@ -1951,7 +1951,7 @@ namespace MasterOpc.Torvonix
 						}
 						srv.OnTime();
 					}
-					if(SchedulerType != TSchedulerType.FixedInterval && SocketT != TSocketType.UDP) {
+					if(SchedulerType != TSchedulerType.Scada && SocketT != TSocketType.UDP) {
 						S.Shutdown(SocketShutdown.Both);
 						S.Close();
 						connected = false;
@@ -1964,7 +1964,7 @@ namespace MasterOpc.Torvonix
 					connected = false;
 				}
 				catch(ThreadAbortException ex) {
-					if(SchedulerType != TSchedulerType.FixedInterval) {
+					if(SchedulerType != TSchedulerType.Scada) {
 						S.Shutdown(SocketShutdown.Both);
 						S.Close();
 						connected = false;
@@ -1982,7 +1982,7 @@ namespace MasterOpc.Torvonix
 		public override void OnException(Exception ex)
 		{
 			Services.Logger.AddMessage ("Exception" + ex.Message + ", канал: " + this.Options.Context.ConfigurationName);
-			if(SchedulerType != TSchedulerType.FixedInterval) {
+			if(SchedulerType != TSchedulerType.Scada) {
 				S.Shutdown(SocketShutdown.Both);
 				S.Close();
 				connected = false;

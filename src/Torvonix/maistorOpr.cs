@@ -46,7 +46,7 @@ namespace MasterOpc.Torvonix
         public enum TeconLinkType { RS232, RS485, Hayes, ISM1200, IRPS2, IRPS4, MIRPS2, CAN = 8, GSM = 9, Radio_Nevod = 10, Radio_Gamma = 11, MTP73=12 };
         public enum TeconProtocol { Old, FT11, FT12 };
         public enum TeconChannelType { Main, Module };
-        public enum TSchedulerType { Scada, Interval, OnDay, OnAutorityRequest, FixedInterval };
+        public enum TSchedulerType { Scada, Interval, OnDay, OnAutorityRequest };
         public enum TeconCRC { Standart, InData, InCRC };
         public enum TSocketType { TCP=1, UDP=2 }
 

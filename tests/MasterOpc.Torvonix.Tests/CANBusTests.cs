@@ -21,7 +21,7 @@ public class CANBusTests
 			adapter.Modules[2] = controller;
 			adapter.ListenTcp(51960);
 			Services services = new Services();
-			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", 1, TSchedulerType.FixedInterval), new ItemCallback(), false, false, false, false) { Services = services };
+			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", 1, TSchedulerType.Scada), new ItemCallback(), false, false, false, false) { Services = services };
 			CANBus bus = (CANBus)channel.AddChild(Rig.Opts("CANBusIP", "CAN", "device_number", 7), new ItemCallback());
 			Exception second = Assert.ThrowsAny<Exception>(() => channel.AddChild(Rig.Opts("CANBusIP", "CAN 2", "device_number", 8), new ItemCallback()));
 			Assert.Equal("В IP-канале связи может быть только один адаптер CANBus", second.Message);

@@ -19,14 +19,14 @@ public class EthChannelTests
 	}
 
 	[Fact]
-	public void FixedIntervalKeepsOneConnectionAndReadsSensorValues()
+	public void ScadaKeepsOneConnectionAndReadsSensorValues()
 	{
 		using (Device device = Rig.Tecon17(3))
 		{
 			device.Set(0x0111, Rig.One);
 			device.Set(0x0112, Rig.TwoAndHalf);
 			Services services = new Services();
-			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", device.ListenTcp(), TSchedulerType.FixedInterval), new ItemCallback(), false, false, false, false) { Services = services };
+			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", device.ListenTcp(), TSchedulerType.Scada), new ItemCallback(), false, false, false, false) { Services = services };
 			IDriverElement sensor = Server(channel, 3).AddChild(Rig.Opts("ChannelT17", "Датчик 1", "Number", 1), new ItemCallback());
 			ItemCallback measured = Rig.Value(sensor, "Измеренное", 17);
 			ItemCallback hourSum = Rig.Value(sensor, "Сумма за 5 минут", 18);

@@ -69,6 +69,13 @@ static class Rig
 		return true;
 	}
 
+	// Waits until the device has had no request for 300 ms: a pass has ended
+	public static bool BetweenPasses(Device d)
+	{
+		Func<int> count = () => { lock (d.Requests) return d.Requests.Count; };
+		return WaitFor(() => { int n = count(); Thread.Sleep(300); return n == count(); });
+	}
+
 	// A Tecon-17 that answers the identification, clock and failure reads of ServerT17.OnTime
 	public static Device Tecon17(byte number)
 	{

@@ -54,19 +54,28 @@ public class SerialTests
 	}
 
 	[Fact]
-	public void Rs232Ft12KeepsThePortOpenAndASilentDeviceGivesTimeouts()
+	public void Rs232Ft12UnderScadaKeepsThePortOpenWritesAtOnceAndASilentDeviceGivesTimeouts()
 	{
 		using (Device device = Tecon17(3))
 		{
-			COMChannel channel = Channel(81, device.ListenTcp(), TeconLinkType.RS232, TeconProtocol.FT12, TSchedulerType.FixedInterval);
+			COMChannel channel = Channel(81, device.ListenTcp(), TeconLinkType.RS232, TeconProtocol.FT12, TSchedulerType.Scada);
 			ItemCallback[] v = Sensor(channel, "device_number", 3);
+			ServerT17 server = (ServerT17)((System.Collections.ArrayList)Rig.Field(channel, "Servers"))[0];
+			ChannelValue entered = (ChannelValue)server.AddChild(Rig.Opts("ChannelT17WritibleOnSerial", "Датчик 2", "Number", 2), new ItemCallback())
+				.AddChild(Rig.Opts("ValueW", "Ввод", "Number", 15, "Standard.IsWriteable", "True"), new ItemCallback());
+			Tecon17Tests.Answer answer = new Tecon17Tests.Answer();
 			Run(channel, () =>
 			{
+				// under Scada a write between passes goes out at once on the open port
+				if (answer.Codes.Count < 2 && v[2].Values.Count >= 1 && Rig.BetweenPasses(device))
+					entered.Write(answer.Codes.Count + 1f, answer);
 				// after two passes the device no longer answers to number 3
-				if (v[2].Values.Count >= 2)
+				if (v[2].Values.Count >= 3)
 					device.Number = 9;
 				return v[0].Last != null && v[0].Last.Quality == OpcQuality.SENSOR_FAILURE;
 			});
+			Assert.Equal(new[] { 0, 0 }, answer.Codes);
+			Assert.Equal(new byte[] { 0x82, 0x40, 0, 0 }, device.Get(0x020F));
 			Assert.Equal(1.0f, v[0].Values[0].Value);
 			Assert.Equal(2.5f, v[1].Values[0].Value);
 			Assert.Equal(OpcQuality.SENSOR_FAILURE, v[2].Values[0].Quality);
@@ -94,7 +103,7 @@ public class SerialTests
 	{
 		using (Device device = Tecon17(3))
 		{
-			COMChannel channel = Channel(83, device.ListenTcp(), TeconLinkType.Radio_Gamma, TeconProtocol.FT12, TSchedulerType.FixedInterval);
+			COMChannel channel = Channel(83, device.ListenTcp(), TeconLinkType.Radio_Gamma, TeconProtocol.FT12, TSchedulerType.Scada);
 			ItemCallback[] v = Sensor(channel, "device_number", 3, "mtp_number", 12);
 			Run(channel, () => v[1].Values.Count >= 1);
 			Assert.Equal(1.0f, v[0].Last.Value);
@@ -111,7 +120,7 @@ public class SerialTests
 			modem.Lines["1001"] = first.ListenTcp();
 			modem.Lines["2002"] = second.ListenTcp();
 			modem.Busy["1001"] = 1;
-			COMChannel channel = Channel(84, modem.ListenTcp(), TeconLinkType.Hayes, TeconProtocol.FT12, TSchedulerType.FixedInterval, "DialRetry", 2);
+			COMChannel channel = Channel(84, modem.ListenTcp(), TeconLinkType.Hayes, TeconProtocol.FT12, TSchedulerType.Scada, "DialRetry", 2);
 			ItemCallback[] a = Sensor(channel, "device_number", 3, "PhoneNumber", "1001");
 			ItemCallback[] b = Sensor(channel, "device_number", 4, "PhoneNumber", "2002");
 			Run(channel, () => a[0].Values.Count >= 2 && b[0].Values.Count >= 1, 60000);

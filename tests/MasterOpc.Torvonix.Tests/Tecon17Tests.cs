@@ -40,7 +40,7 @@ public class Tecon17Tests
 	static OpcValue Last(ChannelValue v) { return ((ItemCallback)v.Callback).Last; }
 
 	// What the host is told: write and read results, history values in batches
-	class Answer : IWriteAnswer, IHistorianReadAnswer, IHistoricAdviseAnswer
+	internal class Answer : IWriteAnswer, IHistorianReadAnswer, IHistoricAdviseAnswer
 	{
 		public readonly List<int> Codes = new List<int>();
 		public readonly List<OpcValue[]> Batches = new List<OpcValue[]>();
@@ -71,7 +71,7 @@ public class Tecon17Tests
 			d.Set(16455, new byte[] { 0, 4, 0, 0, 0, 0, 0, 0 });    // input 10
 			d.Set(16457, new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });    // output 0
 			d.Set(0x8021, Rig.TwoAndHalf);                          // pipe 0, parameter 33
-			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.FixedInterval, new Services());
+			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, new Services());
 			ServerT17 server = Server(channel);
 			Rig.Started(server);
 			IDriverElement sensor = Group(server, "ChannelT17", "Number", 1), control = Group(server, "ChannelT17"), pipe = Group(server, "PipeT17", "Number", 0);
@@ -131,7 +131,7 @@ public class Tecon17Tests
 				d.Set((ushort)(0xC084 | i << 8), Rig.One);           // month archive 4
 			for (int i = 0; i < 44; i++)
 				d.Set((ushort)(0x35 | i << 8), ones);                 // interval archive 5
-			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.FixedInterval, new Services());
+			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, new Services());
 			ServerT17 server = Server(channel);
 			Rig.Started(server);
 			DateTime now = DateTime.Now;
@@ -179,7 +179,7 @@ public class Tecon17Tests
 			d.Set(0x8000, new byte[] { 0x10, 0, 0, 0 });        // pipe 0: water
 			d.Set(0x400A, new byte[] { 0x01, 2, 0, 0 });        // hour archive 0 of sensor 2
 			d.Set(0x410A, new byte[] { 0x10, 0, 0, 0 });        // hour archive 1: continuation 1 of archive 0
-			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.FixedInterval, new Services());
+			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, new Services());
 			ServerT17 server = Server(channel);
 			channel.Start();
 			try
@@ -216,7 +216,7 @@ public class Tecon17Tests
 		File.WriteAllText(file + ".t_cfg", "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<Config><Element category=\"DriverItem17\" kind=\"ChannelT17\" displayName=\"0 - T\">\n"
 			+ "<Property standartKind=\"Description\" defaultValue=\"D\"/><Property name=\"Number\" defaultValue=\"0\"/></Element></Config>\n");
 		Services services = new Services();
-		ServerT17 server = Server(Channel(1, TSchedulerType.FixedInterval, services), "AutoLoadChannelsFileName", file);
+		ServerT17 server = Server(Channel(1, TSchedulerType.Scada, services), "AutoLoadChannelsFileName", file);
 		server.ReadConfigFromFile(false);
 		File.Delete(file + ".t_cfg");
 		Assert.Equal(1, server.ChangeTick);
@@ -278,7 +278,7 @@ public class Tecon17Tests
 	[Fact]
 	public void EditorDropsUncheckedElementsOnOkOnly()
 	{
-		ServerT17 server = Server(Channel(1, TSchedulerType.FixedInterval, new Services()));
+		ServerT17 server = Server(Channel(1, TSchedulerType.Scada, new Services()));
 		server.AutoChannels = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><Config>" + Element("ChannelT17", "S0",
 			Element("Value", "V1", "<Property name=\"ReadAccessLevel\" defaultValue=\"1\"/>") + Element("Value", "V2", "<Property name=\"ReadAccessLevel\" defaultValue=\"2\"/>"))
 			+ Element("PipeT17", "P1", "") + "</Config>";
@@ -322,8 +322,8 @@ public class Tecon17Tests
 				d.Set(16457, new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
 				d.Set(0x010F, Rig.One);
 				Services services = new Services();
-				// over UDP the socket stays open between passes, so a Scada write goes out at once
-				EthChannel channel = Channel(d.ListenUdp(), TSchedulerType.Scada, services, "SocketType", 2), queued = null;
+				// under Scada the connection stays open between passes, so a write goes out at once
+				EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, services), queued = null;
 				ServerT17 server = Server(channel, "Password", "1234");
 				Rig.Started(server);
 				IDriverElement sensor = Group(server, "ChannelT17WritibleOnSerial", "Number", 1), outputs = Group(server, "ChannelT17diskretOutput"), control = Group(server, "ChannelT17");
@@ -338,6 +338,7 @@ public class Tecon17Tests
 				try
 				{
 					Assert.True(Rig.WaitFor(() => Last(out0) != null));
+					Assert.True(Rig.BetweenPasses(d));
 					out1.Write(true, answer);
 					entered.Write(2.5f, answer);
 					date.Write("05-06-2031", answer);
@@ -350,9 +351,10 @@ public class Tecon17Tests
 					Assert.Equal(1, d.Resets);
 					time.Write("12:34", answer);
 					Assert.Equal(0, answer.Codes.Last());
+					Assert.Equal(1, d.Connections);
 
 					// another schedule: the write waits in the queue for the next pass
-					queued = Channel(d.ListenTcp(), TSchedulerType.FixedInterval, services);
+					queued = Channel(d.ListenTcp(), TSchedulerType.Interval, services);
 					ServerT17 later = Server(queued);
 					Rig.Started(later);
 					Value(Group(later, "ChannelT17WritibleOnSerial", "Number", 2), "ValueW", "Number", 15, "Standard.IsWriteable", "True").Write(1f, answer);

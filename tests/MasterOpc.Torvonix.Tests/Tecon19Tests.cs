@@ -83,7 +83,7 @@ public class Tecon19Tests
 			device.Set(0x0114, new byte[] { 0x41, 0xFF, 0x03, 0x04 });
 			device.Set(0x0115, new byte[] { 2, 0x15, 0x03, 0x24 });
 			device.Set(0x0116, new byte[] { 0, 0x09, 0x05, 0x14 });
-			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.FixedInterval);
+			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.Scada);
 			TaskT19 task = Task(channel, "ServerT19", 5, "TaskT19");
 			ChannelT19 fl = Param(task, "TaskT19ParamFloat", 0x0110);
 			ChannelT19 flag = Param(task, "TaskT19ParamBoolean", 0x0111, "PriorityInterval", 0, "IsPriorityParam", "True");
@@ -160,7 +160,7 @@ public class Tecon19Tests
 			Assert.Equal(BitConverter.GetBytes(7.5f), device.Get(0x0120));
 			Assert.Equal(-1, ReadOf(device, 0xF017));
 
-			EthChannel queued = Channel(device.ListenTcp(), TSchedulerType.FixedInterval);
+			EthChannel queued = Channel(device.ListenTcp(), TSchedulerType.Interval);
 			Param(Task(queued, "ServerT20", 6, "TaskT19"), "TaskT19ParamIntegerW", 0x0123, "Len", 2).Write((short)300, a);
 			Assert.Equal(0, a.Codes.Last());
 			Assert.Null(device.Get(0x0123));
@@ -210,7 +210,7 @@ public class Tecon19Tests
 		using (Device device = Tecon19(7, 1))
 		{
 			Rings(device, 24, 1440, 48);
-			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.FixedInterval);
+			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.Scada);
 			TaskT19 task = Task(channel, "ServerT19", 7, "TaskT19A");
 			Answer h = new Answer(), m = new Answer(), h30 = new Answer();
 			DateTime now = DateTime.UtcNow;
@@ -243,7 +243,7 @@ public class Tecon19Tests
 			Clock(device, clock);
 			Rings(device, 24);
 			TimeSpan behind = DateTime.Now - clock;
-			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.FixedInterval);
+			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.Scada);
 			TaskT19 task = Task(channel, "ServerT19", 8, "TaskT19A");
 			IHistoricRuntimeElement advised = Arch(task, 1, 0x0201, 24), read = Arch(task, 1, 0x0201, 24);
 			Answer h = new Answer(), adv = new Answer(), none = new Answer();

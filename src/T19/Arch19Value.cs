@@ -135,14 +135,10 @@ namespace MasterOpc.T19
       DateStart = new DateTime(DateStart.Year, DateStart.Month, DateStart.Day, DateStart.Hour, 0, 0);
       if (ReadProcess)
       {
-        // The read or advise window is moved into controller time once per call. A new Read or
-        // Advise call resets it.
+        // The read window is moved into controller time once per call. A new Read call resets it.
+        // The advise start stays in host time; it is moved into controller time where compared.
         ReadStartTime = ReadStartTime.AddSeconds(-Parent.Parent.DeltaTimeContr.TotalSeconds);
         ReadEndTime = ReadEndTime.AddSeconds(-Parent.Parent.DeltaTimeContr.TotalSeconds);
-      }
-      else
-      {
-        AdviseStartTime = AdviseStartTime.AddSeconds(-Parent.Parent.DeltaTimeContr.TotalSeconds);
       }
       OpcValue[] Values = new OpcValue[Size];// массив значений
       int iCount = 0;// количество записей в значении опроса стенда
@@ -162,7 +158,7 @@ namespace MasterOpc.T19
         }
         else
         {
-          ThisFlag = (AdviseStartTime.AddHours(-1)) < ThisHour;
+          ThisFlag = (AdviseStartTime.AddSeconds(-Parent.Parent.DeltaTimeContr.TotalSeconds).AddHours(-1)) < ThisHour;
         }
         if (ThisFlag)//// если запись подходит под условие
         {

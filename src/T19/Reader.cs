@@ -296,7 +296,7 @@ namespace MasterOpc.T19
                             "\"/><Property standartKind=\"IsDaItem\" defaultValue=\"true\"/><Property standartKind=\"IsWriteable\" defaultValue=\"" + (Output ? "true" : "false") + "\"><Type valueType=\"boolean\"/></Property>" +
                             "<Property standartKind=\"ValueType\" defaultValue=\"integer\"><Type valueType=\"string\"/></Property><Property name=\"Number\" displayName=\"Адрес параметра\" defaultValue= \"" +
                             Num + "\"><Type valueType=\"integer\"/></Property>" +
-                            "<Property name=\"Unsigned\" displayName=\"Беззнаковый\" defaultValue= \"" + (Unsigned ? "False" : "True") + "\"><Type valueType=\"boolean\"/></Property>" +
+                            "<Property name=\"Unsigned\" displayName=\"Беззнаковый\" defaultValue= \"" + (Unsigned ? "True" : "False") + "\"><Type valueType=\"boolean\"/></Property>" +
                             "<Property name=\"Reversed\" displayName=\"Старшие байты впереди\" defaultValue= \"" + (Reversed ? "True" : "False") + "\"><Type valueType=\"boolean\"/></Property>" +
                             "<Property name=\"Len\" displayName=\"Длина\" defaultValue=\"" + Len + "\"><Type valueType=\"integer\"/></Property>" +
                             ReadAccessLevel + (Output ? WriteAccessLevel : "") + "</Element>";

@@ -253,9 +253,12 @@ public class Tecon19Tests
 			try
 			{
 				Assert.True(Rig.WaitFor(() => h.Values.Count > 0 && adv.Values.Count > 0, 30000));
-				// a window in the future; it is served after the advised archive's next pass
-				read.Read(DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddHours(2), none);
-				Assert.True(Rig.WaitFor(() => none.Codes.Count > 0));
+				// windows in the future, each served after another pass of the advised archive
+				for (int k = 1; k <= 4; k++)
+				{
+					read.Read(DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddHours(2), none);
+					Assert.True(Rig.WaitFor(() => none.Codes.Count >= k));
+				}
 			}
 			finally
 			{
@@ -264,8 +267,9 @@ public class Tecon19Tests
 			Func<Answer, float[]> values = a => a.Values.Select(v => (float)v.Value).ToArray();
 			Assert.Equal(new float[] { 20, 21, 22, 23, 0 }, values(h));
 			Assert.Equal(clock.Date.AddHours(1).ToUniversalTime(), h.Values.Last().Time);
+			// each hour sent once over the passes
 			Assert.Equal(new float[] { 22, 23, 0 }, values(adv));
-			Assert.Equal(new[] { 0 }, none.Codes);
+			Assert.Equal(new[] { 0, 0, 0, 0 }, none.Codes);
 		}
 	}
 
@@ -320,10 +324,10 @@ public class Tecon19Tests
 			Put(tsk, 124, 2);
 			// float written at level 1, boolean, and one read at level 3 that is left out
 			int next = TaskRow(tsk, 128, "T1", 0x1A, new[] { 0x0110, 0x1100, 1 }, new[] { 0x0111, 0x1000, 2 }, new[] { 0x0112, 0x3000, 3 });
-			TaskRow(tsk, next, "T2", 0x2B, new[] { 0x0201, 0x1000, 1 }, new[] { 0x0113, 0x1000, 2 });
+			TaskRow(tsk, next, "T2", 0x2B, new[] { 0x0201, 0x1000, 1 }, new[] { 0x0113, 0x1000, 2 }, new[] { 0x0114, 0x1000, 3 });
 			Alg(dir, "Common", 0x1A, new[] { 1, 0, 4, 0 }, new[] { 2, 0, 0, 0 }, new[] { 3, 0, 4, 0 });
-			// an hour archive 48 deep, a signed two-byte integer
-			Alg(dir, "Archive", 0x2B, new[] { 1, 48, 4, 0x10 }, new[] { 2, 0, 0x82, 0 });
+			// an hour archive 48 deep, a signed two-byte integer, an unsigned four-byte one low byte first
+			Alg(dir, "Archive", 0x2B, new[] { 1, 48, 4, 0x10 }, new[] { 2, 0, 0x82, 0 }, new[] { 3, 0, 0xF4, 0 });
 			File.WriteAllBytes(Path.Combine(dir, "USER.tsk"), tsk);
 
 			TTskReader reader = new TTskReader(dir);
@@ -347,11 +351,38 @@ public class Tecon19Tests
 				}
 			}
 			Assert.Equal(new[] { "TaskT19 0", "TaskT19ParamFloatW 272 True", "TaskT19ParamBoolean 273 False",
-				"TaskT19A 1", "Arch19Value 513 1 48", "TaskT19ParamInteger 275 False" }, built);
+				"TaskT19A 1", "Arch19Value 513 1 48", "TaskT19ParamInteger 275 False", "TaskT19ParamInteger 276 False" }, built);
 
 			XmlDocument lib = reader.ConvertConfigToLib();
 			Assert.Equal(new[] { "TaskT19", "TaskT19A" }, Values(lib, "/Config/Library/Element/Property[@name='MasterOpc.Kind']/@value"));
-			Assert.Equal(new[] { "272", "273", "513", "275" }, Values(lib, "/Config/Library/Element/Element/Property[@name='Number']/@value"));
+			Assert.Equal(new[] { "272", "273", "513", "275", "276" }, Values(lib, "/Config/Library/Element/Element/Property[@name='Number']/@value"));
+
+			// the library's integer items read from a controller
+			using (Device device = Tecon19(9))
+			{
+				device.Set(0x0113, new byte[] { 0xFE, 0xD4, 0, 0 });
+				device.Set(0x0114, new byte[] { 0x9C, 0xFF, 0xFF, 0xFF });
+				EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.FixedInterval);
+				TaskT19 task = Task(channel, "ServerT19", 9, "TaskT19");
+				List<ChannelT19> ints = new List<ChannelT19>();
+				foreach (XmlElement e in lib.SelectNodes("//Element[Property[@name='MasterOpc.Kind']/@value='TaskT19ParamInteger']"))
+				{
+					ElementOptions o = Rig.Opts("TaskT19ParamInteger", "Целое");
+					foreach (XmlElement p in e.SelectNodes("Property"))
+						o.With(p.GetAttribute("name"), p.GetAttribute("value"));
+					ints.Add((ChannelT19)task.AddChild(o, new ItemCallback()));
+				}
+				channel.Start();
+				try
+				{
+					Assert.True(Rig.WaitFor(() => ints.All(c => Cb(c).Values.Count > 0), 30000));
+				}
+				finally
+				{
+					channel.Stop();
+				}
+				Assert.Equal(new object[] { (short)-300, 4294967196u }, ints.Select(c => Cb(c).Last.Value));
+			}
 		}
 		finally
 		{

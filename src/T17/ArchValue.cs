@@ -404,11 +404,11 @@ namespace MasterOpc.T17
 								bool InDiapasone2 = false;
 								if (ReadProcess)
 								{
-									InDiapasone2 = ReadStartTime <= adt && adt <= ReadEndTime;
+									InDiapasone2 = ReadStartTime < adt && adt < ReadEndTime;
 								}
 								else
 								{
-									InDiapasone2 = AdviseStartTime <= adt;
+									InDiapasone2 = AdviseStartTime < adt;
 								}
 								if(Verbose)
 									Services.Logger.AddMessage(Options.Context.ConfigurationName + " InDiapasone2 = " + InDiapasone2.ToString());
@@ -463,8 +463,8 @@ namespace MasterOpc.T17
 			return null;
 		}
 		/// <summary>
-		/// Extended or continuation values go first with the more-data flag true; the head archive
-		/// closes the answer with false.
+		/// Extended or continuation values go first with the more-data flag true; the head archive,
+		/// or an empty batch when it has nothing, closes the answer with false.
 		/// </summary>
 		private void ReadHourArch(bool ReadProcess)
 		{
@@ -524,6 +524,8 @@ namespace MasterOpc.T17
 				if(Verbose)
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Отправлено значений из головного архива: " + data.Length);
 			}
+			else if (ReadProcess && !empty)
+				ReadAnswer.OnRead(new OpcValue[0], false);
 			if (empty)
 			{
 				if (ReadProcess)
@@ -710,6 +712,8 @@ namespace MasterOpc.T17
 				if(Verbose)
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Отправлено значений из головного архива: " + data.Length);
 			}
+			else if (ReadProcess && !empty)
+				ReadAnswer.OnRead(new OpcValue[0], false);
 			if (empty)
 			{
 				if (ReadProcess)
@@ -865,14 +869,14 @@ namespace MasterOpc.T17
 		#endregion
 		#region ReadExIntervalArch
 		/// <summary>
-		/// Interval archive: 44 blocks of 32 slots of TeconInterval minutes; a continuation number
-		/// moves back 1440 slots.
+		/// Interval archive: 44 blocks of 32 slots of TeconInterval minutes; the head's 1440 slots end
+		/// at now and a continuation number moves back 1440 slots more.
 		/// </summary>
 		private OpcValue[] ReadExIntervalArchForNumber(int cont_number, int arch_number, DateTime Now, bool ReadProcess)
 		{
 			int ind = 0;
 			OpcValue[] tmp = new OpcValue[1440];
-			DateTime tmptime = Now.AddMinutes(-(cont_number * 1440 * TeconInterval));
+			DateTime tmptime = Now.AddMinutes(-((cont_number + 1) * 1440 * TeconInterval));
 			for (ushort i = 0; i < 44; i ++)
 			{
 				// Block index is in the high byte; 0x30 and the archive number fill the low byte.
@@ -1019,6 +1023,8 @@ namespace MasterOpc.T17
 				if(Verbose)
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Отправлено значений из головного архива: " + data.Length);
 			}
+			else if (ReadProcess && !empty)
+				ReadAnswer.OnRead(new OpcValue[0], false);
 			if (empty)
 			{
 				if (ReadProcess)

@@ -47,7 +47,7 @@ namespace MasterOpc.T17
 			{
 				case "Value":
 					System.Diagnostics.Trace.WriteLine("PipeT17: Создаётся параметр " + options.Context.ConfigurationName);
-					ChannelValue ch_item0 = new ChannelValue(null, options, callback);
+					ChannelValue ch_item0 = new ChannelValue(this, options, callback);
 					ch_item0.Services = Services;
 					lock (ChannelValues)
 					{

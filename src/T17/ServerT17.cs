@@ -1234,10 +1234,10 @@ namespace MasterOpc.T17
 	};
 		
 		/// <summary>
-		/// The controller takes the subscription period of the channel that changed last. Periods
+		/// The controller takes the subscription period of the value that changed last. Periods
 		/// of zero or less are ignored.
 		/// </summary>
-		public void OnChange(ChannelT17 who) {
+		public void OnChange(ChannelValue who) {
 			if ((int)who.Callback.SubscribePeriod.TotalMilliseconds > 0) {
 				this.NormalTimerInterval = (int)(who.Callback.SubscribePeriod.TotalMilliseconds);
 				Parent.OnChange(this);
@@ -1245,9 +1245,9 @@ namespace MasterOpc.T17
 		}
 
 		/// <summary>
-		/// Pipes use the same rule as sensor channels. The last positive period wins.
+		/// Pipe values use the same rule as channel values. The last positive period wins.
 		/// </summary>
-		public void OnChangePipe(PipeT17 who) {
+		public void OnChangePipe(ChannelValue who) {
 			if ((int)who.Callback.SubscribePeriod.TotalMilliseconds > 0) {
 				this.NormalTimerInterval = (int)(who.Callback.SubscribePeriod.TotalMilliseconds);
 				Parent.OnChange(this);

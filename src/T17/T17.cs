@@ -904,6 +904,8 @@ namespace MasterOpc.T17
 
         public void OnChange()
         {
+            if (Parent != null) Parent.Parent.OnChange(this);
+            if (Parent2 != null) Parent2.Parent.OnChangePipe(this);
         }
 
         #endregion

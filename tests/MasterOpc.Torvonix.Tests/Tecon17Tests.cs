@@ -97,6 +97,13 @@ public class Tecon17Tests
 			Assert.Equal(new object[] { 1.0f, 2000256, true, true, true, true, 2.5f, true, t.ToString("dd-MM-yyyy"), t.ToString("HH:mm:ss") },
 				all.Take(10).Select(v => Last(v).Value));
 			Assert.Equal(OpcQuality.SENSOR_FAILURE, Last(missing).Quality);
+			// a value's and a pipe value's subscription periods become the channel's pause
+			((ItemCallback)measured.Callback).SubscribePeriod = TimeSpan.FromMilliseconds(400);
+			measured.OnChange();
+			Assert.Equal(400, Rig.Field(channel, "NormalTimerInterval"));
+			((ItemCallback)flow.Callback).SubscribePeriod = TimeSpan.FromMilliseconds(300);
+			flow.OnChange();
+			Assert.Equal(300, Rig.Field(channel, "NormalTimerInterval"));
 		}
 	}
 
@@ -136,17 +143,22 @@ public class Tecon17Tests
 			Rig.Started(server);
 			DateTime now = DateTime.Now;
 			Answer hour = new Answer(), extended = new Answer(), days = new Answer(), months = new Answer(), none = new Answer(), interval = new Answer(), main = new Answer();
+			Answer older = new Answer(), recent = new Answer();
 			Arch(server, 0, 1).Advise(now.AddDays(-2), hour);
 			Arch(server, 0, 2, "True").Read(now.AddDays(-6), now, extended);
+			Arch(server, 0, 2, "True").Read(now.AddDays(-20), now.AddDays(-10), older);    // the extension alone
 			Arch(server, 1, 3).Advise(now.AddDays(-40), days);
 			Arch(server, 2, 4).Advise(now.AddYears(-2), months);
 			Arch(server, 2, 7).Read(now.AddYears(-2), now, none);    // not in the device
-			Arch(server, 3, 5).Advise(now.AddHours(-1), interval);
+			Arch(server, 3, 5).Advise(now.AddHours(-3), interval);
+			Arch(server, 3, 5).Read(now.AddHours(-2), now, recent);
 			Arch(server, 4, 6).Read(now.AddDays(-1), now, main);
 			channel.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval }.All(a => a.Answered), 60000));
+				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval, older, recent }.All(a => a.Answered), 60000));
+				// several more ticks of the hour Advise: today's block of archive 1 read again
+				Assert.True(Rig.WaitFor(() => { lock (d.Requests) return d.Requests.Count(f => f[0] == 0x10 && f[4] == 0x61 && f[5] == 0xE0) >= 4; }));
 			}
 			finally
 			{
@@ -155,15 +167,20 @@ public class Tecon17Tests
 			Assert.InRange(hour.Batches[0].Length, 24, 48);
 			Assert.True(hour.Batches[0][0].Time >= now.AddDays(-2).ToUniversalTime() && hour.Batches[0].Last().Time < now.ToUniversalTime());
 			Assert.Equal(new[] { TimeSpan.FromHours(1) }, Steps(hour.Batches[0]));
+			Assert.Equal(hour.Values.Count(), hour.Values.Select(v => v.Time).Distinct().Count());
 			Assert.Equal(new[] { true, false }, extended.More);
 			Assert.Equal(new[] { TimeSpan.FromHours(1) }, Steps(extended.Values));
+			Assert.Equal(new[] { true, false }, older.More);
+			Assert.NotEmpty(older.Batches[0]);
 			Assert.All(days.Values, v => Assert.Equal(TimeSpan.Zero, v.Time.ToLocalTime().TimeOfDay));
 			Assert.Equal(12, months.Batches[0].Length);
 			Assert.All(months.Values, v => Assert.Equal(1, v.Time.ToLocalTime().AddDays(1).Day));
 			Assert.Equal(new[] { 0 }, none.Codes);
-			Assert.Equal(44 * 32, interval.Batches[0].Length);
+			Assert.True(interval.Batches[0][0].Time > now.AddHours(-3).ToUniversalTime() && interval.Batches[0].Last().Time <= now.ToUniversalTime());
 			Assert.Equal(new[] { TimeSpan.FromMinutes(1) }, Steps(interval.Batches[0]));
-			Assert.All(new[] { hour, extended, days, months, interval }.SelectMany(a => a.Values), v => Assert.Equal(1.0f, v.Value));
+			Assert.Equal(new[] { false }, recent.More);
+			Assert.All(recent.Values, v => Assert.InRange(v.Time, now.AddHours(-2).ToUniversalTime(), now.ToUniversalTime()));
+			Assert.All(new[] { hour, extended, older, days, months, interval, recent }.SelectMany(a => a.Values), v => Assert.Equal(1.0f, v.Value));
 			Assert.False(main.Answered);
 		}
 	}

@@ -33,6 +33,8 @@ namespace Stubs
 		public bool BadChecksum;
 		public int Connections;
 		public readonly List<byte[]> Requests = new List<byte[]>();
+		// Bytes outside the frames, in order (a radio channel number, padding)
+		public readonly List<byte> Other = new List<byte>();
 		// Modules behind an adapter, or controllers on the CAN bus, by number
 		public readonly Dictionary<byte, Device> Modules = new Dictionary<byte, Device>();
 
@@ -135,6 +137,8 @@ namespace Stubs
 						reply = Ft12Request(f, 4);
 					}
 					// other bytes (a radio channel number, padding) come before or after a frame
+					else
+						lock (Other) Other.Add((byte)b);
 					if (reply != null)
 						send(reply);
 				}
@@ -206,9 +210,13 @@ namespace Stubs
 					return old ? new byte[] { 0x15 } : new byte[] { 0xE5 };
 				byte[] cmd = new byte[ud.Length - 3];
 				Array.Copy(ud, 3, cmd, 0, cmd.Length);
-				// the module's own reply, carried in the adapter's long frame (connector 2 and up)
+				// the module's own reply, carried in the adapter's long frame (connector 2 and up), 68 2B 2B 68 ...:
+				// a reply with data is padded to 41 bytes, a refusal is carried as it is
 				if (ud[1] != 0xFD && ud[1] != 0xF1)
-					return Long(pn, Number, m.Command(pn, ud[2], cmd, false, false));
+				{
+					byte[] r = m.Command(pn, ud[2], cmd, false, false);
+					return Long(pn, Number, r.Length > 1 ? Concat(r, new byte[Math.Max(0, 41 - r.Length)]) : r);
+				}
 				return m.Command(pn, Number, cmd, old, true);
 			}
 			byte[] c = new byte[ud.Length - 1];

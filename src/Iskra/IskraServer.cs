@@ -41,6 +41,10 @@ namespace MasterOpc.Iskra
 		{
 			Options = options;
 			Callback = callback;
+			if (Options.Properties.Find("Verbose").Value.ToString() == "True")
+			{
+				Verbose = true;
+			}
 		}
 
 		/// <summary>
@@ -278,11 +282,6 @@ namespace MasterOpc.Iskra
 				{
 					Services.Logger.AddMessage("В вашем ключе защиты нет разрешения на работу с \"Искрой\"");
 					return;
-				}
-
-				if (Options.Properties.Find("Verbose").Value.ToString() == "True")
-				{
-					Verbose = true;
 				}
 
 				Started = true;

@@ -80,9 +80,8 @@ namespace MasterOpc.Torvonix
             SS.Write( new Byte[] { MtpChannelNumber } );
           else if ( ComPortLinkType == TeconLinkType.Radio_Gamma )
           {
-            // The channel number is sent as two text digits, so this takes the first two bytes of
-            // its decimal form. A channel below 10 gives only one byte and tb[1] throws.
-            Byte[] tb = Encoding.Default.GetBytes( MtpChannelNumber.ToString() );
+            // The channel number is sent as two text digits.
+            Byte[] tb = Encoding.Default.GetBytes( MtpChannelNumber.ToString( "00" ) );
             SS.Write( new Byte[] { tb[0],tb[1] } );
           }
   				SS.Write( new Byte[] { 0x05 } );
@@ -120,7 +119,7 @@ namespace MasterOpc.Torvonix
         SS.Write( new Byte[] { MtpChannelNumber } );
       else if ( ComPortLinkType == TeconLinkType.Radio_Gamma )
       {
-        Byte[] tb = Encoding.Default.GetBytes( MtpChannelNumber.ToString() );
+        Byte[] tb = Encoding.Default.GetBytes( MtpChannelNumber.ToString( "00" ) );
         SS.Write( new Byte[] { tb[ 0 ], tb[ 1 ] } );
       }
 

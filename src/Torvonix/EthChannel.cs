@@ -1981,6 +1981,11 @@ namespace MasterOpc.Torvonix
 		// Обработка информации о последней ошибке
 		public override void OnException(Exception ex)
 		{
+			if(GPRSMode || AlarmRecMode) {
+				// Слушающий сокет GPRS и аварийного канала закрывает Stop: ошибку (потерянную квитанцию) только пишем в журнал
+				Services.Logger.AddMessage ("Exception" + ex.Message + ", канал: " + this.Options.Context.ConfigurationName);
+				return;
+			}
 			Services.Logger.AddMessage ("Exception" + ex.Message + ", канал: " + this.Options.Context.ConfigurationName);
 			if(SchedulerType != TSchedulerType.FixedInterval) {
 				S.Shutdown(SocketShutdown.Both);

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml;
 
 using InSAT.MasterOpc.Common;
@@ -61,17 +63,21 @@ public class EthModesTests
 			EthChannel c105 = new EthChannel(Rig.EthOptions("EthChannelK105isp4", k105.ListenUdp(), TSchedulerType.Interval, "device_number", 5, "SocketType", 2), new ItemCallback(), false, false, true, true) { Services = services };
 			ItemCallback plain = Measured(c105, 3, "Разъём 1", "ConnectorType", 1);
 			ItemCallback wrapped = Measured(c105, 7, "Разъём 2", "ConnectorType", 2);
+			EthChannel c105tcp = new EthChannel(Rig.EthOptions("EthChannelK105isp4", k105.ListenTcp(), TSchedulerType.Interval, "device_number", 5), new ItemCallback(), false, false, true, true) { Services = services };
+			ItemCallback wrappedTcp = Measured(c105tcp, 7, "Разъём 2 по TCP", "ConnectorType", 2);
 			c104.Start();
 			c105.Start();
+			c105tcp.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => m3.Values.Count > 0 && m7.Values.Count > 0 && plain.Values.Count > 0 && wrapped.Values.Count > 0
+				Assert.True(Rig.WaitFor(() => m3.Values.Count > 0 && m7.Values.Count > 0 && plain.Values.Count > 0 && wrapped.Values.Count > 0 && wrappedTcp.Values.Count > 0
 					&& services.Logger.Contains("Модуль 9 нет Не удалось прочитать параметры прибора"), 40000));
 			}
 			finally
 			{
 				c104.Stop();
 				c105.Stop();
+				c105tcp.Stop();
 			}
 			Assert.Equal(1.0f, m3.Last.Value);
 			Assert.Equal(2.5f, m7.Last.Value);
@@ -80,6 +86,7 @@ public class EthModesTests
 				Assert.All(k104.Requests, f => Assert.Equal(new byte[] { 5, 0xFD }, new[] { f[5], f[6] }));
 			Assert.Equal(1.0f, plain.Last.Value);
 			Assert.Equal(2.5f, wrapped.Last.Value);
+			Assert.Equal(2.5f, wrappedTcp.Last.Value);
 			lock (k105.Requests)
 				Assert.All(k105.Requests, f => Assert.Equal(f[7] == 3 ? 0xF1 : 0xF2, f[6]));
 		}
@@ -91,6 +98,7 @@ public class EthModesTests
 	public void GprsRegistrationIsAcknowledgedThenTheDeviceIsPolled(TSchedulerType scheduler)
 	{
 		using (Device modem = Rig.Tecon17(4))
+		using (UdpClient silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
 		{
 			modem.Set(0x0111, Rig.One);
 			modem.Set(0x0112, Rig.TwoAndHalf);
@@ -103,6 +111,13 @@ public class EthModesTests
 			Func<int> acks = () => { lock (modem.Requests) return modem.Requests.Count(f => f[0] == 0x10 && f[3] == 0x1B); };
 			try
 			{
+				// a registration whose acknowledgement is not answered: the failure is logged, the channel listens on
+				// (under Interval the channel would go on polling that sender on the listening socket)
+				if (scheduler == TSchedulerType.OnAutorityRequest)
+				{
+					silent.Send(registration, registration.Length, new IPEndPoint(IPAddress.Loopback, GprsPort));
+					Assert.True(Rig.WaitFor(() => services.Logger.Contains(", канал: EthChannelGPRS")));
+				}
 				// not a registration (K = 1A): left unanswered
 				modem.SendUdp(GprsPort, registration.Select((b, i) => i == 6 ? (byte)0x1A : b).ToArray());
 				modem.SendUdp(GprsPort, registration);

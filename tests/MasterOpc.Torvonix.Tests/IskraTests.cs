@@ -60,11 +60,11 @@ public class IskraTests
 		return new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second).AddMinutes(minutes);
 	}
 
-	static IskraServer Server(string path, Services services)
+	static IskraServer Server(string path, Services services, string verbose = "False")
 	{
 		return new IskraServer(Rig.Opts("IskraServer", "Искра", "IP", Setting("ISKRA_FB_IP"), "fb_base", path,
 			"fb_login", Setting("ISKRA_FB_LOGIN"), "fb_password", Setting("ISKRA_FB_PASSWORD"), "fb_role", "",
-			"AutoReadChannels", "False", "Verbose", "False"), new ItemCallback()) { Services = services };
+			"AutoReadChannels", "False", "Verbose", verbose), new ItemCallback()) { Services = services };
 	}
 
 	// A channel as the host adds it; its subscribe period becomes the server's poll interval
@@ -134,7 +134,7 @@ public class IskraTests
 	[Fact]
 	public void ChannelListCommandsFollowAddChannelsAndChangeTick()
 	{
-		IskraServer server = new IskraServer(Rig.Opts("IskraServer", "Искра"), new ItemCallback()) { Services = new Services() };
+		IskraServer server = new IskraServer(Rig.Opts("IskraServer", "Искра", "Verbose", "False"), new ItemCallback()) { Services = new Services() };
 		Assert.True(server.IsEnable("GetChannelsList"));
 		Assert.False(server.IsEnable("RemoveChannelsList"));
 		Assert.Null(server.ChildElementsDescription);
@@ -163,7 +163,8 @@ public class IskraTests
 		Exec(path, "INSERT INTO DETAIL_TBL" + Row, now.AddMinutes(-90), 6, 9.0);
 		Exec(path, "INSERT INTO DETAIL_TBL" + Row, now.AddMinutes(-60), 5, 3.0);
 		Exec(path, "INSERT INTO LASTVAL_TBL" + Row, now, 5, 4.0);
-		IskraServer server = Server(path, new Services());
+		Services services = new Services();
+		IskraServer server = Server(path, services, "True");
 		IskraChannel channel;
 		ItemCallback live = Channel(server, 5, out channel);
 		Started(server);
@@ -177,6 +178,7 @@ public class IskraTests
 			Assert.Equal(2, answer.Reads.Count);
 			Assert.Equal(new object[] { 2.0, 3.0 }, answer.Reads[0].Select(v => v.Value));
 			Assert.Equal(now.AddMinutes(-120).ToUniversalTime(), answer.Reads[0][0].Time);
+			Assert.True(Rig.WaitFor(() => services.Logger.Contains("Канал 5: отправлено значений: 2")));
 			Assert.Equal(4.0, answer.Reads[1].Single().Value);
 			Assert.Equal(now.ToUniversalTime(), answer.Reads[1][0].Time);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 
 using InSAT.MasterOpc.Common;
 using InSAT.OPC;
@@ -95,9 +96,15 @@ public class SerialTests
 		using (Device device = Tecon17(3))
 		{
 			COMChannel channel = Channel(83, device.ListenTcp(), TeconLinkType.Radio_Gamma, TeconProtocol.FT12, TSchedulerType.FixedInterval);
-			ItemCallback[] v = Sensor(channel, "device_number", 3, "mtp_number", 12);
+			ItemCallback[] v = Sensor(channel, "device_number", 3, "mtp_number", 7);
 			Run(channel, () => v[1].Values.Count >= 1);
 			Assert.Equal(1.0f, v[0].Last.Value);
+			// every frame follows the channel number as two digits
+			lock (device.Other)
+			{
+				Assert.Matches("^(07)+$", Encoding.ASCII.GetString(device.Other.ToArray()));
+				Assert.True(device.Other.Count >= 2 * device.Requests.Count);
+			}
 		}
 	}
 

@@ -1982,7 +1982,8 @@ namespace MasterOpc.Torvonix
 		public override void OnException(Exception ex)
 		{
 			Services.Logger.AddMessage ("Exception" + ex.Message + ", канал: " + this.Options.Context.ConfigurationName);
-			if(SchedulerType != TSchedulerType.Scada) {
+			// слушающий сокет GPRS и аварийного канала закрывает только Stop
+			if(SchedulerType != TSchedulerType.Scada && !GPRSMode && !AlarmRecMode) {
 				S.Shutdown(SocketShutdown.Both);
 				S.Close();
 				connected = false;

@@ -549,8 +549,8 @@ namespace MasterOpc.T17
 			int ind = 0;
 			int MonthDayCount = DateTime.DaysInMonth(Year,Mon) - 1;
 			OpcValue[] tmp = new OpcValue[MonthDayCount + 1];
-			// tmpdate is the last day of the month; the whole month is skipped when it is out of
-			// range.
+			// tmpdate is the last day of the month; the month is skipped when none of its days,
+			// which reach back into last month, can fall in range.
 			DateTime tmpdate = new DateTime(Year,Mon,MonthDayCount + 1);
 			DateTime adtb = DateTime.Now;
 			bool now = false;
@@ -559,7 +559,7 @@ namespace MasterOpc.T17
 			bool InDiapasone = false;
 			if (ReadProcess)
 			{
-				InDiapasone = ReadStartTime <= tmpdate && tmpdate <= ReadEndTime;
+				InDiapasone = ReadStartTime <= tmpdate && new DateTime(Year,Mon,1).AddMonths(-1) <= ReadEndTime;
 			}
 			else
 			{
@@ -924,12 +924,12 @@ namespace MasterOpc.T17
 							}
 							else
 							{
-								// Number of slots already written in a continuation block, worked
+								// Number of slots already written in the continuation, worked
 								// from the time of day and the interval. Example: interval 5 at
 								// 10:20 gives 120 + 3 + 1152 = 1275.
 								int index2 = Now.Hour * 60/TeconInterval + (Now.Minute / TeconInterval - 1)
 									+ 1440 * (TeconInterval - 1)/ TeconInterval;
-								for (int j = 0; j < index2; j++)
+								for (int j = 0; j < 32 && i * 32 + j < index2; j++)
 								{
 									DateTime tmptime3 = tmptime2.AddMinutes(j * TeconInterval);
 									if (AdviseStartTime < tmptime3)

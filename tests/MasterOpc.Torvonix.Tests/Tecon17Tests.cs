@@ -137,28 +137,36 @@ public class Tecon17Tests
 			for (int i = 0; i < 12; i++)
 				d.Set((ushort)(0xC084 | i << 8), Rig.One);           // month archive 4
 			for (int i = 0; i < 44; i++)
+			{
 				d.Set((ushort)(0x35 | i << 8), ones);                 // interval archive 5
-			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, new Services());
+				d.Set((ushort)(0x36 | i << 8), ones);                 // and its continuation 6
+			}
+			Services services = new Services();
+			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, services);
 			ServerT17 server = Server(channel);
 			Rig.Started(server);
 			DateTime now = DateTime.Now;
 			Answer hour = new Answer(), extended = new Answer(), days = new Answer(), months = new Answer(), none = new Answer(), interval = new Answer(), main = new Answer();
-			Answer older = new Answer(), recent = new Answer();
+			Answer older = new Answer(), recent = new Answer(), dayRead = new Answer(), continued = new Answer();
 			Arch(server, 0, 1).Advise(now.AddDays(-2), hour);
 			Arch(server, 0, 2, "True").Read(now.AddDays(-6), now, extended);
 			Arch(server, 0, 2, "True").Read(now.AddDays(-20), now.AddDays(-10), older);    // the extension alone
 			Arch(server, 1, 3).Advise(now.AddDays(-40), days);
+			Arch(server, 1, 3).Read(now.AddDays(-40), now, dayRead);
 			Arch(server, 2, 4).Advise(now.AddYears(-2), months);
 			Arch(server, 2, 7).Read(now.AddYears(-2), now, none);    // not in the device
 			Arch(server, 3, 5).Advise(now.AddHours(-3), interval);
 			Arch(server, 3, 5).Read(now.AddHours(-2), now, recent);
 			Arch(server, 4, 6).Read(now.AddDays(-1), now, main);
+			IDriverElement withCont = server.AddChild(Rig.Opts("ArchValueI", "I5", "IntervalType", 3, "Number", 5, "ExtendedHour", "False", "Standard.ValueType", "integer"), new ItemCallback());
+			withCont.AddChild(Rig.Opts("ArchValueContI", "Продолжение 1", "Number", 1, "NumberInContr", 6), new ItemCallback());
+			((IHistoricRuntimeElement)withCont).Read(now.AddDays(-10), now, continued);
 			channel.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval, older, recent }.All(a => a.Answered), 60000));
+				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval, older, recent, dayRead, continued }.All(a => a.Answered), 60000));
 				// several more ticks of the hour Advise: today's block of archive 1 read again
-				Assert.True(Rig.WaitFor(() => { lock (d.Requests) return d.Requests.Count(f => f[0] == 0x10 && f[4] == 0x61 && f[5] == 0xE0) >= 4; }));
+				Assert.True(Rig.WaitFor(() => { lock (d.Requests) return d.Requests.Count(f => f[0] == 0x10 && f[4] == 0x61 && f[5] == 0xE0) >= 4; }, 60000));
 			}
 			finally
 			{
@@ -173,6 +181,8 @@ public class Tecon17Tests
 			Assert.Equal(new[] { true, false }, older.More);
 			Assert.NotEmpty(older.Batches[0]);
 			Assert.All(days.Values, v => Assert.Equal(TimeSpan.Zero, v.Time.ToLocalTime().TimeOfDay));
+			Assert.Equal(new[] { false }, dayRead.More);
+			Assert.Equal(days.Values.Select(v => v.Time), dayRead.Values.Select(v => v.Time));
 			Assert.Equal(12, months.Batches[0].Length);
 			Assert.All(months.Values, v => Assert.Equal(1, v.Time.ToLocalTime().AddDays(1).Day));
 			Assert.Equal(new[] { 0 }, none.Codes);
@@ -181,6 +191,9 @@ public class Tecon17Tests
 			Assert.Equal(new[] { false }, recent.More);
 			Assert.NotEmpty(recent.Values);
 			Assert.All(recent.Values, v => Assert.InRange(v.Time, now.AddHours(-2).ToUniversalTime(), now.ToUniversalTime()));
+			Assert.Equal(new[] { true, false }, continued.More);
+			Assert.True(continued.Batches[0].Length > 0 && continued.Batches[0].Last().Time < continued.Batches[1][0].Time);
+			Assert.False(services.Logger.Contains("I5 Exception"));
 			Assert.All(new[] { hour, extended, older, days, months, interval, recent }.SelectMany(a => a.Values), v => Assert.Equal(1.0f, v.Value));
 			Assert.False(main.Answered);
 		}

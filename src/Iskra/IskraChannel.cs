@@ -262,6 +262,7 @@ namespace MasterOpc.Iskra
 			Thread adviser = new Thread(new ThreadStart(AdviseAnswerThread));
 			adviser.Name = "Iskra HDA Adviser";
 			adviser.IsBackground = true;
+			runner = adviser;
 			adviser.Start();
 			return this;
 		}
@@ -271,8 +272,7 @@ namespace MasterOpc.Iskra
 		}
 
 		/// <summary>
-		/// Stops live history forwarding. The advise thread itself is started without being kept in
-		/// runner, so it is not aborted here.
+		/// Stops the history download if it still runs, and live history forwarding.
 		/// </summary>
 		public void Cancel()
 		{
@@ -284,6 +284,7 @@ namespace MasterOpc.Iskra
 			}
 			
 			AdviseProcess = false;
+			AnswerHDA = null;
 		}
 
 		public bool AdviseProcess;

@@ -96,12 +96,13 @@ namespace MasterOpc.Iskra
 					{
 						while(fbDataReader.Read())
 						{
+							int kcode = -1;
 							try
 							{
 								// Column 1 is taken as the channel code and columns 0 and 2 as
 								// time and value. Rows with codes that no channel uses are
 								// skipped.
-								int kcode = fbDataReader.GetInt32(1);
+								kcode = fbDataReader.GetInt32(1);
 								foreach(IskraChannel iskraChannel in IskraChannels)
 								{
 									if (iskraChannel.channel == kcode)
@@ -125,10 +126,13 @@ namespace MasterOpc.Iskra
 
 								foreach(IskraChannel iskraChannel in IskraChannels)
 								{
-									iskraChannel.OPCValue = new InSAT.OPC.OpcValue(
-										0.0,
-										InSAT.OPC.OpcQuality.SensorFailure,
-										System.DateTime.UtcNow);
+									if (iskraChannel.channel == kcode)
+									{
+										iskraChannel.OPCValue = new InSAT.OPC.OpcValue(
+											0.0,
+											InSAT.OPC.OpcQuality.SensorFailure,
+											System.DateTime.UtcNow);
+									}
 								}
 							}
 						}
@@ -291,7 +295,10 @@ namespace MasterOpc.Iskra
 				timer.Interval = 1000;
 				NormalTimerInterval = 1000;
 
-
+				if (fbConnection == null)
+				{
+					fbConnection = new FbConnection();
+				}
 				fbCommand.Connection = fbConnection;
 				fb_ip = Options.Properties.Find("IP").Value.ToString();
 				fb_base	= Options.Properties.Find("fb_base").Value.ToString();
@@ -319,28 +326,30 @@ namespace MasterOpc.Iskra
 				catch (Exception e)
 				{
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + e.Message);
-                    // If the database cannot be opened, Started is already true but neither the
-                    // timer nor the reader thread runs.
-                    return;
+                    // If the database cannot be opened, the channel list is not read; the timer and
+                    // the reader thread still start, and the reader opens the connection later.
+					fbConnection.Dispose();
+					fbConnection = null;
 				}
 
-				if (Options.Properties.Find("AutoReadChannels").Value.ToString() == "True")
+				if (fbConnection != null && Options.Properties.Find("AutoReadChannels").Value.ToString() == "True")
 				{
 					fbCommand.CommandText = "SELECT * FROM OCONTROL_TBL ORDER BY SCODE";
                     fbCommand.Transaction = fbConnection.BeginTransaction();
-					FbDataReader fbDataReader = fbCommand.ExecuteReader();
+					FbDataReader fbDataReader = null;
 
 					try
 					{
+						fbDataReader = fbCommand.ExecuteReader();
 						// Builds a channel-tree XML from OCONTROL_TBL: column 2 is the name and
-						// column 0 the channel number. Values are inserted without XML escaping.
+						// column 0 the channel number.
 						AutoChannels = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><Config>";
 
 						while(fbDataReader.Read())
 						{
 							AutoChannels += "<Element category=\"DriverItem\" kind=\"IskraChannel\" displayName=\""
-								+ fbDataReader.GetValue(2) + "\"><Property standartKind=\"TreeImage\" defaultValue=\"SawIcon\"/>"
-								+ "<Property standartKind=\"Description\" displayName=\"Описание\" defaultValue=\"" + fbDataReader.GetValue(2) + "\"/>"
+								+ System.Security.SecurityElement.Escape(fbDataReader.GetValue(2).ToString()) + "\"><Property standartKind=\"TreeImage\" defaultValue=\"SawIcon\"/>"
+								+ "<Property standartKind=\"Description\" displayName=\"Описание\" defaultValue=\"" + System.Security.SecurityElement.Escape(fbDataReader.GetValue(2).ToString()) + "\"/>"
 								+ "<Property standartKind=\"IsWriteable\" defaultValue=\"false\"><Type valueType=\"boolean\"/></Property>"
 								+ "<Property standartKind=\"ValueType\" defaultValue=\"double\"><Type valueType=\"string\"/></Property>"
 								+ "<Property name=\"Number\" displayName=\"Номер канала\" defaultValue= \"" + fbDataReader.GetValue(0) + "\">"
@@ -360,7 +369,10 @@ namespace MasterOpc.Iskra
 					}
 					finally
 					{
-						fbDataReader.Close();
+						if (fbDataReader != null)
+						{
+							fbDataReader.Close();
+						}
 						fbCommand.Transaction.Commit();
 					}
 				}

@@ -185,6 +185,12 @@ public class IskraTests
 			Exec(path, "UPDATE LASTVAL_TBL SET SDATE = @p0, SVALUE = @p1 WHERE SCODE = @p2", now.AddMinutes(1), 5.0, 5);
 			Assert.True(Ticks(server, () => answer.Reads.Count >= 3));
 			Assert.Equal(5.0, answer.Reads[2].Single().Value);
+
+			// After the client cancels, live values reach the channel but no longer the answer
+			channel.Cancel();
+			Exec(path, "UPDATE LASTVAL_TBL SET SDATE = @p0, SVALUE = @p1 WHERE SCODE = @p2", now.AddMinutes(2), 6.0, 5);
+			Assert.True(Ticks(server, () => live.Last.Value.Equals(6.0)));
+			Assert.Equal(3, answer.Reads.Count);
 		}
 		finally
 		{

@@ -322,9 +322,10 @@ namespace MasterOpc.T19
           {
             Values[i_Values++] = new OpcValue(BitConverter.ToSingle(ByteArchieveRecord, idx * 4),
                 OpcQuality.Good, CalendarDay.AddDays(idx).AddHours(-UTC));
-            // Updated for every value. Advise then resumes after the last day sent, even if a
-            // later request returns nothing.
-            AdviseStartTime = CalendarDay.AddDays(idx);//На случай если она уже не будет обновлятся
+            // For Advise, updated for every value to the next day in host time. Advise then resumes
+            // after the last day sent, even if a later request returns nothing.
+            if (!ReadProcess)
+              AdviseStartTime = CalendarDay.AddDays(idx + 1).AddSeconds(Parent.Parent.DeltaTimeContr.TotalSeconds);//На случай если она уже не будет обновлятся
           }
         }
       }

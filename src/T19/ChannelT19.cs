@@ -48,11 +48,18 @@ namespace MasterOpc.T19
             // Number has no fallback, so a missing or non-numeric "Number" property makes
             // construction fail.
             Number = Convert.ToUInt16(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Number").Value.ToString());
-            // Options are read in pairs inside one try block. If the first of a pair is missing or
-            // invalid, the second is skipped too and keeps its default.
+            // Reversed and Unsigned are read each on its own. The other options are read in pairs
+            // inside one try block: if the first of a pair is missing or invalid, the second is
+            // skipped too and keeps its default.
             try
             {
                 Reversed = Convert.ToBoolean(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Reversed").Value.ToString());
+            }
+            catch (Exception ex)
+            {
+            }
+            try
+            {
                 Unsigned = Convert.ToBoolean(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Unsigned").Value.ToString());
             }
             catch (Exception ex)
@@ -193,19 +200,19 @@ namespace MasterOpc.T19
                                     level[Len - i - 1] = temp;
                                 }
                             }
+                            // Len 3 goes through the four-byte conversion, so its fourth byte is
+                            // filled from the sign of the third (zero when unsigned).
+                            if (Len == 3) level[3] = (byte)(!Unsigned && level[2] > 0x7F ? 0xFF : 0);
                             if (Unsigned)
                             {
-                                // Len 3 falls through to the four-byte conversion and uses
-                                // whatever the fourth byte holds.
                                 if (Len == 1) val = (ushort)level[0];
                                 else if (Len == 2) val = BitConverter.ToUInt16(level, 0);
                                 else val = BitConverter.ToUInt32(level, 0);
                             }
                             else
                             {
-                                // A one-byte value is widened without sign, so it always lands in
-                                // 0..255 even when signed.
-                                if (Len == 1) val = (short)level[0];
+                                // A one-byte value is widened with its sign, so 0xFF gives -1.
+                                if (Len == 1) val = (short)(sbyte)level[0];
                                 else if (Len == 2) val = BitConverter.ToInt16(level, 0);
                                 else val = BitConverter.ToInt32(level, 0);
                             }
@@ -368,8 +375,8 @@ namespace MasterOpc.T19
                 byte year = (byte)(UInt32.Parse(part[2], System.Globalization.NumberStyles.HexNumber) - 8192);
                 byte month = byte.Parse(part[1], System.Globalization.NumberStyles.HexNumber);
                 byte day = byte.Parse(part[0], System.Globalization.NumberStyles.HexNumber);
-                // Byte order matches the read layout: weekday, day, month, year.
-                byte[] a = new byte[4] { (byte)(dt.DayOfWeek - 1), day, month, year };
+                // Byte order matches the read layout: weekday (Monday 0 to Sunday 6), day, month, year.
+                byte[] a = new byte[4] { (byte)(((int)dt.DayOfWeek + 6) % 7), day, month, year };
                 return a;
             }
             catch (FormatException)
@@ -428,14 +435,17 @@ namespace MasterOpc.T19
                 }
                 else
                 {
-                    buf_value = GetBytes(val);
+                    // A float channel takes a number of any type as a four-byte float.
+                    buf_value = GetBytes(this.Type == ChannelT19Type.Float && !(val is string) ? Convert.ToSingle(val) : val);
                 }
                 if (buf_value != null)
                 {
                     // The converted buffer must cover at least Len bytes; only the first Len are
-                    // sent.
+                    // sent, reversed as on read when the integer channel is Reversed.
                     if (buf_value.Length >= Len)
                     {
+                        if (Reversed && this.Type == ChannelT19Type.Integer)
+                            Array.Reverse(buf_value, 0, Len);
                         if (Parent.WriteParam(Number, Len, buf_value, WriteAccessLevel))
                         {
                             wa.OnWrite(0);

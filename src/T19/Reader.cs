@@ -116,6 +116,7 @@ namespace MasterOpc.T19
                 BinaryReader Reader = new BinaryReader(new FileStream(fn, FileMode.Open, FileAccess.Read));
                 FileContent = new byte[FLen];
                 Reader.Read(FileContent, 0, FLen);
+                Reader.Close();
                 if (FileContent != null)
                     ParseFileContent();
             }
@@ -521,6 +522,7 @@ namespace MasterOpc.T19
             BinaryReader Reader = new BinaryReader(new FileStream(fn, FileMode.Open, FileAccess.Read));
             TskFileContent = new byte[FLen];
             Reader.Read(TskFileContent, 0, FLen);
+            Reader.Close();
             if (TskFileContent != null)
             {
                 GetNoduleInfo();
@@ -558,6 +560,7 @@ namespace MasterOpc.T19
                 BinaryReader Reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
                 byte[] ModuleTskFileContent = new byte[FLen];
                 Reader.Read(ModuleTskFileContent, 0, FLen);
+                Reader.Close();
                 if (ModuleTskFileContent != null)
                 {
                     NumSysTasks = BitConverter.ToInt16(ModuleTskFileContent, 124);

@@ -65,7 +65,8 @@ namespace MasterOpc.T19
 
         public virtual void RemoveChild(IDriverElement element)
         {
-            Tasks.Remove(element);
+            lock (Tasks)
+                Tasks.Remove(element);
         }
 
         #endregion

@@ -83,6 +83,7 @@ public class Tecon19Tests
 			device.Set(0x0114, new byte[] { 0x41, 0xFF, 0x03, 0x04 });
 			device.Set(0x0115, new byte[] { 2, 0x15, 0x03, 0x24 });
 			device.Set(0x0116, new byte[] { 0, 0x09, 0x05, 0x14 });
+			device.Set(0x0118, new byte[] { 0xFF, 0, 0, 0 });
 			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.Scada);
 			TaskT19 task = Task(channel, "ServerT19", 5, "TaskT19");
 			ChannelT19 fl = Param(task, "TaskT19ParamFloat", 0x0110);
@@ -92,6 +93,7 @@ public class Tecon19Tests
 			ChannelT19 text = Param(task, "TaskT19ParamString", 0x0114, "Len", 4, "Format", 1);
 			ChannelT19 date = Param(task, "TaskT19ParamDate", 0x0115);
 			ChannelT19 time = Param(task, "TaskT19ParamTime", 0x0116);
+			ChannelT19 signedByte = Param(task, "TaskT19ParamInteger", 0x0118, "Len", 1);
 			ChannelT19 missing = Param(task, "TaskT19ParamFloat", 0x0117);
 			channel.Start();
 			try
@@ -107,6 +109,7 @@ public class Tecon19Tests
 			Assert.Equal(true, Cb(flag).Last.Value);
 			Assert.Equal((short)-2, Cb(signed).Last.Value);
 			Assert.Equal((ushort)0x1234, Cb(unsigned).Last.Value);
+			Assert.Equal((short)-1, Cb(signedByte).Last.Value);
 			Assert.Equal("41-00-03-04", Cb(text).Last.Value);
 			Assert.Equal("15-03-2024", Cb(date).Last.Value);
 			Assert.Equal("14:05:09", Cb(time).Last.Value);
@@ -161,19 +164,27 @@ public class Tecon19Tests
 			Assert.Equal(-1, ReadOf(device, 0xF017));
 
 			EthChannel queued = Channel(device.ListenTcp(), TSchedulerType.Interval);
-			Param(Task(queued, "ServerT20", 6, "TaskT19"), "TaskT19ParamIntegerW", 0x0123, "Len", 2).Write((short)300, a);
+			TaskT19 later = Task(queued, "ServerT20", 6, "TaskT19");
+			Param(later, "TaskT19ParamIntegerW", 0x0123, "Len", 2).Write((short)300, a);
 			Assert.Equal(0, a.Codes.Last());
 			Assert.Null(device.Get(0x0123));
+			// high byte first, a double to a float, a Sunday (weekday 6)
+			Param(later, "TaskT19ParamIntegerW", 0x0124, "Reversed", "True", "Len", 2).Write((short)300, a);
+			Param(later, "TaskT19ParamFloatW", 0x0125).Write(7.25, a);
+			Param(later, "TaskT19ParamDate", 0x0126).Write("05-05-2024", a);
 			queued.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => device.Get(0x0123) != null));
+				Assert.True(Rig.WaitFor(() => device.Get(0x0123) != null && device.Get(0x0126) != null));
 			}
 			finally
 			{
 				queued.Stop();
 			}
 			Assert.Equal(BitConverter.GetBytes((short)300), device.Get(0x0123));
+			Assert.Equal(new byte[] { 0x01, 0x2C }, device.Get(0x0124));
+			Assert.Equal(BitConverter.GetBytes(7.25f), device.Get(0x0125));
+			Assert.Equal(new byte[] { 6, 5, 5, 0x24 }, device.Get(0x0126));
 		}
 	}
 
@@ -241,18 +252,22 @@ public class Tecon19Tests
 			// the controller shows 01:22 yesterday: its newest hour, 00:00, is slot 0 of the ring
 			DateTime clock = DateTime.Today.AddDays(-1).AddMinutes(82);
 			Clock(device, clock);
-			Rings(device, 24);
+			Rings(device, 24, 366);
 			TimeSpan behind = DateTime.Now - clock;
 			EthChannel channel = Channel(device.ListenTcp(), TSchedulerType.Scada);
 			TaskT19 task = Task(channel, "ServerT19", 8, "TaskT19A");
 			IHistoricRuntimeElement advised = Arch(task, 1, 0x0201, 24), read = Arch(task, 1, 0x0201, 24);
-			Answer h = new Answer(), adv = new Answer(), none = new Answer();
+			Answer h = new Answer(), adv = new Answer(), none = new Answer(), days = new Answer(), old = new Answer();
 			advised.Advise((clock.AddHours(-3) + behind).ToUniversalTime(), adv);
 			read.Read(DateTime.UtcNow.AddHours(-5), DateTime.UtcNow, h);
+			// a day archive advised from four controller days back, and read over an older window
+			IHistoricRuntimeElement daily = Arch(task, 2, 0x0202, 366);
+			daily.Advise((clock.AddDays(-4) + behind).ToUniversalTime(), days);
+			daily.Read(DateTime.UtcNow.AddDays(-40), DateTime.UtcNow.AddDays(-30), old);
 			channel.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => h.Values.Count > 0 && adv.Values.Count > 0, 30000));
+				Assert.True(Rig.WaitFor(() => h.Values.Count > 0 && adv.Values.Count > 0 && days.Values.Count > 0 && old.Values.Count > 0, 30000));
 				// windows in the future, each served after another pass of the advised archive
 				for (int k = 1; k <= 4; k++)
 				{
@@ -269,6 +284,7 @@ public class Tecon19Tests
 			Assert.Equal(clock.Date.AddHours(1).ToUniversalTime(), h.Values.Last().Time);
 			// each hour sent once over the passes
 			Assert.Equal(new float[] { 22, 23, 0 }, values(adv));
+			Assert.Equal(new[] { 3, 2, 1 }.Select(k => (float)(clock.AddDays(-k).DayOfYear - 1)), values(days));
 			Assert.Equal(new[] { 0, 0, 0, 0 }, none.Codes);
 		}
 	}
@@ -332,6 +348,8 @@ public class Tecon19Tests
 
 			TTskReader reader = new TTskReader(dir);
 			reader.ReadFromFile(Path.Combine(dir, "USER.tsk"));
+			// an algorithm file is closed once read
+			File.Open(Path.Combine(dir, "Alg", "Common", "001A.alg"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 			XmlDocument config = new XmlDocument();
 			config.LoadXml(reader.GetConfigContent());
 

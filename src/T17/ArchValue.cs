@@ -19,7 +19,7 @@ namespace MasterOpc.T17
 		public IItemCallback Callback;
 		/// <summary>
 		/// Holds every child element added through AddChild, continuation ones included;
-		/// RemoveChild removes from this list only, so ArchContList keeps its entry.
+		/// RemoveChild also drops a continuation's entry from ArchContList.
 		/// </summary>
 		public ArrayList ChannelPropertys = new ArrayList();
 		/// <summary>
@@ -85,6 +85,14 @@ namespace MasterOpc.T17
 		public virtual void RemoveChild(IDriverElement element)
 		{
 			ChannelPropertys.Remove(element);
+			IElementOptions options = ((ChannelPropety)element).Options;
+			if (options.Kind == "ArchValueCont" || options.Kind == "ArchValueContI")
+			{
+				TArchCont tmp = new TArchCont();
+				tmp.ContNumber = Convert.ToInt16(options.Properties.Find("Number").Value.ToString());
+				tmp.NumberInContr = Convert.ToInt16(options.Properties.Find("NumberInContr").Value.ToString());
+				ArchContList.Remove(tmp);
+			}
 		}
 		#endregion
 		
@@ -282,8 +290,8 @@ namespace MasterOpc.T17
                                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
                                     }
 									// Moving the advise start forward keeps later ticks from
-									// sending the same hour twice.
-									AdviseStartTime = adt;
+									// sending the same hour twice; a Read leaves it.
+									if (!ReadProcess) AdviseStartTime = adt;
 								}
 							}
 						}
@@ -428,7 +436,7 @@ namespace MasterOpc.T17
                                         if (Verbose)
                                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
                                     }
-									AdviseStartTime = adt;
+									if (!ReadProcess) AdviseStartTime = adt;
 								}
 							}
 						}
@@ -548,7 +556,7 @@ namespace MasterOpc.T17
 		{
 			int ind = 0;
 			int MonthDayCount = DateTime.DaysInMonth(Year,Mon) - 1;
-			OpcValue[] tmp = new OpcValue[MonthDayCount + 1];
+			OpcValue[] tmp = new OpcValue[31];
 			// tmpdate is the last day of the month; the month is skipped when none of its days,
 			// which reach back into last month, can fall in range.
 			DateTime tmpdate = new DateTime(Year,Mon,MonthDayCount + 1);
@@ -573,13 +581,13 @@ namespace MasterOpc.T17
 					try
 					{
 						ushort n = (ushort)(0xE0C0 | arch_number);
-						byte[] MonArchivData = Parent.ReadLongParam(n, MonthDayCount * 4);
-						// Days after today still hold last month's values, so those entries are
-						// stamped a month back.
-						for (int i = adtb.Day; i < MonthDayCount; i++)
+						byte[] MonArchivData = Parent.ReadLongParam(n, 31 * 4);
+						// The buffer has a slot for each day number. Slots after today still hold last
+						// month's values, up to its last day, so those entries are stamped a month back.
+						for (int i = adtb.Day; i < new DateTime(Year,Mon,1).AddDays(-1).Day; i++)
 						{
-							DateTime adt = new DateTime(Year,Mon,i+1);
-							adt = adt.AddMonths(-1);
+							DateTime adt = new DateTime(Year,Mon,1).AddMonths(-1);
+							adt = adt.AddDays(i);
 							bool InDiapasone2 = false;
 							if (ReadProcess)
 							{
@@ -601,14 +609,14 @@ namespace MasterOpc.T17
                                     float constant = T17float.Convert(MonArchivData, i * 4);
                                     tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
                                 }
-								AdviseStartTime = adt;
+								if (!ReadProcess) AdviseStartTime = adt;
 							}
 						}
 						if (adtb.Day > 0)
 						{
-							// Days before today belong to this month; in the current month today
-							// is left out because it is not finished.
-							for (int i = 0; i < (adtb.Day - (now ? 1 : 0)); i ++)
+							// Days before today belong to this month, up to its last day; in the
+							// current month today is left out because it is not finished.
+							for (int i = 0; i < (adtb.Day - (now ? 1 : 0)) && i <= MonthDayCount; i ++)
 							{
 								DateTime adt = new DateTime(Year,Mon,i+1);
 								bool InDiapasone2 = false;
@@ -632,7 +640,7 @@ namespace MasterOpc.T17
                                         float constant = T17float.Convert(MonArchivData, i * 4);
                                         tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
                                     }
-									AdviseStartTime = adt;
+									if (!ReadProcess) AdviseStartTime = adt;
 								}
 							}
 						}
@@ -796,7 +804,7 @@ namespace MasterOpc.T17
 					if (tmpvalue != null)
 					{
 						tmp[count++] = tmpvalue;
-						AdviseStartTime = tempTime;
+						if (!ReadProcess) AdviseStartTime = tempTime;
 					}
 					else
 					{
@@ -827,7 +835,7 @@ namespace MasterOpc.T17
 						if (tmpvalue != null)
 						{
 							tmp[count++] = tmpvalue;
-							AdviseStartTime = tempTime;
+							if (!ReadProcess) AdviseStartTime = tempTime;
 						}
 						else
 						{
@@ -890,7 +898,7 @@ namespace MasterOpc.T17
 						bool InDiapasone = false;
 						if (ReadProcess)
 						{
-							InDiapasone = ReadStartTime < tmptime2 && tmptime2 < ReadEndTime;
+							InDiapasone = ReadStartTime < tmptime2.AddMinutes(32 * TeconInterval) && tmptime2 < ReadEndTime;
 						}
 						else
 						{
@@ -904,9 +912,9 @@ namespace MasterOpc.T17
 								for (int j = 0; j < 32; j++)
 								{
 									DateTime tmptime3 = tmptime2.AddMinutes(j * TeconInterval);
-									// Only AdviseStartTime is checked here, also for a one-shot
-									// Read, and it moves with each value.
-									if (AdviseStartTime < tmptime3)
+									// A Read takes the slots inside its range; an Advise those
+									// after its start, which moves with each value.
+									if (ReadProcess ? ReadStartTime < tmptime3 && tmptime3 < ReadEndTime : AdviseStartTime < tmptime3)
 									{
                                         if (IntegerType)
                                         {
@@ -918,7 +926,7 @@ namespace MasterOpc.T17
                                             float constant = T17float.Convert(HourArchivData, j * 4);
                                             tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
-										AdviseStartTime = tmptime3;
+										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}
 								}
 							}
@@ -932,7 +940,7 @@ namespace MasterOpc.T17
 								for (int j = 0; j < 32 && i * 32 + j < index2; j++)
 								{
 									DateTime tmptime3 = tmptime2.AddMinutes(j * TeconInterval);
-									if (AdviseStartTime < tmptime3)
+									if (ReadProcess ? ReadStartTime < tmptime3 && tmptime3 < ReadEndTime : AdviseStartTime < tmptime3)
 									{
                                         if (IntegerType)
                                         {
@@ -944,7 +952,7 @@ namespace MasterOpc.T17
                                             float constant = T17float.Convert(HourArchivData, j * 4);
                                             tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
-										AdviseStartTime = tmptime3;
+										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}
 								}
 							}

@@ -96,7 +96,8 @@ namespace MasterOpc.T17
 			{
 				// Removing an element that is not in a list does nothing, so the element is
 				// dropped from whichever list holds it.
-				ChannelValues.Remove(element);
+				lock (ChannelValues)
+					ChannelValues.Remove(element);
 				ChannelPropertys.Remove(element);
 				Archives.Remove(element);
 			}
@@ -124,6 +125,7 @@ namespace MasterOpc.T17
 		
 		public void OnTime()
 		{
+			lock (ChannelValues)
 			foreach (ChannelValue ch in ChannelValues)
 			{
 				// The failure channel is never polled. It mirrors this pipe's flag in
@@ -388,9 +390,9 @@ namespace MasterOpc.T17
 			int exp = src[start + 0] - 128;
 			{
 				if (exp > 0)
-					dest = man * (1 << exp);
+					dest = man * Math.Pow(2, exp);
 				else if (exp < 0)
-					dest = man / (1 << -exp);
+					dest = man / Math.Pow(2, -exp);
 				else
 					dest = man;
 			}

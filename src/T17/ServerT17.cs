@@ -128,8 +128,12 @@ namespace MasterOpc.T17
 		/// </summary>
 		public virtual void RemoveChild(InSAT.MasterOpc.Common.IDriverElement element) {
 			try {
-				Channels.Remove(element);
-				Archives.Remove(element);
+				lock (Channels) {
+					Channels.Remove(element);
+				}
+				lock (Archives) {
+					Archives.Remove(element);
+				}
 			}
 		    catch (Exception) { }
 		}
@@ -400,6 +404,7 @@ namespace MasterOpc.T17
 				BinaryReader brFile = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
 				ImportFileContent = new byte[numBytes];
 				brFile.Read(ImportFileContent, 0, numBytes);
+				brFile.Close();
 				
 				if (ImportFileContent != null) {
 					// The device type comes from the first byte of the file. The length check is
@@ -426,6 +431,7 @@ namespace MasterOpc.T17
 					BinaryReader brFile1 = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read));
 					ImportNameFileContent = new byte[numBytes];
 					brFile1.Read(ImportNameFileContent, 0, numBytes);
+					brFile1.Close();
 				} else {
 					ImportNameFileContent = null;
 				}
@@ -647,10 +653,17 @@ namespace MasterOpc.T17
 			byte[] buf = null;
 
 			if (!usefile) {
-				buf = Parent.ReadShortParam(Number, MtpNumber, 16670, false);
-				Type = (TTeconType)buf[0];
-				buf = Parent.ReadShortParam(Number, MtpNumber, 16898, false);
-				TeconInterval = buf[1];
+				// A device that does not answer ends the scan here and keeps the tree it had.
+				try {
+					buf = Parent.ReadShortParam(Number, MtpNumber, 16670, false);
+					Type = (TTeconType)buf[0];
+					buf = Parent.ReadShortParam(Number, MtpNumber, 16898, false);
+					TeconInterval = buf[1];
+				} catch (Exception e) {
+					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + e.Message);
+					ConfigReading = false;
+					return;
+				}
 			}
 
 			// AutoChannels is rebuilt from scratch. A partial scan still ends with a complete,

@@ -179,7 +179,8 @@ namespace MasterOpc.T17
         {
             try
             {
-                ChannelValues.Remove(element);
+                lock (ChannelValues)
+                    ChannelValues.Remove(element);
                 ChannelPropertys.Remove(element);
                 Archives.Remove(element);
             }
@@ -207,6 +208,7 @@ namespace MasterOpc.T17
 
         public void OnTime()
         {            
+            lock (ChannelValues)
             if (Diskret)
             {
                 if (InputDiskret)
@@ -320,6 +322,7 @@ namespace MasterOpc.T17
 
             // Non-discrete channels poll each value on its own. The source is chosen by the
             // value's flags, in this order: date, time, failure, then measured parameter.
+            lock (ChannelValues)
             foreach (ChannelValue cd in ChannelValues)
             {
                 if (cd.IsDate)
@@ -777,8 +780,11 @@ namespace MasterOpc.T17
 
             string[] HM = WriteTimeVal.Split(new char[] { ':' });
             // Input such as "14:30" or "14:30:15" is accepted, but only hours and minutes are
-            // written. Input without a colon ends the thread with no device write.
+            // written. Input without a colon, or whose hours or minutes are no number from 0 to
+            // 255, ends the thread with no device write.
             if (HM.Length < 2) { return; }
+            byte h, m;
+            if (!byte.TryParse(HM[0], out h) || !byte.TryParse(HM[1], out m)) { return; }
 
             if (Parent.WritePassword != "")
             {
@@ -790,9 +796,6 @@ namespace MasterOpc.T17
                 catch (FormatException)
                 { }
             }
-
-            byte h = byte.Parse(HM[0]);
-            byte m = byte.Parse(HM[1]);
 
             // Uses the same code-then-value pairing as the date write: 16391 takes its own code
             // before 16405.

@@ -107,10 +107,13 @@ public class Tecon17Tests
 		}
 	}
 
-	static IHistoricRuntimeElement Arch(ServerT17 server, int interval, int number, string extendedHour = "False")
+	static IHistoricRuntimeElement Arch(ServerT17 server, int interval, int number, string extendedHour = "False", int continuationIn = 0)
 	{
-		return (IHistoricRuntimeElement)server.AddChild(Rig.Opts("ArchValue", "A" + number, "IntervalType", interval, "Number", number,
+		IDriverElement a = server.AddChild(Rig.Opts("ArchValue", "A" + number, "IntervalType", interval, "Number", number,
 			"ExtendedHour", extendedHour, "Standard.ValueType", "float"), new ItemCallback());
+		if (continuationIn > 0)    // continuation number 1 (the month before), kept in the device's archive continuationIn
+			a.AddChild(Rig.Opts("ArchValueCont", "C1", "Number", 1, "NumberInContr", continuationIn), new ItemCallback());
+		return (IHistoricRuntimeElement)a;
 	}
 
 	static TimeSpan[] Steps(IEnumerable<OpcValue> values)
@@ -147,16 +150,18 @@ public class Tecon17Tests
 			Rig.Started(server);
 			DateTime now = DateTime.Now;
 			Answer hour = new Answer(), extended = new Answer(), days = new Answer(), months = new Answer(), none = new Answer(), interval = new Answer(), main = new Answer();
-			Answer older = new Answer(), recent = new Answer(), dayRead = new Answer(), continued = new Answer();
-			Arch(server, 0, 1).Advise(now.AddDays(-2), hour);
+			Answer older = new Answer(), recent = new Answer(), dayRead = new Answer(), continued = new Answer(), hourRead = new Answer();
+			IHistoricRuntimeElement hourItem = Arch(server, 0, 1);
+			hourItem.Advise(now.AddDays(-2), hour);
+			hourItem.Read(now.AddDays(-4), now.AddDays(-3), hourRead);    // served first; the Advise keeps its start
 			Arch(server, 0, 2, "True").Read(now.AddDays(-6), now, extended);
 			Arch(server, 0, 2, "True").Read(now.AddDays(-20), now.AddDays(-10), older);    // the extension alone
-			Arch(server, 1, 3).Advise(now.AddDays(-40), days);
-			Arch(server, 1, 3).Read(now.AddDays(-40), now, dayRead);
+			Arch(server, 1, 3, "False", 3).Advise(now.AddDays(-80), days);
+			Arch(server, 1, 3, "False", 3).Read(now.AddDays(-80), now, dayRead);
 			Arch(server, 2, 4).Advise(now.AddYears(-2), months);
 			Arch(server, 2, 7).Read(now.AddYears(-2), now, none);    // not in the device
 			Arch(server, 3, 5).Advise(now.AddHours(-3), interval);
-			Arch(server, 3, 5).Read(now.AddHours(-2), now, recent);
+			Arch(server, 3, 5).Read(now.AddHours(-2), now.AddMinutes(-80), recent);
 			Arch(server, 4, 6).Read(now.AddDays(-1), now, main);
 			IDriverElement withCont = server.AddChild(Rig.Opts("ArchValueI", "I5", "IntervalType", 3, "Number", 5, "ExtendedHour", "False", "Standard.ValueType", "integer"), new ItemCallback());
 			withCont.AddChild(Rig.Opts("ArchValueContI", "Продолжение 1", "Number", 1, "NumberInContr", 6), new ItemCallback());
@@ -164,7 +169,7 @@ public class Tecon17Tests
 			channel.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval, older, recent, dayRead, continued }.All(a => a.Answered), 60000));
+				Assert.True(Rig.WaitFor(() => new[] { hour, extended, days, months, none, interval, older, recent, dayRead, continued, hourRead }.All(a => a.Answered), 60000));
 				// several more ticks of the hour Advise: today's block of archive 1 read again
 				Assert.True(Rig.WaitFor(() => { lock (d.Requests) return d.Requests.Count(f => f[0] == 0x10 && f[4] == 0x61 && f[5] == 0xE0) >= 4; }, 60000));
 			}
@@ -180,8 +185,10 @@ public class Tecon17Tests
 			Assert.Equal(new[] { TimeSpan.FromHours(1) }, Steps(extended.Values));
 			Assert.Equal(new[] { true, false }, older.More);
 			Assert.NotEmpty(older.Batches[0]);
-			Assert.All(days.Values, v => Assert.Equal(TimeSpan.Zero, v.Time.ToLocalTime().TimeOfDay));
-			Assert.Equal(new[] { false }, dayRead.More);
+			// the two months' days, each up to its month's last day, one after another up to yesterday
+			DateTime[] dates = days.Values.Select(v => v.Time.ToLocalTime()).ToArray();
+			Assert.Equal(Enumerable.Range(0, dates.Length).Select(k => now.Date.AddDays(k - dates.Length)), dates);
+			Assert.Equal(new[] { true, false }, dayRead.More);
 			Assert.Equal(days.Values.Select(v => v.Time), dayRead.Values.Select(v => v.Time));
 			Assert.Equal(12, months.Batches[0].Length);
 			Assert.All(months.Values, v => Assert.Equal(1, v.Time.ToLocalTime().AddDays(1).Day));
@@ -189,8 +196,8 @@ public class Tecon17Tests
 			Assert.True(interval.Batches[0][0].Time > now.AddHours(-3).ToUniversalTime() && interval.Batches[0].Last().Time <= now.ToUniversalTime());
 			Assert.Equal(new[] { TimeSpan.FromMinutes(1) }, Steps(interval.Batches[0]));
 			Assert.Equal(new[] { false }, recent.More);
-			Assert.NotEmpty(recent.Values);
-			Assert.All(recent.Values, v => Assert.InRange(v.Time, now.AddHours(-2).ToUniversalTime(), now.ToUniversalTime()));
+			Assert.InRange(recent.Values.Count(), 39, 40);
+			Assert.All(recent.Values, v => Assert.InRange(v.Time, now.AddHours(-2).ToUniversalTime(), now.AddMinutes(-80).ToUniversalTime()));
 			Assert.Equal(new[] { true, false }, continued.More);
 			Assert.True(continued.Batches[0].Length > 0 && continued.Batches[0].Last().Time < continued.Batches[1][0].Time);
 			Assert.False(services.Logger.Contains("I5 Exception"));
@@ -211,7 +218,7 @@ public class Tecon17Tests
 			d.Set(0x400A, new byte[] { 0x01, 2, 0, 0 });        // hour archive 0 of sensor 2
 			d.Set(0x410A, new byte[] { 0x10, 0, 0, 0 });        // hour archive 1: continuation 1 of archive 0
 			EthChannel channel = Channel(d.ListenTcp(), TSchedulerType.Scada, new Services());
-			ServerT17 server = Server(channel);
+			ServerT17 server = Server(channel), silent = Server(channel, "device_number", 4);
 			channel.Start();
 			try
 			{
@@ -231,6 +238,10 @@ public class Tecon17Tests
 				Assert.True(server.IsEnable("GetTeconInfo"));
 				Assert.True(Rig.WaitFor(() => server.ChangeTick == 2));
 				Assert.DoesNotContain("PipeT17", server.ChildElementsDescription);
+
+				// no device 4: the scan ends and the commands come back
+				silent.Execute("GetTeconInfo");
+				Assert.True(Rig.WaitFor(() => silent.IsEnable("GetTeconInfo")));
 			}
 			finally
 			{

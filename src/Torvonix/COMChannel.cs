@@ -87,9 +87,9 @@ namespace MasterOpc.Torvonix
   				SS.Write( new Byte[] { 0x05 } );
           if ( ( ComPortLinkType == TeconLinkType.Radio_Nevod ) || ( ComPortLinkType == TeconLinkType.Radio_Gamma ) )
           {
-            // Holds RTS until the frame has left the port: about 12 bit times per byte plus 50 ms.
-            // Example: at 9600 baud a 1-byte frame gives 1/9600*1000*1*12+50 = 51 ms.
-            Thread.Sleep( ( int )( 1.0 / ComPortSpeed * 1000.0 * q.Length * 12.0 + 50.0 ) );
+            // Holds RTS until the start code has left the port: about 12 bit times per byte plus 50 ms.
+            // Example: at 9600 baud the 1-byte code gives 1/9600*1000*1*12+50 = 51 ms.
+            Thread.Sleep( ( int )( 1.0 / ComPortSpeed * 1000.0 * 1 * 12.0 + 50.0 ) );
             SS.Rts = false;
           }
           if ( ( ComPortLinkType == TeconLinkType.IRPS2 ) || ( ComPortLinkType == TeconLinkType.MIRPS2 ) )
@@ -138,6 +138,7 @@ namespace MasterOpc.Torvonix
 			catch( Exception e )
 			{
 				Services.Logger.AddMessage( Options.Context.ConfigurationName + ": Exception: " + e.Message );
+				throw;
 			}
 		}
 
@@ -624,9 +625,14 @@ namespace MasterOpc.Torvonix
 					}
 					len = 0;
 					// Keeps reading until at least DesiredLen + 1 bytes are in. Each read can take
-					// up to 256 - len bytes, and there is no exit if the port keeps returning 0.
+					// up to 256 - len bytes; a read that returns nothing is a timeout.
 					while( len < DesiredLen + 1 )
-						len += ReadFromPort( Answer, len, 256 - len );
+					{
+						int got = ReadFromPort( Answer, len, 256 - len );
+						if( got == 0 )
+							throw new Exception( ": Таймаут" );
+						len += got;
+					}
 					if( len > 2 )
 					{
             byte[] q = new byte[ len ];
@@ -1213,6 +1219,8 @@ namespace MasterOpc.Torvonix
 				catch( Exception e )
 				{
 					Services.Logger.AddMessage( Options.Context.ConfigurationName + ": Exception: " + e.Message );
+					SS.Close();
+					Started = false;
 				}
 			}
 		}
@@ -1231,6 +1239,7 @@ namespace MasterOpc.Torvonix
 				}
 				if( SchedulerType == TSchedulerType.Scada )
 					SS.Close();
+				connected = false; // the closed port hung the modem up
 				if( Verbose )
 					Services.Logger.AddMessage( "Остановлен канал: " + Options.Context.ConfigurationName );
 			}
@@ -1391,8 +1400,8 @@ namespace MasterOpc.Torvonix
 		}
 
 		/// <summary>
-		/// After a failure a live modem call is hung up and an ISM1200 line is dropped, but
-		/// connected is not cleared here.
+		/// After a failure a live modem call is hung up and an ISM1200 line is dropped, so the
+		/// next pass dials again.
 		/// </summary>
 		public override void OnException( Exception ex )
 		{
@@ -1412,6 +1421,7 @@ namespace MasterOpc.Torvonix
 					SS.Rts = false;
 					Thread.Sleep( 1000 );
 				}
+				connected = false;
 			}
 			if( SchedulerType != TSchedulerType.Scada )
 				SS.Close();

@@ -719,7 +719,11 @@ namespace MasterOpc.Torvonix
 						// Считываем остальное
 						num = 0;
 						while(num < DesiredLen + 1) {
-							 num += ReceiveFromSocket(this.Answer, num, 256 - num, SocketFlags.None);
+							int got = ReceiveFromSocket(this.Answer, num, 256 - num, SocketFlags.None);
+							if(got == 0) {
+								throw new Exception(this.Options.Context.ConfigurationName + ": Таймаут");
+							}
+							num += got;
 						}
 						if(num > 2) {
 							byte[] HisAnswer = new byte[num];
@@ -1031,11 +1035,11 @@ namespace MasterOpc.Torvonix
 								if(Verbose) {
 									Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 								}
-								if(Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && ((byte)Answer[12] == (byte)level)) {
+								if(ans > 12 && Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && ((byte)Answer[12] == (byte)level)) {
 									return true;
 								}
 							} else {
-								if(Answer[6] == 0xa2) {
+								if(Answer[0] == 0xa2) {
 									return true;
 								}
 							}
@@ -1319,28 +1323,30 @@ namespace MasterOpc.Torvonix
 		public override bool ResetFailsExModule(byte AdapterNumber, byte DeviceNumber, byte MtpChannelNumber)
 		{
 			if(K105isp4Mode) {
-				byte[] query = this.ConstructQueryResetFails(AdapterNumber, DeviceNumber, ConnectorType);
-				Thread.Sleep (100);
-				SendToSocket(query);
-				if(this.ConnectorType == 1) {
-					int ans = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
-					if(ans > 0) {
-						if(Answer[0] == 0xa2) {
-							return true;
+				lock(Locker) {
+					byte[] query = this.ConstructQueryResetFails(AdapterNumber, DeviceNumber, ConnectorType);
+					Thread.Sleep (100);
+					SendToSocket(query);
+					if(this.ConnectorType == 1) {
+						int ans = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
+						if(ans > 0) {
+							if(Answer[0] == 0xa2) {
+								return true;
+							} else {
+								return false;
+							}
 						} else {
 							return false;
 						}
 					} else {
+						int ans = ReceiveFromSocket(this.Answer, 0, 11, SocketFlags.None);
+						if(ans>6) {
+							if(Answer[6] == 0xa2) {
+								return true;
+							}
+						}  
 						return false;
 					}
-				} else {
-					int ans = ReceiveFromSocket(this.Answer, 0, 11, SocketFlags.None);
-					if(ans>6) {
-						if(Answer[6] == 0xa2) {
-							return true;
-						}
-					}  
-					return false;
 				}
 			} else
 			{
@@ -1408,8 +1414,8 @@ namespace MasterOpc.Torvonix
 						res = new CANBus(this, options, callback) { Services = this.Services, Verbose = this.Verbose };
 						Servers.Add(res);
 						t17serverAdded = true;
-						if(SocketPortBegin >= 51960 && SocketPortBegin < 51967 &&
-						SocketPortEnd >= 51960 && SocketPortEnd < 51967) {
+						if(SocketPortBegin >= 51960 && SocketPortBegin <= 51967 &&
+						SocketPortEnd >= 51960 && SocketPortEnd <= 51967) {
 							// все нормально
 						} else {
 							if(Verbose) {
@@ -1554,6 +1560,10 @@ namespace MasterOpc.Torvonix
 				catch(Exception ex)
 				{
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + ": Exception: " + ex.Message);
+					if(S != null) {
+						S.Close();
+					}
+					this.Started = false;
 				}
 			}
 		}
@@ -1896,7 +1906,7 @@ namespace MasterOpc.Torvonix
 				runner.Abort();
 				runner.Join();
 				runner = null;
-				if(SchedulerType == TSchedulerType.Scada || GPRSMode) {
+				if(SchedulerType == TSchedulerType.Scada || GPRSMode || AlarmRecMode || (SocketT == TSocketType.UDP && connected)) {
 					S.Shutdown(SocketShutdown.Both);
 					S.Close();
 					connected = false;
@@ -1932,6 +1942,9 @@ namespace MasterOpc.Torvonix
 						}
 						catch(SocketException ex) {
 							Services.Logger.AddMessage ("SocketException: " + ex.Message + ", канал: " + this.Options.Context.ConfigurationName);
+							if(S != null) {
+								S.Close();
+							}
 							td--;
 						}
 					}		

@@ -189,10 +189,13 @@ namespace MasterOpc.Torvonix
 		/// Each top-level tree node's Tag is a child of the document's last node, and each
 		/// sub-node's Tag is an "Element" child of it. An unchecked top-level node drops the whole
 		/// element with all its sub-elements. Config changes only here, so Cancel returns the input
-		/// unchanged.
+		/// unchanged; so does Ok when the text did not load and only the placeholder is shown.
 		/// </summary>
 		private void OkButton_Click(object sender, System.EventArgs e)
 		{
+			if (!MainTree.CheckBoxes)
+				return;
+
 			XmlNode elements = Doc.LastChild;
 
 			foreach (TreeNode tn in MainTree.Nodes) 

@@ -54,18 +54,28 @@ public class EthChannelTests
 		using (Device device = Rig.Tecon17(3))
 		{
 			device.Set(0x0111, Rig.One);
-			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", device.ListenTcp(), TSchedulerType.Interval), new ItemCallback(), false, false, false, false) { Services = new Services() };
+			// the sensor-failure flags come 4 bytes short of the 8 asked: the old protocol's read ends in a timeout
+			device.Set(16451, new byte[4]);
+			int port = device.ListenTcp();
+			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", port, TSchedulerType.Interval), new ItemCallback(), false, false, false, false) { Services = new Services() };
 			ItemCallback measured = Rig.Value(Server(channel, 3).AddChild(Rig.Opts("ChannelT17", "Датчик 1", "Number", 1), new ItemCallback()), "Измеренное", 17);
+			Services services = new Services();
+			EthChannel old = new EthChannel(Rig.EthOptions("EthChannel", port, TSchedulerType.Interval, "Protocol", 0), new ItemCallback(), false, false, false, false) { Services = services };
+			ItemCallback oldMeasured = Rig.Value(Server(old, 3).AddChild(Rig.Opts("ChannelT17", "Датчик 1", "Number", 1), new ItemCallback()), "Измеренное", 17);
 			channel.Start();
+			old.Start();
 			try
 			{
-				Assert.True(Rig.WaitFor(() => measured.Values.Count >= 2));
+				Assert.True(Rig.WaitFor(() => measured.Values.Count >= 2 && oldMeasured.Values.Count >= 1, 30000));
 			}
 			finally
 			{
 				channel.Stop();
+				old.Stop();
 			}
 			Assert.True(device.Connections >= 2);
+			Assert.Equal(1.0f, oldMeasured.Last.Value);
+			Assert.True(services.Logger.Contains("Таймаут"));
 		}
 	}
 
@@ -77,7 +87,8 @@ public class EthChannelTests
 			device.Set(0x0111, Rig.One);
 			device.BadChecksum = true;
 			Services services = new Services();
-			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", device.ListenTcp(), TSchedulerType.Scada), new ItemCallback(), false, false, false, false) { Services = services };
+			int port = device.ListenTcp();
+			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannel", port, TSchedulerType.Scada), new ItemCallback(), false, false, false, false) { Services = services };
 			ServerT17 server = Server(channel, 3);
 			channel.Start();
 			try
@@ -103,6 +114,27 @@ public class EthChannelTests
 			finally
 			{
 				unreachable.Stop();
+			}
+
+			// under Scada Start connects: refused, it is logged, and a Start once the device is back connects
+			EthChannel scada = new EthChannel(Rig.EthOptions("EthChannel", port, TSchedulerType.Scada), new ItemCallback(), false, false, false, false) { Services = down };
+			ItemCallback measured = Rig.Value(Server(scada, 3).AddChild(Rig.Opts("ChannelT17", "Датчик 1", "Number", 1), new ItemCallback()), "Измеренное", 17);
+			scada.Start();
+			Assert.True(down.Logger.Contains("EthChannel: Exception"));
+			using (Device back = Rig.Tecon17(3))
+			{
+				back.Set(0x0111, Rig.One);
+				back.ListenTcp(port);
+				scada.Stop();
+				scada.Start();
+				try
+				{
+					Assert.True(Rig.WaitFor(() => measured.Values.Count > 0));
+				}
+				finally
+				{
+					scada.Stop();
+				}
 			}
 		}
 	}

@@ -143,7 +143,7 @@ public class EthModesTests
 		{
 			sender.ListenUdp();
 			Services services = new Services();
-			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannelAlarms", AlarmsPort, TSchedulerType.Scada, "Verbose", "True", "AutoReadChannels", "True"), new ItemCallback(), false, true, false, false) { Services = services };
+			EthChannel channel = new EthChannel(Rig.EthOptions("EthChannelAlarms", AlarmsPort, TSchedulerType.Interval, "Verbose", "True", "AutoReadChannels", "True"), new ItemCallback(), false, true, false, false) { Services = services };
 			IDriverElement[] own = Enumerable.Range(0, 3).Select(n => channel.AddChild(Rig.Opts("ValueD", "Авария " + n, "Number", n, "Standard.IsWriteable", "False"), new ItemCallback())).ToArray();
 			IDriverElement module = channel.AddChild(Rig.Opts("ChannelAlarmsModule", "Модуль 4", "Number", 4), new ItemCallback());
 			IDriverElement[] relayed = Enumerable.Range(0, 2).Select(n => module.AddChild(Rig.Opts("ValueD", "Авария " + n, "Number", n, "Standard.IsWriteable", "False"), new ItemCallback())).ToArray();
@@ -172,6 +172,9 @@ public class EthModesTests
 			{
 				channel.Stop();
 			}
+			// Stop releases the port for the next Start (the scheduler, Interval here, does not drive the receiver)
+			using (Socket again = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+				again.Bind(new IPEndPoint(IPAddress.Any, AlarmsPort));
 			Assert.Equal(false, Read(relayed[0]).Value);
 			Assert.Equal(true, Read(relayed[1]).Value);
 			lock (sender.Requests)

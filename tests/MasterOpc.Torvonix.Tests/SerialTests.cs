@@ -90,12 +90,15 @@ public class SerialTests
 	{
 		using (Device device = Tecon17(3))
 		{
+			// the sensor-failure flags come 4 bytes short of the 8 asked: the read ends in a timeout
+			device.Set(16451, new byte[4]);
 			COMChannel channel = Channel(82, device.ListenTcp(), TeconLinkType.RS485, TeconProtocol.Old, TSchedulerType.Interval);
 			ItemCallback[] v = Sensor(channel, "device_number", 3);
 			Run(channel, () => v[0].Values.Count >= 2);
 			Assert.Equal(1.0f, v[0].Last.Value);
 			Assert.Equal(2.5f, v[1].Last.Value);
 			Assert.True(device.Connections >= 2);
+			Assert.True(((Services)channel.Services).Logger.Contains("Таймаут"));
 		}
 	}
 
@@ -152,6 +155,12 @@ public class SerialTests
 			Assert.True(device.Connections >= 2);
 			lock (modem.Commands)
 				Assert.Equal(new[] { "D+79001234567", "D+79001234567" }, modem.Commands.Where(c => c.StartsWith("D")).Take(2));
+
+			// under Scada the port stays open; Stop closes it, which hangs up, so a new Start dials again
+			channel = Channel(86, modem.ListenTcp(), TeconLinkType.GSM, TeconProtocol.FT12, TSchedulerType.Scada);
+			v = Sensor(channel, "device_number", 3, "PhoneNumber", "+79001234567");
+			Run(channel, () => v[0].Values.Count >= 1, 60000);
+			Run(channel, () => v[0].Values.Count(x => x.Quality == OpcQuality.GOOD) >= 2, 60000);
 		}
 	}
 }

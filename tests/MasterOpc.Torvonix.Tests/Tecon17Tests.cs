@@ -333,6 +333,11 @@ public class Tecon17Tests
 		Assert.Contains("V1", server.ChildElementsDescription);
 		Assert.DoesNotContain("V2", server.ChildElementsDescription);
 		Assert.Equal(2, server.ChangeTick);
+
+		// text that does not load shows a placeholder; OK keeps the text
+		server.AutoChannels = "<Config><Element";
+		Edit(server, (form, tree) => Press(form, "OkButton"));
+		Assert.Equal("<Config><Element", server.AutoChannels);
 	}
 
 	// J11: writes through ChannelValue.Write. The time write waits for the minute boundary, so it has a

@@ -7,14 +7,13 @@ using System.Collections.Generic;
 
 namespace InSAT.OPC
 {
-	// The three spellings used by the driver name the same OPC quality codes.
 	public enum OpcQuality
 	{
-		Good = 0xC0, GOOD = Good,
-		NotConnected = 0x08, NOT_CONNECTED = NotConnected,
-		ConfigError = 0x04, CONFIG_ERROR = ConfigError, BAD_CONFIG_ERROR = ConfigError,
-		SensorFailure = 0x10, SENSOR_FAILURE = SensorFailure, BadSensorFailure = SensorFailure, BAD_SENSOR_FAILURE = SensorFailure,
-		OutOfService = 0x1C, OUT_OF_SERVICE = OutOfService, BAD_OUT_OF_SERVICE = OutOfService
+		Good = 0xC0,
+		NotConnected = 0x08,
+		ConfigError = 0x04,
+		SensorFailure = 0x10,
+		OutOfService = 0x1C
 	}
 
 	public class OpcValue
@@ -41,7 +40,7 @@ namespace InSAT.MasterOpc.Common
 {
 	using InSAT.OPC;
 
-	public enum FrameKind { Out, In, Tx = Out, Rx = In }
+	public enum FrameKind { Tx, Rx }
 
 	public interface ILogger
 	{
@@ -238,7 +237,7 @@ namespace InSAT.MasterOpc.Common
 
 		public void AddFrame(byte[] frame, FrameKind kind, string source)
 		{
-			string line = source + " " + (kind == FrameKind.Out ? "->" : "<-") + " " + BitConverter.ToString(frame);
+			string line = source + " " + (kind == FrameKind.Tx ? "->" : "<-") + " " + BitConverter.ToString(frame);
 			lock (Messages) Messages.Add(line);
 			Console.WriteLine(line);
 		}

@@ -236,12 +236,12 @@ namespace MasterOpc.T17
                                 int bit = cd.Number - (lByte * 8);
                                 if ((val[lByte] & (1 << bit)) > 0)
                                 {
-                                    cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
                                 else
                                 {
-                                    cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
 
@@ -257,12 +257,12 @@ namespace MasterOpc.T17
                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message);
                             RepeatCount3--;
                             // After the third failure every value is set to false with
-                            // SENSOR_FAILURE quality.
+                            // SensorFailure quality.
                             if (RepeatCount3 == 0)
                             {
                                 foreach (ChannelValue cd in ChannelValues)
                                 {
-                                    cd.LastValue = new OpcValue(false, OpcQuality.SENSOR_FAILURE, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(false, OpcQuality.SensorFailure, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
                             }
@@ -287,12 +287,12 @@ namespace MasterOpc.T17
                                 int bit = cd.Number - (lByte * 8);
                                 if ((val[lByte] & (1 << bit)) > 0)
                                 {
-                                    cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
                                 else
                                 {
-                                    cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
                             }
@@ -310,7 +310,7 @@ namespace MasterOpc.T17
                             {
                                 foreach (ChannelValue cd in ChannelValues)
                                 {
-                                    cd.LastValue = new OpcValue(false, OpcQuality.SENSOR_FAILURE, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(false, OpcQuality.SensorFailure, DateTime.UtcNow);
                                     cd.Callback.OnData(cd.LastValue);
                                 }
                             }
@@ -339,7 +339,7 @@ namespace MasterOpc.T17
                         // Formatted as day-month-year, e.g. val {7, 9} gives "07-09-" followed by
                         // the year. Write splits this format on '-'.
                         string str2 = val[0].ToString("D2") + "-" + val[1].ToString("D2") + "-" + ((val2[0] * 100) + val2[1]).ToString("D2");
-                        cd.LastValue = new OpcValue(str2, OpcQuality.GOOD, DateTime.UtcNow);
+                        cd.LastValue = new OpcValue(str2, OpcQuality.Good, DateTime.UtcNow);
                         cd.Callback.OnData(cd.LastValue);
                         break;
                     }
@@ -354,10 +354,10 @@ namespace MasterOpc.T17
                     }
                     }
                     // The counter reaches 0 only when all three attempts failed. An empty string
-                    // with SENSOR_FAILURE is published then.
+                    // with SensorFailure is published then.
                     if (RepeatCount3 == 0)
                     {
-                        cd.LastValue = new OpcValue("", OpcQuality.SENSOR_FAILURE, DateTime.UtcNow);
+                        cd.LastValue = new OpcValue("", OpcQuality.SensorFailure, DateTime.UtcNow);
                         cd.Callback.OnData(cd.LastValue);
                     }
                 }
@@ -374,7 +374,7 @@ namespace MasterOpc.T17
                                 // Formatted as hours:minutes:seconds, with seconds taken from the
                                 // second byte of 16408.
                                 string str2 = val[0].ToString("D2") + ":" + val[1].ToString("D2") + ":" + val2[1].ToString("D2");
-                                cd.LastValue = new OpcValue(str2, OpcQuality.GOOD, DateTime.UtcNow);
+                                cd.LastValue = new OpcValue(str2, OpcQuality.Good, DateTime.UtcNow);
                                 cd.Callback.OnData(cd.LastValue);
                                 break;
                             }
@@ -390,7 +390,7 @@ namespace MasterOpc.T17
                         }
                         if (RepeatCount3 == 0)
                         {
-                            cd.LastValue = new OpcValue("", OpcQuality.SENSOR_FAILURE, DateTime.UtcNow);
+                            cd.LastValue = new OpcValue("", OpcQuality.SensorFailure, DateTime.UtcNow);
                             cd.Callback.OnData(cd.LastValue);
                         }
                     }
@@ -401,7 +401,7 @@ namespace MasterOpc.T17
                             // reads false.
                             if (cd.IsWriteable)
                             {
-                                cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                             }
                             else
                             if (cd.IsFailureOfBlock)
@@ -409,32 +409,32 @@ namespace MasterOpc.T17
                                 // Block failures are indexed by FailureType and sensor failures by
                                 // this channel's Number. Neither is read from the device in this
                                 // method.
-                                if (Parent.BlockFails[cd.FailureType]) cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
-                                else cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                if (Parent.BlockFails[cd.FailureType]) cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
+                                else cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                             }
                             else
                             switch (cd.FailureType)
                             {
                                 case 0:
-                                    if (Parent.SensorFailsSumm[Number]) cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
-                                    else cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    if (Parent.SensorFailsSumm[Number]) cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
+                                    else cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     break;
                                 case 1:
-                                    if (Parent.SensorFailsLogCut[Number]) cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
-                                    else cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    if (Parent.SensorFailsLogCut[Number]) cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
+                                    else cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     break;
                                 case 2:
-                                    if (Parent.SensorFailsGoMin[Number]) cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
-                                    else cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    if (Parent.SensorFailsGoMin[Number]) cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
+                                    else cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     break;
                                 case 3:
-                                    if (Parent.SensorFailsGoMax[Number]) cd.LastValue = new OpcValue(true, OpcQuality.GOOD, DateTime.UtcNow);
-                                    else cd.LastValue = new OpcValue(false, OpcQuality.GOOD, DateTime.UtcNow);
+                                    if (Parent.SensorFailsGoMax[Number]) cd.LastValue = new OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
+                                    else cd.LastValue = new OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
                                     break;
                                 // A FailureType outside 0..3 has no source and is reported as
-                                // CONFIG_ERROR.
+                                // ConfigError.
                                 default:
-                                    cd.LastValue = new OpcValue(false, OpcQuality.CONFIG_ERROR, DateTime.UtcNow);
+                                    cd.LastValue = new OpcValue(false, OpcQuality.ConfigError, DateTime.UtcNow);
                                     break;
                             }
                             cd.Callback.OnData(cd.LastValue);
@@ -453,13 +453,13 @@ namespace MasterOpc.T17
                                     if (cd.IntegerType)
                                     {
                                         int i = T17float.ConvertToInt(val);
-                                        cd.LastValue = new OpcValue(i, OpcQuality.GOOD, DateTime.UtcNow);
+                                        cd.LastValue = new OpcValue(i, OpcQuality.Good, DateTime.UtcNow);
                                         cd.Callback.OnData(cd.LastValue);
                                     }
                                     else
                                     {
                                         float f = T17float.Convert(val);
-                                        cd.LastValue = new OpcValue(f, OpcQuality.GOOD, DateTime.UtcNow);
+                                        cd.LastValue = new OpcValue(f, OpcQuality.Good, DateTime.UtcNow);
                                         cd.Callback.OnData(cd.LastValue);
                                     }
                                     if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount3) + ", параметр: " + cd.Number);
@@ -478,7 +478,7 @@ namespace MasterOpc.T17
                             if (RepeatCount3 == 0)
                             {
                                 // A failure is published as 0.0 even for integer values.
-                                cd.LastValue = new OpcValue(0.0, OpcQuality.SENSOR_FAILURE, DateTime.UtcNow);
+                                cd.LastValue = new OpcValue(0.0, OpcQuality.SensorFailure, DateTime.UtcNow);
                                 cd.Callback.OnData(cd.LastValue);
                             }
                         }
@@ -645,9 +645,9 @@ namespace MasterOpc.T17
                     }
                     else
                     {
-                        // If any other output's state is not GOOD, the write is refused with
+                        // If any other output's state is not Good, the write is refused with
                         // E_FAIL. Otherwise a guessed bit would be sent for that output.
-                        if (cd.LastValue.Quality != OpcQuality.GOOD)
+                        if (cd.LastValue.Quality != OpcQuality.Good)
                         {
                             wa.OnWrite(unchecked((int)0x80004005));
                             return;
@@ -825,9 +825,9 @@ namespace MasterOpc.T17
         public System.Collections.ArrayList ChannelPropertys = new ArrayList();
         public OpcValue OPCValue;
         /// <summary>
-        /// Stays OUT_OF_SERVICE until the first poll sets it.
+        /// Stays OutOfService until the first poll sets it.
         /// </summary>
-        public OpcValue LastValue = new OpcValue(0, OpcQuality.OUT_OF_SERVICE, DateTime.UtcNow); //Последнее значение
+        public OpcValue LastValue = new OpcValue(0, OpcQuality.OutOfService, DateTime.UtcNow); //Последнее значение
         public bool IntegerType;
         public bool Verbose;
         ChannelT17 Parent;
@@ -866,7 +866,7 @@ namespace MasterOpc.T17
             catch (Exception)
             { }
 
-            OPCValue = new OpcValue(0.0, OpcQuality.NOT_CONNECTED, DateTime.UtcNow);
+            OPCValue = new OpcValue(0.0, OpcQuality.NotConnected, DateTime.UtcNow);
                        
             String ValueType = ""; 
             try

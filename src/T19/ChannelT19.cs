@@ -31,7 +31,7 @@ namespace MasterOpc.T19
         /// <summary>
         /// Until the first poll, Read returns a null value with out-of-service quality.
         /// </summary>
-        private InSAT.OPC.OpcValue LastValue = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.BAD_OUT_OF_SERVICE, DateTime.UtcNow);
+        private InSAT.OPC.OpcValue LastValue = new InSAT.OPC.OpcValue(null, InSAT.OPC.OpcQuality.OutOfService, DateTime.UtcNow);
 
         public System.Collections.ArrayList ChannelPropertys = new System.Collections.ArrayList();
         private byte Len = 4;
@@ -169,7 +169,7 @@ namespace MasterOpc.T19
                         byte[] level = Parent.ReadShortParam(Number);
                         bool val = ConvertToBoolean(level);
 
-                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                     }
                     else if (Type == ChannelT19Type.Float)
@@ -177,7 +177,7 @@ namespace MasterOpc.T19
                         byte[] level = Parent.ReadShortParam(Number);
                         float val = ConvertToFloat(level);
 
-                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                     }
                     else if (Type == ChannelT19Type.Integer)
@@ -218,12 +218,12 @@ namespace MasterOpc.T19
                             }
                             if (val != null)
                             {
-                                LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                                LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                                 Callback.OnData(LastValue);
                             }
                             else
                             {
-                                LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.BAD_CONFIG_ERROR, DateTime.UtcNow);
+                                LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.ConfigError, DateTime.UtcNow);
                                 Callback.OnData(LastValue);
                             }
                         }
@@ -247,7 +247,7 @@ namespace MasterOpc.T19
                             }
                             val = BitConverter.ToString(level, 0);
 
-                            LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                            LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                             Callback.OnData(LastValue);
                         }
                         else
@@ -263,7 +263,7 @@ namespace MasterOpc.T19
                         // plus 8192 gives 0x2024, shown as "2024", so the result reads like
                         // "15-03-2024".
                         val = level[1].ToString("X2") + "-" + level[2].ToString("X2") + "-" + (level[3] + 8192).ToString("X4");
-                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                     }
                     else if (Type == ChannelT19Type.Time)
@@ -273,12 +273,12 @@ namespace MasterOpc.T19
                         // Bytes 3, 2 and 1 are hours, minutes and seconds printed as hex pairs,
                         // e.g. 0x14 0x05 0x09 becomes "14:05:09".
                         val = level[3].ToString("X2") + ":" + level[2].ToString("X2") + ":" + level[1].ToString("X2");
-                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.GOOD, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(val, InSAT.OPC.OpcQuality.Good, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                     }
                     else
                     {
-                        LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.BAD_CONFIG_ERROR, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.ConfigError, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                     }
                 }
@@ -301,25 +301,25 @@ namespace MasterOpc.T19
                 switch (Type)
                 {
                     case ChannelT19Type.Boolean:
-                        LastValue = new InSAT.OPC.OpcValue(false, InSAT.OPC.OpcQuality.BAD_SENSOR_FAILURE, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(false, InSAT.OPC.OpcQuality.SensorFailure, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                         break;
                     case ChannelT19Type.Float:
-                        LastValue = new InSAT.OPC.OpcValue(0.0, InSAT.OPC.OpcQuality.BAD_SENSOR_FAILURE, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(0.0, InSAT.OPC.OpcQuality.SensorFailure, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                         break;
                     case ChannelT19Type.Integer:
-                        LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.BAD_SENSOR_FAILURE, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(0, InSAT.OPC.OpcQuality.SensorFailure, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                         break;
                     case ChannelT19Type.String:
                     case ChannelT19Type.Date:
                     case ChannelT19Type.Time:
-                        LastValue = new InSAT.OPC.OpcValue(String.Empty, InSAT.OPC.OpcQuality.BAD_SENSOR_FAILURE, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(String.Empty, InSAT.OPC.OpcQuality.SensorFailure, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                         break;
                     default:
-                        LastValue = new InSAT.OPC.OpcValue(0.0, InSAT.OPC.OpcQuality.BAD_CONFIG_ERROR, DateTime.UtcNow);
+                        LastValue = new InSAT.OPC.OpcValue(0.0, InSAT.OPC.OpcQuality.ConfigError, DateTime.UtcNow);
                         Callback.OnData(LastValue);
                         break;
                 }

@@ -107,7 +107,7 @@ namespace MasterOpc.Torvonix
 			if( ComPortLinkType == TeconLinkType.MIRPS2 )
 				SetAndControlMChannel( MtpChannelNumber );
 			if( Verbose )
-				Services.Logger.AddFrame( q, FrameKind.Out, Options.Context.ConfigurationName );
+				Services.Logger.AddFrame( q, FrameKind.Tx, Options.Context.ConfigurationName );
 
       if ( ( ComPortLinkType == TeconLinkType.ISM1200 ) || ( ComPortLinkType == TeconLinkType.Radio_Nevod ) || ( ComPortLinkType == TeconLinkType.Radio_Gamma ) )
       {
@@ -171,11 +171,11 @@ namespace MasterOpc.Torvonix
 				v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 
 				if( Verbose )
-					Services.Logger.AddFrame( v, FrameKind.Out, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( v, FrameKind.Tx, Options.Context.ConfigurationName );
 				SendToPort( v, 0 );
 				int len = ReadFromPort( res, 0, 13 );
 				if( len > 0 && Verbose )
-					Services.Logger.AddFrame( res, FrameKind.In, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( res, FrameKind.Rx, Options.Context.ConfigurationName );
 				if( len != 13 )
 					throw new Exception( Options.Context.ConfigurationName + ": Нет ответа от устройства или ответ неполный" );
 
@@ -234,11 +234,11 @@ namespace MasterOpc.Torvonix
 							v[ 10 ] = ( byte )( ( ( Index + i ) & 0xff00 ) >> 8 );
 
 							if( Verbose )
-								Services.Logger.AddFrame( v, FrameKind.Out, Options.Context.ConfigurationName );
+								Services.Logger.AddFrame( v, FrameKind.Tx, Options.Context.ConfigurationName );
 							SendToPort( v, 0 );
 							int len = ReadFromPort( res, 0, 13 );
 							if( len > 0 && Verbose )
-								Services.Logger.AddFrame( res, FrameKind.In, Options.Context.ConfigurationName );
+								Services.Logger.AddFrame( res, FrameKind.Rx, Options.Context.ConfigurationName );
 							if( len != 13 )
 								throw new Exception( "Нет ответа от устройства или ответ неполный" );
 
@@ -315,7 +315,7 @@ namespace MasterOpc.Torvonix
                         for( int j = 0; j < len + 1; j++ )
 							q[ j ] = Answer[ j ];
 						if( Verbose )
-							Services.Logger.AddFrame( q, FrameKind.In, Options.Context.ConfigurationName );
+							Services.Logger.AddFrame( q, FrameKind.Rx, Options.Context.ConfigurationName );
 					}
 					// ISM1200 replies are not CRC-checked, and the 100 ms pause gives the radio
 					// line time to turn around.
@@ -361,7 +361,7 @@ namespace MasterOpc.Torvonix
 										for( int j = 0; j < h + 6; j++ )
 											q[ j ] = Answer[ j ];
 										if( Verbose )
-											Services.Logger.AddFrame( q, FrameKind.In, Options.Context.ConfigurationName );
+											Services.Logger.AddFrame( q, FrameKind.Rx, Options.Context.ConfigurationName );
 
                     // The low nibble of the first user-data byte carries the packet number.
                     byte n = ( byte )( Answer[4] & 0x0f );
@@ -417,7 +417,7 @@ namespace MasterOpc.Torvonix
 						for( int j = 0; j < len + 1; j++ )
 							q[ j ] = Answer[ j ];
 						if( Verbose )
-							Services.Logger.AddFrame( q, FrameKind.In, Options.Context.ConfigurationName );
+							Services.Logger.AddFrame( q, FrameKind.Rx, Options.Context.ConfigurationName );
 					}
 					if( len == 8 )
 					{
@@ -639,7 +639,7 @@ namespace MasterOpc.Torvonix
 						for( int j = 0; j < len; j++ )
 							q[ j ] = Answer[ j ];
 						if( Verbose )
-							Services.Logger.AddFrame( q, FrameKind.In, Options.Context.ConfigurationName );
+							Services.Logger.AddFrame( q, FrameKind.Rx, Options.Context.ConfigurationName );
 					}
           if ( ComPortLinkType == TeconLinkType.ISM1200 )
 						Thread.Sleep( 100 );
@@ -684,7 +684,7 @@ namespace MasterOpc.Torvonix
 								for( int j = 0; j < h + 6; j++ )
 									q[ j ] = Answer[ j ];
 								if( Verbose )
-									Services.Logger.AddFrame( q, FrameKind.In, Options.Context.ConfigurationName );
+									Services.Logger.AddFrame( q, FrameKind.Rx, Options.Context.ConfigurationName );
 
 								byte n = ( byte )( Answer[ 4 ] & 0x0f );
 								if( ( n != 0 ) && ( n != PacketNum ) )
@@ -797,11 +797,11 @@ namespace MasterOpc.Torvonix
 				v[ 11 ] = ( byte )( Passwd & 0x000000ff );
 
 				if( Verbose )
-					Services.Logger.AddFrame( v, FrameKind.Out, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( v, FrameKind.Tx, Options.Context.ConfigurationName );
 				SendToPort( v, 0 );
 				int len = ReadFromPort( res, 0, 13 );
 				if( len > 0 && Verbose )
-					Services.Logger.AddFrame( res, FrameKind.In, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( res, FrameKind.Rx, Options.Context.ConfigurationName );
 				if( len != 13 )
 					throw new Exception( Options.Context.ConfigurationName + ": Нет ответа от устройства или ответ неполный" );
 
@@ -885,11 +885,11 @@ namespace MasterOpc.Torvonix
 					v[ 9 + i ] = val[ i ];
 
 				if( Verbose )
-					Services.Logger.AddFrame( v, FrameKind.Out, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( v, FrameKind.Tx, Options.Context.ConfigurationName );
 				SendToPort( v, 0 );
 				int l = ReadFromPort( res, 0, 13 );
 				if( l > 0 && Verbose )
-					Services.Logger.AddFrame( res, FrameKind.In, Options.Context.ConfigurationName );
+					Services.Logger.AddFrame( res, FrameKind.Rx, Options.Context.ConfigurationName );
 				if( l != 13 )
 					throw new Exception( Options.Context.ConfigurationName + ": Нет ответа от устройства или ответ неполный" );
 

@@ -1606,7 +1606,7 @@ namespace MasterOpc.Torvonix
 												int BitNum = n % 8;
 												if((HisAnswer[ByteNum + 16 + 3] & (1 << BitNum)) > 0) { // OldState
 													// Сброшена
-													chv.LastValue = new OpcValue(false, OpcQuality.BadSensorFailure, DateTime.UtcNow);
+													chv.LastValue = new OpcValue(false, OpcQuality.SensorFailure, DateTime.UtcNow);
 													// Break
 													break;
 												} else if((HisAnswer[ByteNum + 12 + 3] & (1 << BitNum)) > 0) {// CurrentState

@@ -41,7 +41,7 @@ public class CANBusTests
 				channel.Stop();
 			}
 			Assert.Equal(1.0f, measured.Last.Value);
-			Assert.Equal(OpcQuality.GOOD, sum.Last.Quality);
+			Assert.Equal(OpcQuality.Good, sum.Last.Quality);
 			Assert.Equal(2.5f, sum.Last.Value);
 			Assert.Equal(13, adapter.Requests[0].Length);
 		}

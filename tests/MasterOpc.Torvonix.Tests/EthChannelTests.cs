@@ -40,10 +40,10 @@ public class EthChannelTests
 			{
 				channel.Stop();
 			}
-			Assert.Equal(OpcQuality.GOOD, measured.Last.Quality);
+			Assert.Equal(OpcQuality.Good, measured.Last.Quality);
 			Assert.Equal(1.0f, measured.Last.Value);
 			Assert.Equal(2.5f, hourSum.Last.Value);
-			Assert.Equal(OpcQuality.SENSOR_FAILURE, missing.Last.Quality);
+			Assert.Equal(OpcQuality.SensorFailure, missing.Last.Quality);
 			Assert.Equal(1, device.Connections);
 		}
 	}

@@ -81,7 +81,7 @@ public class EthModesTests
 			}
 			Assert.Equal(1.0f, m3.Last.Value);
 			Assert.Equal(2.5f, m7.Last.Value);
-			Assert.Equal(OpcQuality.GOOD, m7.Last.Quality);
+			Assert.Equal(OpcQuality.Good, m7.Last.Quality);
 			lock (k104.Requests)
 				Assert.All(k104.Requests, f => Assert.Equal(new byte[] { 5, 0xFD }, new[] { f[5], f[6] }));
 			Assert.Equal(1.0f, plain.Last.Value);
@@ -158,7 +158,7 @@ public class EthModesTests
 				ident[24] = 0x16;
 				sender.SendUdp(AlarmsPort, ident);
 				Assert.True(Rig.WaitFor(() => services.Logger.Contains("Квитировано успешно")));
-				Assert.Equal(new object[] { true, OpcQuality.Good, false, OpcQuality.BadSensorFailure, false, OpcQuality.Good },
+				Assert.Equal(new object[] { true, OpcQuality.Good, false, OpcQuality.SensorFailure, false, OpcQuality.Good },
 					own.Select(Read).SelectMany(v => new object[] { v.Value, v.Quality }).ToArray());
 
 				// relayed: module 4 with alarm 1 set, and module 9 that is not configured

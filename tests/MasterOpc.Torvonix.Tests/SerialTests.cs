@@ -73,13 +73,13 @@ public class SerialTests
 				// after two passes the device no longer answers to number 3
 				if (v[2].Values.Count >= 3)
 					device.Number = 9;
-				return v[0].Last != null && v[0].Last.Quality == OpcQuality.SENSOR_FAILURE;
+				return v[0].Last != null && v[0].Last.Quality == OpcQuality.SensorFailure;
 			});
 			Assert.Equal(new[] { 0, 0 }, answer.Codes);
 			Assert.Equal(new byte[] { 0x82, 0x40, 0, 0 }, device.Get(0x020F));
 			Assert.Equal(1.0f, v[0].Values[0].Value);
 			Assert.Equal(2.5f, v[1].Values[0].Value);
-			Assert.Equal(OpcQuality.SENSOR_FAILURE, v[2].Values[0].Quality);
+			Assert.Equal(OpcQuality.SensorFailure, v[2].Values[0].Quality);
 			Assert.Equal(1, device.Connections);
 			Assert.True(((Services)channel.Services).Logger.Contains("Таймаут"));
 		}
@@ -160,7 +160,7 @@ public class SerialTests
 			channel = Channel(86, modem.ListenTcp(), TeconLinkType.GSM, TeconProtocol.FT12, TSchedulerType.Scada);
 			v = Sensor(channel, "device_number", 3, "PhoneNumber", "+79001234567");
 			Run(channel, () => v[0].Values.Count >= 1, 60000);
-			Run(channel, () => v[0].Values.Count(x => x.Quality == OpcQuality.GOOD) >= 2, 60000);
+			Run(channel, () => v[0].Values.Count(x => x.Quality == OpcQuality.Good) >= 2, 60000);
 		}
 	}
 }

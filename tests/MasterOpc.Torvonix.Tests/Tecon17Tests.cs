@@ -96,7 +96,7 @@ public class Tecon17Tests
 			Assert.InRange(server.DeltaTimeContr.TotalMinutes, 59.9, 60.1);
 			Assert.Equal(new object[] { 1.0f, 2000256, true, true, true, true, 2.5f, true, t.ToString("dd-MM-yyyy"), t.ToString("HH:mm:ss") },
 				all.Take(10).Select(v => Last(v).Value));
-			Assert.Equal(OpcQuality.SENSOR_FAILURE, Last(missing).Quality);
+			Assert.Equal(OpcQuality.SensorFailure, Last(missing).Quality);
 			// a value's and a pipe value's subscription periods become the channel's pause
 			((ItemCallback)measured.Callback).SubscribePeriod = TimeSpan.FromMilliseconds(400);
 			measured.OnChange();

@@ -105,7 +105,7 @@ public class Tecon19Tests
 				channel.Stop();
 			}
 			Assert.Equal(2.5f, Cb(fl).Last.Value);
-			Assert.Equal(OpcQuality.GOOD, Cb(fl).Last.Quality);
+			Assert.Equal(OpcQuality.Good, Cb(fl).Last.Quality);
 			Assert.Equal(true, Cb(flag).Last.Value);
 			Assert.Equal((short)-2, Cb(signed).Last.Value);
 			Assert.Equal((ushort)0x1234, Cb(unsigned).Last.Value);
@@ -113,7 +113,7 @@ public class Tecon19Tests
 			Assert.Equal("41-00-03-04", Cb(text).Last.Value);
 			Assert.Equal("15-03-2024", Cb(date).Last.Value);
 			Assert.Equal("14:05:09", Cb(time).Last.Value);
-			Assert.Equal(OpcQuality.BAD_SENSOR_FAILURE, Cb(missing).Last.Quality);
+			Assert.Equal(OpcQuality.SensorFailure, Cb(missing).Last.Quality);
 			// clock and interval read with swapped numbers, level 2 asked with Password2, priority read first
 			Assert.True(ReadOf(device, 0xF017) >= 0 && ReadOf(device, 0xF018) >= 0);
 			Assert.Equal(5, task.Parent.TeconInterval);

@@ -239,7 +239,7 @@ namespace MasterOpc.Iskra
 				item = new IskraChannel(this, options, callback);
 				(item as IskraChannel).Services = this.Services;
 				(item as IskraChannel).Verbose = this.Verbose;
-				IskraChannels.Add(item as IskraChannel);
+				IskraChannels.Add(item);
 			}
 
 			if (item == null)

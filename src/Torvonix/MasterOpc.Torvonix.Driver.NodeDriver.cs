@@ -79,7 +79,7 @@ namespace MasterOpc.Torvonix
 			IDriverElement device = null;
 			// An unrecognised Kind matches no case, leaves device null and ends in the exception
 			// below.
-			switch (((IOptions)options).Kind)
+			switch (options.Kind)
 			{
 				case "IskraServer":
 					Trace.WriteLine("Создаётся IskraServer " + options.Context.ConfigurationName);
@@ -120,7 +120,7 @@ namespace MasterOpc.Torvonix
 					break;
 			}
 			if (device == null)
-				throw new Exception(String.Format("Несоответствие категорий. kind'{0}'", ((IOptions)options).Kind));
+				throw new Exception(String.Format("Несоответствие категорий. kind'{0}'", options.Kind));
 			return device;
 		}
 

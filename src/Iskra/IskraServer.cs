@@ -230,9 +230,8 @@ namespace MasterOpc.Iskra
 		{
 			IDriverElement item = null;
 			
-			string options_kind = options.Kind;
 			// Only "IskraChannel" elements are accepted; any other kind throws.
-			if (options_kind == "IskraChannel")
+			if (options.Kind == "IskraChannel")
 			{
 				Trace.WriteLine("Iskra: Создаётся IskraChannel " + options.Context.ConfigurationName);
 

@@ -230,16 +230,15 @@ namespace MasterOpc.Iskra
 		{
 			IDriverElement item = null;
 			
-			string options_kind = options.Kind;
 			// Only "IskraChannel" elements are accepted; any other kind throws.
-			if (options_kind == "IskraChannel")
+			if (options.Kind == "IskraChannel")
 			{
 				Trace.WriteLine("Iskra: Создаётся IskraChannel " + options.Context.ConfigurationName);
 
 				item = new IskraChannel(this, options, callback);
 				(item as IskraChannel).Services = this.Services;
 				(item as IskraChannel).Verbose = this.Verbose;
-				IskraChannels.Add(item as IskraChannel);
+				IskraChannels.Add(item);
 			}
 
 			if (item == null)

@@ -166,7 +166,7 @@ namespace MasterOpc.Torvonix
 				v[ 3 ] = 0; // счетчик
 				v[ 4 ] = 4; // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 2; // команда - чтение
+				v[ 6 ] = CmdRead; // команда - чтение
 				v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 				v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 
@@ -225,7 +225,7 @@ namespace MasterOpc.Torvonix
 							v[ 3 ] = 0; // счетчик
 							v[ 4 ] = 6; // длина
 							v[ 5 ] = AdapterNumber; // адрес модуля
-							v[ 6 ] = 8; // команда - чтение индексного параметра
+							v[ 6 ] = CmdReadIndexed; // команда - чтение индексного параметра
 							v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 							v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 							// Each pass asks for one index, Index + i, so Quantity values cost
@@ -788,7 +788,7 @@ namespace MasterOpc.Torvonix
 				v[ 3 ] = 0; // счетчик
 				v[ 4 ] = 7; // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 5; // команда - установка уровня доступа
+				v[ 6 ] = CmdSetAccessLevel; // команда - установка уровня доступа
 				v[ 7 ] = level; // значение уровня доступа
 				// The password goes most-significant byte first.
 				v[ 8 ] = ( byte )( ( Passwd & 0xff000000 ) >> 24 );
@@ -878,7 +878,7 @@ namespace MasterOpc.Torvonix
 				// (4 bytes) plus the value.
 				v[ 4 ] = ( byte )( 4 + len ); // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 3; // команда - запись
+				v[ 6 ] = CmdWrite; // команда - запись
 				v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 				v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 				for( int i = 0; i < len; i++ )

@@ -258,7 +258,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = 4;	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x02;	// receiver command code
+				query[6] = CmdRead;	// receiver command code
 				query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 				query[8] = (byte)((ParamNumber &0xff00) >> 8);
 				
@@ -307,7 +307,7 @@ namespace MasterOpc.Torvonix
 							query[3] = 0;	// TransportNumber
 							query[4] = 6;	//CommandLen (irrelevant in responces)
 							query[5] = AdapterNumber; // receiver Adapter Number
-							query[6] = 0x08;	// receiver command code
+							query[6] = CmdReadIndexed;	// receiver command code
 							query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 							query[8] = (byte)((ParamNumber &0xff00) >> 8);
 							query[9] = (byte)(((Index + (UInt16)j) &0xff));	// iIndex
@@ -1103,7 +1103,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = 7;	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x05;	// receiver command code
+				query[6] = CmdSetAccessLevel;	// receiver command code
 				query[7] = level;
 				query[8] =(byte)((Passwd &0xff000000) >> 24);
 				query[9] =(byte)((Passwd &0xff0000) >> 16);
@@ -1248,7 +1248,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = (byte)(4 + len);	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x03;	// receiver command code
+				query[6] = CmdWrite;	// receiver command code
 				query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 				query[8] = (byte)((ParamNumber &0xff00) >> 8);
 				for (int i = 0; i < len; i++)

@@ -310,8 +310,8 @@ namespace MasterOpc.Torvonix
 							query[6] = CmdReadIndexed;	// receiver command code
 							query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 							query[8] = (byte)((ParamNumber &0xff00) >> 8);
-							query[9] = (byte)(((Index + (UInt16)j) &0xff));	// iIndex
-							query[10] = (byte)((((UInt16)(Index + (UInt16)j) &0xff00) >> 8));
+							query[9] = (byte)(((Index + j) &0xff));	// iIndex
+							query[10] = (byte)((((Index + j) &0xff00) >> 8));
 							
 							SendToSocket(query);
 							
@@ -1035,7 +1035,7 @@ namespace MasterOpc.Torvonix
 								if(Verbose) {
 									Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 								}
-								if(ans > 12 && Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && ((byte)Answer[12] == (byte)level)) {
+								if(ans > 12 && Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && (Answer[12] == level)) {
 									return true;
 								}
 							} else {

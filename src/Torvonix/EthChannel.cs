@@ -637,8 +637,7 @@ namespace MasterOpc.Torvonix
 						// Ответ Адаптера 68 2B 2B 68 3B 3B 08 CF 08 FF XX FF XX
 						int ans = GetAnswerLongParam(AdapterNumber, 17);
 						if(ans > 12) {
-							byte[] ValueFromAdapter = new byte[]{Answer[9],Answer[10],Answer[11],Answer[12]};
-							return ValueFromAdapter;
+							return new byte[]{Answer[9],Answer[10],Answer[11],Answer[12]};
 						}
 						return null;
 					}
@@ -977,13 +976,11 @@ namespace MasterOpc.Torvonix
 				SendToSocket(query);
 				int rv = this.GetAnswerShortParam(DeviceNumber);
 				if(rv > 0) {
-					byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(rv);
-					if(ParamAnsInLongAns[0] == level) {
+					if(this.ExtractLongParamFromAnswer(rv)[0] == level) {
 						return true;
 					}
 				} else {
-					byte[] ParamAnsInShortAns = this.ExtractShortParamFromAnswer();
-					if(ParamAnsInShortAns[0] == level) {
+					if(this.ExtractShortParamFromAnswer()[0] == level) {
 						return true;
 					}
 				}
@@ -1013,8 +1010,7 @@ namespace MasterOpc.Torvonix
 									Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 								}
 								if(Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2]) {
-									byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(Answer[1]);
-									if(ParamAnsInLongAns[0] == level) {
+									if(this.ExtractLongParamFromAnswer(Answer[1])[0] == level) {
 										return true;
 									}
 								}
@@ -1073,8 +1069,7 @@ namespace MasterOpc.Torvonix
 								Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 							}
 							if(Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2]) {
-								byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(Answer[1]);
-								if(ParamAnsInLongAns[0] == level) {
+								if(this.ExtractLongParamFromAnswer(Answer[1])[0] == level) {
 									return true;
 								}
 							}

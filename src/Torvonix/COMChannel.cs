@@ -378,10 +378,10 @@ namespace MasterOpc.Torvonix
 											// 16-bit check value sits in Answer[7..8], low byte
 											// first. These are fixed offsets, whatever h is.
 											case TeconCRC.InData:
-												byte hx = CountCRC1( Answer, 4, 4 + h - 1 );
-												ushort xlength = CountCRC2( Answer, 4, 4 + h - 3 );
+												byte crc1 = CountCRC1( Answer, 4, 4 + h - 1 );
+												ushort crc2 = CountCRC2( Answer, 4, 4 + h - 3 );
 
-                        if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+                        if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
 													throw new Exception( ": Ошибка CRC" );
 												break;
 											// With InCRC the 16-bit check value takes the place of
@@ -435,10 +435,10 @@ namespace MasterOpc.Torvonix
 										throw new Exception( ": Ошибка CRC" );
 									break;
 								case TeconCRC.InData:
-									byte hx = CountCRC1( Answer, 1, 8 );
-									ushort xlength = CountCRC2( Answer, 1, 6 );
+									byte crc1 = CountCRC1( Answer, 1, 8 );
+									ushort crc2 = CountCRC2( Answer, 1, 6 );
 
-                  if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+                  if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
                     throw new Exception( ": Ошибка CRC" );
 									break;
 								case TeconCRC.InCRC:
@@ -697,9 +697,9 @@ namespace MasterOpc.Torvonix
 											throw new Exception( ": Ошибка CRC" );
 										break;
 									case TeconCRC.InData:
-										byte hx = CountCRC1( Answer, 4, 4 + h - 1 );
-										ushort xlength = CountCRC2( Answer, 4, 4 + h - 3 );
-                    if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+										byte crc1 = CountCRC1( Answer, 4, 4 + h - 1 );
+										ushort crc2 = CountCRC2( Answer, 4, 4 + h - 3 );
+                    if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
 											throw new Exception( ": Ошибка CRC" );
 										break;
 									case TeconCRC.InCRC:

@@ -330,7 +330,7 @@ namespace MasterOpc.Torvonix
 				case TeconProtocol.FT12:
 					i = 0;
 					int pos = 0;
-					byte[] Tmp1 = new byte[256];
+					byte[] head = new byte[256];
 					// Collects bytes until either a short frame start (0x10) or a long-frame
 					// header 68 L L 68 is seen. A long header is handled right away, and 0xE5
 					// means no access to the parameter.
@@ -339,15 +339,15 @@ namespace MasterOpc.Torvonix
 						len = ReadFromPort( Answer, 0, 1 );
 						if( len > 0 )
 						{
-							Tmp1[pos++] = Answer[0];
+							head[pos++] = Answer[0];
 							if( Answer[ 0 ] == 0x10 )
 								OkEnd = true;
 							else
 							{
-								if( (pos == 4) && (Tmp1[0] == 0x68) && (Tmp1[3] == 0x68) && (Tmp1[1] == Tmp1[2]) )
+								if( (pos == 4) && (head[0] == 0x68) && (head[3] == 0x68) && (head[1] == head[2]) )
 								{
 									for( int j = 0; j < 4; j++ )
-										Answer[j] = Tmp1[j];
+										Answer[j] = head[j];
 									int h = Answer[1];
 									// After the header come h user-data bytes and then 2 more
 									// bytes, the checksum and the end byte, so the whole frame is

@@ -368,19 +368,19 @@ namespace MasterOpc.Torvonix
 		private int GetAnswerShortParam(byte DeviceNumber)
 		{
 			int count = 0;
-			bool Predistinacia = false;
+			bool StartReceived = false;
 			int num;
 			switch(this.Protocol) {
 				case TeconProtocol.Old :
 					if(this.SocketT == TSocketType.TCP) {
 						this.Answer[0] = 0;
-						while(! Predistinacia && count < 256) {
+						while(! StartReceived && count < 256) {
 							// Ждем преамбулу (6)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x06) {
 									// приняли (6)
-									Predistinacia = true;
+									StartReceived = true;
 								} else if(this.Answer[0] == 0x15) {
 									throw new Exception(this.Options.Context.ConfigurationName + ": Ошибка в запросе");
 								} else {
@@ -426,14 +426,14 @@ namespace MasterOpc.Torvonix
 					if(this.SocketT == TSocketType.TCP) {
 						int KolBytes = 0;
 						byte[] TotalAnswer = new byte[256];
-						while(! Predistinacia && count < 256) {
+						while(! StartReceived && count < 256) {
 							// Ждем квитанцию (16)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								TotalAnswer[KolBytes++] = this.Answer[0];
 								if(this.Answer[0] == 0x10) {
 									// приняли (16)
-									Predistinacia = true;
+									StartReceived = true;
 								} else {
 									if(KolBytes == 4 && TotalAnswer[0] == 0x68 && TotalAnswer[3] == 0x68 && TotalAnswer[1] == TotalAnswer[2]) {
 										for(int i=0; i<4; i++) {
@@ -693,19 +693,19 @@ namespace MasterOpc.Torvonix
 		private int GetAnswerLongParam(byte DeviceNumber, int DesiredLen)
 		{
 			int count = 0;
-			bool Predistinacia = false;
+			bool StartReceived = false;
 			int num;
 			switch(this.Protocol) {
 				case TeconProtocol.Old :
 					if(this.SocketT == TSocketType.TCP) {
 						this.Answer[0] = 0;
-						while(! Predistinacia && count < 256) {						
+						while(! StartReceived && count < 256) {						
 							// Ждем преамбулу (6)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x06) {
 									// приняли (6)
-									Predistinacia = true;
+									StartReceived = true;
 								} else if(this.Answer[0] == 0x15) {
 									throw new Exception(this.Options.Context.ConfigurationName + ": Ошибка в запросе");
 								} else {
@@ -759,13 +759,13 @@ namespace MasterOpc.Torvonix
 					throw new Exception("Протокол FT1.1 не поддерживается");
 				case TeconProtocol.FT12:
 					if(this.SocketT == TSocketType.TCP) {
-						while(! Predistinacia && count < 256) {						
+						while(! StartReceived && count < 256) {						
 							// Ждем начало кадра (68)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x68) {
 									// приняли (68)
-									Predistinacia = true;
+									StartReceived = true;
 								} else {
 									// 0х E5
 									if(this.Answer[0] == 0xe5) {

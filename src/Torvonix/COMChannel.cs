@@ -25,7 +25,7 @@ namespace MasterOpc.Torvonix
 		int DialWaitTime = 0; // множителем выступает S7
 		int DialRetry = 0; // Колличество перезвонов (колличество попыток набора номера)
 		int ReadTimout = 0; // Таймаут в секундах
-		bool StupidCANAdded = false;
+		bool CANBus232sAdded = false;
 		byte CanSpeed = 65;
 
 		public COMChannel( IElementOptions options, IItemCallback callback ) :
@@ -958,14 +958,14 @@ namespace MasterOpc.Torvonix
 			switch( options.Kind )
 			{
 				case "ServerT10":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT10 " + options.Context.ConfigurationName );
 					el = new MasterOpc.T17.ServerT17( options, callback, this ) { Services = this.Services };
 					Servers.Add( el );
 					break;
 				case "ServerT17":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT17 " + options.Context.ConfigurationName );
 					el = new MasterOpc.T17.ServerT17( options, callback, this ) { Services = this.Services };
@@ -973,7 +973,7 @@ namespace MasterOpc.Torvonix
 					break;
 				case "ServerT20":
 				case "ServerT19":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT19 " + options.Context.ConfigurationName );
 					MasterOpc.T19.ServerT19 el1 = new MasterOpc.T19.ServerT19( options, callback, this );
@@ -985,7 +985,7 @@ namespace MasterOpc.Torvonix
 					Servers.Add( el );
 					break;
 				case "CANBus232":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся CANBus " + options.Context.ConfigurationName );
 					el = new CANBus( this, options, callback ) { Services = this.Services, Verbose = this.Verbose };
@@ -995,12 +995,12 @@ namespace MasterOpc.Torvonix
 				// child, so it is refused if any other child exists, and any child added after it
 				// is refused too.
 				case "CANBus232s":
-					if( StupidCANAdded || ( Servers.Count > 0 ) )
+					if( CANBus232sAdded || ( Servers.Count > 0 ) )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся CANBus " + options.Context.ConfigurationName );
 					el = new CANBus( this, options, callback ) { Services = this.Services, Verbose = this.Verbose };
 					Servers.Add( el );
-					StupidCANAdded = true;
+					CANBus232sAdded = true;
 					// Setting the link type to CAN here makes ConfigutePort load the adapter on
 					// the next open, using the address and speed read just below.
 					ComPortLinkType = TeconLinkType.CAN;

@@ -34,7 +34,7 @@ namespace MasterOpc.Torvonix
 		protected ArrayList AlarmModules = new ArrayList();
 		protected ArrayList ChannelValues = new ArrayList();
 		private const int delta27 = 6;
-		private bool t17serverAdded = false;
+		private bool serverAdded = false;
 		private EndPoint WhereSend;
 		private IPEndPoint WhereSendIpe;
 		
@@ -1387,7 +1387,7 @@ namespace MasterOpc.Torvonix
 				case "ServerT17":
 					Trace.WriteLine("Создаётся ServerT17 " + options.Context.ConfigurationName);
 					res = new ServerT17(options, callback, this) { Services = this.Services };
-					t17serverAdded = true;
+					serverAdded = true;
 					Servers.Add(res);
 					break;
 				case "ServerT20":
@@ -1399,16 +1399,16 @@ namespace MasterOpc.Torvonix
 						ServerNew.NeedReadT19Params = false;
 					}
 					res = ServerNew;
-					t17serverAdded = true;
+					serverAdded = true;
 					Servers.Add(res);
 					break;
 				case "CANBusIP":
-					if(t17serverAdded == false)
+					if(serverAdded == false)
 					{
 						Trace.WriteLine("Создаётся CANBus " + options.Context.ConfigurationName);
 						res = new CANBus(this, options, callback) { Services = this.Services, Verbose = this.Verbose };
 						Servers.Add(res);
-						t17serverAdded = true;
+						serverAdded = true;
 						if(SocketPortBegin >= 51960 && SocketPortBegin <= 51967 &&
 						SocketPortEnd >= 51960 && SocketPortEnd <= 51967) {
 							// все нормально
@@ -1425,12 +1425,12 @@ namespace MasterOpc.Torvonix
 					}
 					break;
 				case "CANBusGPRS":
-					if(t17serverAdded == false)
+					if(serverAdded == false)
 					{
 						Trace.WriteLine("Создаётся CANBus " + options.Context.ConfigurationName);
 						res = new CANBus(this, options, callback) { Services = this.Services, Verbose = this.Verbose };
 						Servers.Add(res);
-						t17serverAdded = true;
+						serverAdded = true;
 					} else {
 						throw new Exception("В GPRS-канале связи может быть только один адаптер CANBus");
 					}
@@ -1467,7 +1467,7 @@ namespace MasterOpc.Torvonix
 		public void RemoveChild(IDriverElement element)
 		{
 			Servers.Remove(element);
-			t17serverAdded = false;
+			serverAdded = false;
 		}
 
 		// Запускает поток сбора данных

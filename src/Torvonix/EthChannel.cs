@@ -1880,9 +1880,9 @@ namespace MasterOpc.Torvonix
 			foreach(ITickElement srv in Servers)
 			{
 				if(K105isp4Mode) {
-					TTecon t19er = srv as TTecon;
-					if(t19er != null) {
-						ConnectorType = t19er.GetConnectorType();
+					TTecon tecon = srv as TTecon;
+					if(tecon != null) {
+						ConnectorType = tecon.GetConnectorType();
 					}
 				}
 				srv.OnTime();
@@ -1952,9 +1952,9 @@ namespace MasterOpc.Torvonix
 					foreach(ITickElement srv in Servers)
 					{
 						if(K105isp4Mode) {
-							TTecon t19er = srv as TTecon;
-							if(t19er != null) {
-								ConnectorType = t19er.GetConnectorType();
+							TTecon tecon = srv as TTecon;
+							if(tecon != null) {
+								ConnectorType = tecon.GetConnectorType();
 							}
 						}
 						srv.OnTime();

@@ -25,7 +25,7 @@ namespace MasterOpc.Torvonix
 		int DialWaitTime = 0; // множителем выступает S7
 		int DialRetry = 0; // Колличество перезвонов (колличество попыток набора номера)
 		int ReadTimout = 0; // Таймаут в секундах
-		bool StupidCANAdded = false;
+		bool CANBus232sAdded = false;
 		byte CanSpeed = 65;
 
 		public COMChannel( IElementOptions options, IItemCallback callback ) :
@@ -166,7 +166,7 @@ namespace MasterOpc.Torvonix
 				v[ 3 ] = 0; // счетчик
 				v[ 4 ] = 4; // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 2; // команда - чтение
+				v[ 6 ] = CmdRead; // команда - чтение
 				v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 				v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 
@@ -225,7 +225,7 @@ namespace MasterOpc.Torvonix
 							v[ 3 ] = 0; // счетчик
 							v[ 4 ] = 6; // длина
 							v[ 5 ] = AdapterNumber; // адрес модуля
-							v[ 6 ] = 8; // команда - чтение индексного параметра
+							v[ 6 ] = CmdReadIndexed; // команда - чтение индексного параметра
 							v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 							v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 							// Each pass asks for one index, Index + i, so Quantity values cost
@@ -330,7 +330,7 @@ namespace MasterOpc.Torvonix
 				case TeconProtocol.FT12:
 					i = 0;
 					int pos = 0;
-					byte[] Tmp1 = new byte[256];
+					byte[] head = new byte[256];
 					// Collects bytes until either a short frame start (0x10) or a long-frame
 					// header 68 L L 68 is seen. A long header is handled right away, and 0xE5
 					// means no access to the parameter.
@@ -339,15 +339,15 @@ namespace MasterOpc.Torvonix
 						len = ReadFromPort( Answer, 0, 1 );
 						if( len > 0 )
 						{
-							Tmp1[pos++] = Answer[0];
+							head[pos++] = Answer[0];
 							if( Answer[ 0 ] == 0x10 )
 								OkEnd = true;
 							else
 							{
-								if( (pos == 4) && (Tmp1[0] == 0x68) && (Tmp1[3] == 0x68) && (Tmp1[1] == Tmp1[2]) )
+								if( (pos == 4) && (head[0] == 0x68) && (head[3] == 0x68) && (head[1] == head[2]) )
 								{
 									for( int j = 0; j < 4; j++ )
-										Answer[j] = Tmp1[j];
+										Answer[j] = head[j];
 									int h = Answer[1];
 									// After the header come h user-data bytes and then 2 more
 									// bytes, the checksum and the end byte, so the whole frame is
@@ -378,10 +378,10 @@ namespace MasterOpc.Torvonix
 											// 16-bit check value sits in Answer[7..8], low byte
 											// first. These are fixed offsets, whatever h is.
 											case TeconCRC.InData:
-												byte hx = CountCRC1( Answer, 4, 4 + h - 1 );
-												ushort xlength = CountCRC2( Answer, 4, 4 + h - 3 );
+												byte crc1 = CountCRC1( Answer, 4, 4 + h - 1 );
+												ushort crc2 = CountCRC2( Answer, 4, 4 + h - 3 );
 
-                        if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+                        if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
 													throw new Exception( ": Ошибка CRC" );
 												break;
 											// With InCRC the 16-bit check value takes the place of
@@ -435,10 +435,10 @@ namespace MasterOpc.Torvonix
 										throw new Exception( ": Ошибка CRC" );
 									break;
 								case TeconCRC.InData:
-									byte hx = CountCRC1( Answer, 1, 8 );
-									ushort xlength = CountCRC2( Answer, 1, 6 );
+									byte crc1 = CountCRC1( Answer, 1, 8 );
+									ushort crc2 = CountCRC2( Answer, 1, 6 );
 
-                  if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+                  if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
                     throw new Exception( ": Ошибка CRC" );
 									break;
 								case TeconCRC.InCRC:
@@ -697,9 +697,9 @@ namespace MasterOpc.Torvonix
 											throw new Exception( ": Ошибка CRC" );
 										break;
 									case TeconCRC.InData:
-										byte hx = CountCRC1( Answer, 4, 4 + h - 1 );
-										ushort xlength = CountCRC2( Answer, 4, 4 + h - 3 );
-                    if ( ( hx != Answer[ 9 ] ) || ( xlength != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
+										byte crc1 = CountCRC1( Answer, 4, 4 + h - 1 );
+										ushort crc2 = CountCRC2( Answer, 4, 4 + h - 3 );
+                    if ( ( crc1 != Answer[ 9 ] ) || ( crc2 != ( ( Answer[ 8 ] << 8 ) | Answer[ 7 ] ) ) )
 											throw new Exception( ": Ошибка CRC" );
 										break;
 									case TeconCRC.InCRC:
@@ -788,7 +788,7 @@ namespace MasterOpc.Torvonix
 				v[ 3 ] = 0; // счетчик
 				v[ 4 ] = 7; // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 5; // команда - установка уровня доступа
+				v[ 6 ] = CmdSetAccessLevel; // команда - установка уровня доступа
 				v[ 7 ] = level; // значение уровня доступа
 				// The password goes most-significant byte first.
 				v[ 8 ] = ( byte )( ( Passwd & 0xff000000 ) >> 24 );
@@ -878,7 +878,7 @@ namespace MasterOpc.Torvonix
 				// (4 bytes) plus the value.
 				v[ 4 ] = ( byte )( 4 + len ); // длина
 				v[ 5 ] = AdapterNumber; // адрес модуля
-				v[ 6 ] = 3; // команда - запись
+				v[ 6 ] = CmdWrite; // команда - запись
 				v[ 7 ] = ( byte )( ParamNumber & 0x00ff ); // номер параметра
 				v[ 8 ] = ( byte )( ( ParamNumber & 0xff00 ) >> 8 );
 				for( int i = 0; i < len; i++ )
@@ -958,14 +958,14 @@ namespace MasterOpc.Torvonix
 			switch( options.Kind )
 			{
 				case "ServerT10":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT10 " + options.Context.ConfigurationName );
 					el = new MasterOpc.T17.ServerT17( options, callback, this ) { Services = this.Services };
 					Servers.Add( el );
 					break;
 				case "ServerT17":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT17 " + options.Context.ConfigurationName );
 					el = new MasterOpc.T17.ServerT17( options, callback, this ) { Services = this.Services };
@@ -973,7 +973,7 @@ namespace MasterOpc.Torvonix
 					break;
 				case "ServerT20":
 				case "ServerT19":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся ServerT19 " + options.Context.ConfigurationName );
 					MasterOpc.T19.ServerT19 el1 = new MasterOpc.T19.ServerT19( options, callback, this );
@@ -985,7 +985,7 @@ namespace MasterOpc.Torvonix
 					Servers.Add( el );
 					break;
 				case "CANBus232":
-					if( StupidCANAdded )
+					if( CANBus232sAdded )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся CANBus " + options.Context.ConfigurationName );
 					el = new CANBus( this, options, callback ) { Services = this.Services, Verbose = this.Verbose };
@@ -995,12 +995,12 @@ namespace MasterOpc.Torvonix
 				// child, so it is refused if any other child exists, and any child added after it
 				// is refused too.
 				case "CANBus232s":
-					if( StupidCANAdded || ( Servers.Count > 0 ) )
+					if( CANBus232sAdded || ( Servers.Count > 0 ) )
 						throw new Exception( string.Format( "Элемент CAN-BUS (RS-232-CAN,АИ-89) должен быть единственным элементом в последовательном канале связи" ) );
 					Trace.WriteLine( "Создаётся CANBus " + options.Context.ConfigurationName );
 					el = new CANBus( this, options, callback ) { Services = this.Services, Verbose = this.Verbose };
 					Servers.Add( el );
-					StupidCANAdded = true;
+					CANBus232sAdded = true;
 					// Setting the link type to CAN here makes ConfigutePort load the adapter on
 					// the next open, using the address and speed read just below.
 					ComPortLinkType = TeconLinkType.CAN;

@@ -34,7 +34,7 @@ namespace MasterOpc.Torvonix
 		protected ArrayList AlarmModules = new ArrayList();
 		protected ArrayList ChannelValues = new ArrayList();
 		private const int delta27 = 6;
-		private bool t17serverAdded = false;
+		private bool serverAdded = false;
 		private EndPoint WhereSend;
 		private IPEndPoint WhereSendIpe;
 		
@@ -258,7 +258,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = 4;	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x02;	// receiver command code
+				query[6] = CmdRead;	// receiver command code
 				query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 				query[8] = (byte)((ParamNumber &0xff00) >> 8);
 				
@@ -307,11 +307,11 @@ namespace MasterOpc.Torvonix
 							query[3] = 0;	// TransportNumber
 							query[4] = 6;	//CommandLen (irrelevant in responces)
 							query[5] = AdapterNumber; // receiver Adapter Number
-							query[6] = 0x08;	// receiver command code
+							query[6] = CmdReadIndexed;	// receiver command code
 							query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 							query[8] = (byte)((ParamNumber &0xff00) >> 8);
-							query[9] = (byte)(((Index + (UInt16)j) &0xff));	// iIndex
-							query[10] = (byte)((((UInt16)(Index + (UInt16)j) &0xff00) >> 8));
+							query[9] = (byte)(((Index + j) &0xff));	// iIndex
+							query[10] = (byte)((((Index + j) &0xff00) >> 8));
 							
 							SendToSocket(query);
 							
@@ -368,19 +368,19 @@ namespace MasterOpc.Torvonix
 		private int GetAnswerShortParam(byte DeviceNumber)
 		{
 			int count = 0;
-			bool Predistinacia = false;
+			bool StartReceived = false;
 			int num;
 			switch(this.Protocol) {
 				case TeconProtocol.Old :
 					if(this.SocketT == TSocketType.TCP) {
 						this.Answer[0] = 0;
-						while(! Predistinacia && count < 256) {
+						while(! StartReceived && count < 256) {
 							// Ждем преамбулу (6)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x06) {
 									// приняли (6)
-									Predistinacia = true;
+									StartReceived = true;
 								} else if(this.Answer[0] == 0x15) {
 									throw new Exception(this.Options.Context.ConfigurationName + ": Ошибка в запросе");
 								} else {
@@ -426,14 +426,14 @@ namespace MasterOpc.Torvonix
 					if(this.SocketT == TSocketType.TCP) {
 						int KolBytes = 0;
 						byte[] TotalAnswer = new byte[256];
-						while(! Predistinacia && count < 256) {
+						while(! StartReceived && count < 256) {
 							// Ждем квитанцию (16)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								TotalAnswer[KolBytes++] = this.Answer[0];
 								if(this.Answer[0] == 0x10) {
 									// приняли (16)
-									Predistinacia = true;
+									StartReceived = true;
 								} else {
 									if(KolBytes == 4 && TotalAnswer[0] == 0x68 && TotalAnswer[3] == 0x68 && TotalAnswer[1] == TotalAnswer[2]) {
 										for(int i=0; i<4; i++) {
@@ -637,8 +637,7 @@ namespace MasterOpc.Torvonix
 						// Ответ Адаптера 68 2B 2B 68 3B 3B 08 CF 08 FF XX FF XX
 						int ans = GetAnswerLongParam(AdapterNumber, 17);
 						if(ans > 12) {
-							byte[] ValueFromAdapter = new byte[]{Answer[9],Answer[10],Answer[11],Answer[12]};
-							return ValueFromAdapter;
+							return new byte[]{Answer[9],Answer[10],Answer[11],Answer[12]};
 						}
 						return null;
 					}
@@ -694,19 +693,19 @@ namespace MasterOpc.Torvonix
 		private int GetAnswerLongParam(byte DeviceNumber, int DesiredLen)
 		{
 			int count = 0;
-			bool Predistinacia = false;
+			bool StartReceived = false;
 			int num;
 			switch(this.Protocol) {
 				case TeconProtocol.Old :
 					if(this.SocketT == TSocketType.TCP) {
 						this.Answer[0] = 0;
-						while(! Predistinacia && count < 256) {						
+						while(! StartReceived && count < 256) {						
 							// Ждем преамбулу (6)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x06) {
 									// приняли (6)
-									Predistinacia = true;
+									StartReceived = true;
 								} else if(this.Answer[0] == 0x15) {
 									throw new Exception(this.Options.Context.ConfigurationName + ": Ошибка в запросе");
 								} else {
@@ -760,13 +759,13 @@ namespace MasterOpc.Torvonix
 					throw new Exception("Протокол FT1.1 не поддерживается");
 				case TeconProtocol.FT12:
 					if(this.SocketT == TSocketType.TCP) {
-						while(! Predistinacia && count < 256) {						
+						while(! StartReceived && count < 256) {						
 							// Ждем начало кадра (68)
 							num = ReceiveFromSocket(this.Answer, 0, 1, SocketFlags.None);
 							if(num > 0) {
 								if(this.Answer[0] == 0x68) {
 									// приняли (68)
-									Predistinacia = true;
+									StartReceived = true;
 								} else {
 									// 0х E5
 									if(this.Answer[0] == 0xe5) {
@@ -977,13 +976,11 @@ namespace MasterOpc.Torvonix
 				SendToSocket(query);
 				int rv = this.GetAnswerShortParam(DeviceNumber);
 				if(rv > 0) {
-					byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(rv);
-					if(ParamAnsInLongAns[0] == level) {
+					if(this.ExtractLongParamFromAnswer(rv)[0] == level) {
 						return true;
 					}
 				} else {
-					byte[] ParamAnsInShortAns = this.ExtractShortParamFromAnswer();
-					if(ParamAnsInShortAns[0] == level) {
+					if(this.ExtractShortParamFromAnswer()[0] == level) {
 						return true;
 					}
 				}
@@ -1013,8 +1010,7 @@ namespace MasterOpc.Torvonix
 									Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 								}
 								if(Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2]) {
-									byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(Answer[1]);
-									if(ParamAnsInLongAns[0] == level) {
+									if(this.ExtractLongParamFromAnswer(Answer[1])[0] == level) {
 										return true;
 									}
 								}
@@ -1035,7 +1031,7 @@ namespace MasterOpc.Torvonix
 								if(Verbose) {
 									Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 								}
-								if(ans > 12 && Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && ((byte)Answer[12] == (byte)level)) {
+								if(ans > 12 && Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2] && (Answer[12] == level)) {
 									return true;
 								}
 							} else {
@@ -1073,8 +1069,7 @@ namespace MasterOpc.Torvonix
 								Services.Logger.AddFrame(HisAnswer, FrameKind.Rx, this.Options.Context.ConfigurationName);
 							}
 							if(Answer[0] == 0x68 && Answer[3] == 0x68 && Answer[1] == Answer[2]) {
-								byte[] ParamAnsInLongAns = this.ExtractLongParamFromAnswer(Answer[1]);
-								if(ParamAnsInLongAns[0] == level) {
+								if(this.ExtractLongParamFromAnswer(Answer[1])[0] == level) {
 									return true;
 								}
 							}
@@ -1103,7 +1098,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = 7;	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x05;	// receiver command code
+				query[6] = CmdSetAccessLevel;	// receiver command code
 				query[7] = level;
 				query[8] =(byte)((Passwd &0xff000000) >> 24);
 				query[9] =(byte)((Passwd &0xff0000) >> 16);
@@ -1248,7 +1243,7 @@ namespace MasterOpc.Torvonix
 				query[3] = 0;	// TransportNumber
 				query[4] = (byte)(4 + len);	//CommandLen (irrelevant in responces)
 				query[5] = AdapterNumber; // receiver Adapter Number
-				query[6] = 0x03;	// receiver command code
+				query[6] = CmdWrite;	// receiver command code
 				query[7] = (byte)(ParamNumber & 0xff);	// Param Number
 				query[8] = (byte)((ParamNumber &0xff00) >> 8);
 				for (int i = 0; i < len; i++)
@@ -1392,7 +1387,7 @@ namespace MasterOpc.Torvonix
 				case "ServerT17":
 					Trace.WriteLine("Создаётся ServerT17 " + options.Context.ConfigurationName);
 					res = new ServerT17(options, callback, this) { Services = this.Services };
-					t17serverAdded = true;
+					serverAdded = true;
 					Servers.Add(res);
 					break;
 				case "ServerT20":
@@ -1404,16 +1399,16 @@ namespace MasterOpc.Torvonix
 						ServerNew.NeedReadT19Params = false;
 					}
 					res = ServerNew;
-					t17serverAdded = true;
+					serverAdded = true;
 					Servers.Add(res);
 					break;
 				case "CANBusIP":
-					if(t17serverAdded == false)
+					if(serverAdded == false)
 					{
 						Trace.WriteLine("Создаётся CANBus " + options.Context.ConfigurationName);
 						res = new CANBus(this, options, callback) { Services = this.Services, Verbose = this.Verbose };
 						Servers.Add(res);
-						t17serverAdded = true;
+						serverAdded = true;
 						if(SocketPortBegin >= 51960 && SocketPortBegin <= 51967 &&
 						SocketPortEnd >= 51960 && SocketPortEnd <= 51967) {
 							// все нормально
@@ -1430,12 +1425,12 @@ namespace MasterOpc.Torvonix
 					}
 					break;
 				case "CANBusGPRS":
-					if(t17serverAdded == false)
+					if(serverAdded == false)
 					{
 						Trace.WriteLine("Создаётся CANBus " + options.Context.ConfigurationName);
 						res = new CANBus(this, options, callback) { Services = this.Services, Verbose = this.Verbose };
 						Servers.Add(res);
-						t17serverAdded = true;
+						serverAdded = true;
 					} else {
 						throw new Exception("В GPRS-канале связи может быть только один адаптер CANBus");
 					}
@@ -1472,7 +1467,7 @@ namespace MasterOpc.Torvonix
 		public void RemoveChild(IDriverElement element)
 		{
 			Servers.Remove(element);
-			t17serverAdded = false;
+			serverAdded = false;
 		}
 
 		// Запускает поток сбора данных
@@ -1885,9 +1880,9 @@ namespace MasterOpc.Torvonix
 			foreach(ITickElement srv in Servers)
 			{
 				if(K105isp4Mode) {
-					TTecon t19er = srv as TTecon;
-					if(t19er != null) {
-						ConnectorType = t19er.GetConnectorType();
+					TTecon tecon = srv as TTecon;
+					if(tecon != null) {
+						ConnectorType = tecon.GetConnectorType();
 					}
 				}
 				srv.OnTime();
@@ -1957,9 +1952,9 @@ namespace MasterOpc.Torvonix
 					foreach(ITickElement srv in Servers)
 					{
 						if(K105isp4Mode) {
-							TTecon t19er = srv as TTecon;
-							if(t19er != null) {
-								ConnectorType = t19er.GetConnectorType();
+							TTecon tecon = srv as TTecon;
+							if(tecon != null) {
+								ConnectorType = tecon.GetConnectorType();
 							}
 						}
 						srv.OnTime();

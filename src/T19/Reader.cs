@@ -376,13 +376,13 @@ namespace MasterOpc.T19
             AlgNumber = BitConverter.ToUInt16(content, startindex + 62);
             TaskType = (byte)(content[startindex + 66] & 1);
             NumParams = BitConverter.ToUInt16(content, startindex + 78);
-            int tmpindx = startindex + 80;
+            int tmpindx = startindex + TTskReader.TaskDescriptorLen;
             for (int ind = 0; ind < NumParams; ind++)
             {
                 TParamDescriptor Param = new TParamDescriptor();
                 Param.ReadFrom(content, tmpindx);
                 Params.Add(Param);
-                tmpindx += 84/*ParamDescriptorLen*/;
+                tmpindx += TTskReader.ParamDescriptorLen;
             }
             
         }

@@ -103,21 +103,21 @@ namespace MasterOpc.T19
         // The interval is refreshed every tick, so a change on the grandparent applies to the next
         // poll.
         TeconInterval = Parent.Parent.TeconInterval;
-        switch (Interval)
+        switch ((TArchType)Interval)
         {
-          case 1:
+          case TArchType.Hour:
             this.ReadHourArch(ReadFlag);
             break;
-          case 2:
+          case TArchType.Day:
             this.ReadDayArch(ReadFlag);
             break;
-          case 3:
+          case TArchType.Month:
             this.ReadMonthArch(ReadFlag);
             break;
-          case 4:
+          case TArchType.Interval:
             this.ReadIntervalArch(ReadFlag);
             break;
-          case 5:
+          case TArchType.t30:
             this.Read30Arch(ReadFlag);
             break;
         }

@@ -358,7 +358,7 @@ namespace MasterOpc.T19
             else
             {
                 
-                return (byte[])typeof(BitConverter).GetMethod("GetBytes", BindingFlags.Public | BindingFlags.Static, (Binder)null, new Type[] { value.GetType() }, (ParameterModifier[])null).Invoke((object)null, new object[]{ value });
+                return (byte[])typeof(BitConverter).GetMethod("GetBytes", BindingFlags.Public | BindingFlags.Static, null, new Type[] { value.GetType() }, null).Invoke(null, new object[]{ value });
             }
         }
 

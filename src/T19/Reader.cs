@@ -205,8 +205,8 @@ namespace MasterOpc.T19
             SName = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 54, 8));
             Num = BitConverter.ToUInt16(content, startindex + 62);
             uint ParamAccesLevel = BitConverter.ToUInt16(content, startindex + 66);
-            ReadAccesSLevel = (uint)((ParamAccesLevel & 0xF000) >> 12);
-            WriteAccesSLevel = (uint)(ParamAccesLevel & 0x0F00) >> 8;
+            ReadAccesSLevel = (ParamAccesLevel & 0xF000) >> 12;
+            WriteAccesSLevel = (ParamAccesLevel & 0x0F00) >> 8;
             NumInAlg = BitConverter.ToUInt16(content, startindex + 68);
         }
 
@@ -374,7 +374,7 @@ namespace MasterOpc.T19
             Name = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 1, 50));
             SName = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 52, 8));
             AlgNumber = BitConverter.ToUInt16(content, startindex + 62);
-            TaskType = (byte)(content[startindex + 66] & 1);
+            TaskType = content[startindex + 66] & 1;
             NumParams = BitConverter.ToUInt16(content, startindex + 78);
             int tmpindx = startindex + TTskReader.TaskDescriptorLen;
             for (int ind = 0; ind < NumParams; ind++)

@@ -525,7 +525,7 @@ namespace MasterOpc.T19
             Reader.Close();
             if (TskFileContent != null)
             {
-                GetNoduleInfo();
+                GetModuleInfo();
                 ParseModuleTskFileContent();
                 ParseTskFileContent();                
             }
@@ -534,7 +534,7 @@ namespace MasterOpc.T19
         /// <summary>
         /// ‘ункци¤ получени¤ информации о модуле
         /// </summary>
-        private void GetNoduleInfo()
+        private void GetModuleInfo()
         {
             Name = ProcessName(System.Text.Encoding.Default.GetString(TskFileContent, 1, 47));
             SName = ProcessName(System.Text.Encoding.Default.GetString(TskFileContent, 51, 8));

@@ -149,14 +149,14 @@ namespace MasterOpc.T19
                             {
                                 byte[] ReadedData;
                                 ReadedData = Parent.ReadShortParam(Number, MtpNumber, 0xF017, true);
-                                byte[] RealData = Parent.ReadShortParam(Number, MtpNumber, 0xF018, true);
+                                byte[] TimeData = Parent.ReadShortParam(Number, MtpNumber, 0xF018, true);
                                 try
                                 {
                                     // An invalid date or time from the controller is ignored, and
                                     // the previous clock offset is kept.
                                     DateTime dt = new DateTime(ConverFromHex(ReadedData[3]) + 2000, ConverFromHex(ReadedData[2]),
-                                        ConverFromHex(ReadedData[1]), ConverFromHex(RealData[3]),
-                                        ConverFromHex(RealData[2]), ConverFromHex(RealData[1]));
+                                        ConverFromHex(ReadedData[1]), ConverFromHex(TimeData[3]),
+                                        ConverFromHex(TimeData[2]), ConverFromHex(TimeData[1]));
                                     DeltaTimeContr = System.DateTime.Now - dt;
                                     if (Verbose)
                                         Services.Logger.AddMessage(Options.Context.ConfigurationName + " Разница во времени: " + DeltaTimeContr.TotalSeconds.ToString("F") + " с.");

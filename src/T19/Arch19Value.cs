@@ -393,9 +393,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
                 OpcQuality.Good, Date.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if(!ReadProcess)
               AdviseStartTime = Date;
           }
@@ -414,9 +414,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
                 OpcQuality.Good, Date.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if (!ReadProcess)
               AdviseStartTime = Date;
           }
@@ -442,9 +442,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, ByteNumBlock, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, ByteNumBlock, 1), 0),
                 OpcQuality.Good, Month.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if (!ReadProcess)
               AdviseStartTime = Month;
           }

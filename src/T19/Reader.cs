@@ -657,18 +657,18 @@ namespace MasterOpc.T19
                 else if (xn.LocalName == "Property")
                 {
                     el = Doc1.CreateElement("Property");
-                    XmlNode temp1 = xn.Attributes.GetNamedItem("standartKind");
-                    XmlNode temp2 = xn.Attributes.GetNamedItem("defaultValue");
-                    if (temp1 != null)
+                    XmlNode kindAttr = xn.Attributes.GetNamedItem("standartKind");
+                    XmlNode valueAttr = xn.Attributes.GetNamedItem("defaultValue");
+                    if (kindAttr != null)
                     {
-                        el.SetAttribute("name", "Standard." + temp1.Value);
-                        el.SetAttribute("value", temp2.Value);
+                        el.SetAttribute("name", "Standard." + kindAttr.Value);
+                        el.SetAttribute("value", valueAttr.Value);
                     }
                     else
                     {
-                        XmlNode temp0 = xn.Attributes.GetNamedItem("name");
-                        el.SetAttribute("name", temp0.Value);
-                        el.SetAttribute("value", temp2.Value);
+                        XmlNode nameAttr = xn.Attributes.GetNamedItem("name");
+                        el.SetAttribute("name", nameAttr.Value);
+                        el.SetAttribute("value", valueAttr.Value);
                     }
                     pelem.AppendChild(el);
                 }

@@ -55,14 +55,14 @@ namespace MasterOpc.T19
             {
                 Reversed = Convert.ToBoolean(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Reversed").Value.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             try
             {
                 Unsigned = Convert.ToBoolean(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Unsigned").Value.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             try
@@ -70,7 +70,7 @@ namespace MasterOpc.T19
                 Len = Convert.ToByte(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Len").Value.ToString());
                 FormatType = Convert.ToUInt16(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("Format").Value.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             try
@@ -78,7 +78,7 @@ namespace MasterOpc.T19
                 PriorityInterval = Convert.ToUInt16(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("PriorityInterval").Value.ToString());
                 IsPriorityParam = Convert.ToBoolean(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("IsPriorityParam").Value.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             try
@@ -86,7 +86,7 @@ namespace MasterOpc.T19
                 ReadAccessLevel = Convert.ToUInt16(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("ReadAccessLevel").Value.ToString());
                 WriteAccessLevel = Convert.ToUInt16(((InSAT.MasterOpc.Common.IOptions)Options).Properties.Find("WriteAccessLevel").Value.ToString());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             // Booleans always occupy one byte, whatever "Len" says; this also sets the minimum

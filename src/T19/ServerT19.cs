@@ -36,7 +36,7 @@ namespace MasterOpc.T19
                     Pswd2 = Convert.ToUInt32(a, 16);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -161,7 +161,7 @@ namespace MasterOpc.T19
                                     if (Verbose)
                                         Services.Logger.AddMessage(Options.Context.ConfigurationName + " Разница во времени: " + DeltaTimeContr.TotalSeconds.ToString("F") + " с.");
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                 }
                                 if (!IntervalReaded)

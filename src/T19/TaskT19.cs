@@ -152,7 +152,7 @@ namespace MasterOpc.T19
                 ChannelPropertys.Remove(element);
                 Archives.Remove(element);
             }
-            catch (Exception exc) { }
+            catch (Exception) { }
         }
 
         public InSAT.MasterOpc.Common.IServices Services

@@ -103,21 +103,21 @@ namespace MasterOpc.T19
         // The interval is refreshed every tick, so a change on the grandparent applies to the next
         // poll.
         TeconInterval = Parent.Parent.TeconInterval;
-        switch (Interval)
+        switch ((TArchType)Interval)
         {
-          case 1:
+          case TArchType.Hour:
             this.ReadHourArch(ReadFlag);
             break;
-          case 2:
+          case TArchType.Day:
             this.ReadDayArch(ReadFlag);
             break;
-          case 3:
+          case TArchType.Month:
             this.ReadMonthArch(ReadFlag);
             break;
-          case 4:
+          case TArchType.Interval:
             this.ReadIntervalArch(ReadFlag);
             break;
-          case 5:
+          case TArchType.t30:
             this.Read30Arch(ReadFlag);
             break;
         }
@@ -393,9 +393,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
                 OpcQuality.Good, Date.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if(!ReadProcess)
               AdviseStartTime = Date;
           }
@@ -414,9 +414,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, month, 1), 0),
                 OpcQuality.Good, Date.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if (!ReadProcess)
               AdviseStartTime = Date;
           }
@@ -442,9 +442,9 @@ namespace MasterOpc.T19
           }
           if (ThisFlag)
           {
-            OpcValue NewHour = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, ByteNumBlock, 1), 0),
+            OpcValue MonthValue = new OpcValue(BitConverter.ToSingle(Parent.ReadIndexedParams(Number, ByteNumBlock, 1), 0),
                 OpcQuality.Good, Month.AddHours(-UTC));
-            Values[i_Values++] = NewHour;
+            Values[i_Values++] = MonthValue;
             if (!ReadProcess)
               AdviseStartTime = Month;
           }

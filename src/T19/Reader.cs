@@ -205,8 +205,8 @@ namespace MasterOpc.T19
             SName = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 54, 8));
             Num = BitConverter.ToUInt16(content, startindex + 62);
             uint ParamAccesLevel = BitConverter.ToUInt16(content, startindex + 66);
-            ReadAccesSLevel = (uint)((ParamAccesLevel & 0xF000) >> 12);
-            WriteAccesSLevel = (uint)(ParamAccesLevel & 0x0F00) >> 8;
+            ReadAccesSLevel = (ParamAccesLevel & 0xF000) >> 12;
+            WriteAccesSLevel = (ParamAccesLevel & 0x0F00) >> 8;
             NumInAlg = BitConverter.ToUInt16(content, startindex + 68);
         }
 
@@ -374,15 +374,15 @@ namespace MasterOpc.T19
             Name = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 1, 50));
             SName = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 52, 8));
             AlgNumber = BitConverter.ToUInt16(content, startindex + 62);
-            TaskType = (byte)(content[startindex + 66] & 1);
+            TaskType = content[startindex + 66] & 1;
             NumParams = BitConverter.ToUInt16(content, startindex + 78);
-            int tmpindx = startindex + 80;
+            int tmpindx = startindex + TTskReader.TaskDescriptorLen;
             for (int ind = 0; ind < NumParams; ind++)
             {
                 TParamDescriptor Param = new TParamDescriptor();
                 Param.ReadFrom(content, tmpindx);
                 Params.Add(Param);
-                tmpindx += 84/*ParamDescriptorLen*/;
+                tmpindx += TTskReader.ParamDescriptorLen;
             }
             
         }
@@ -525,7 +525,7 @@ namespace MasterOpc.T19
             Reader.Close();
             if (TskFileContent != null)
             {
-                GetNoduleInfo();
+                GetModuleInfo();
                 ParseModuleTskFileContent();
                 ParseTskFileContent();                
             }
@@ -534,7 +534,7 @@ namespace MasterOpc.T19
         /// <summary>
         /// ‘ункци¤ получени¤ информации о модуле
         /// </summary>
-        private void GetNoduleInfo()
+        private void GetModuleInfo()
         {
             Name = ProcessName(System.Text.Encoding.Default.GetString(TskFileContent, 1, 47));
             SName = ProcessName(System.Text.Encoding.Default.GetString(TskFileContent, 51, 8));
@@ -657,18 +657,18 @@ namespace MasterOpc.T19
                 else if (xn.LocalName == "Property")
                 {
                     el = Doc1.CreateElement("Property");
-                    XmlNode temp1 = xn.Attributes.GetNamedItem("standartKind");
-                    XmlNode temp2 = xn.Attributes.GetNamedItem("defaultValue");
-                    if (temp1 != null)
+                    XmlNode kindAttr = xn.Attributes.GetNamedItem("standartKind");
+                    XmlNode valueAttr = xn.Attributes.GetNamedItem("defaultValue");
+                    if (kindAttr != null)
                     {
-                        el.SetAttribute("name", "Standard." + temp1.Value);
-                        el.SetAttribute("value", temp2.Value);
+                        el.SetAttribute("name", "Standard." + kindAttr.Value);
+                        el.SetAttribute("value", valueAttr.Value);
                     }
                     else
                     {
-                        XmlNode temp0 = xn.Attributes.GetNamedItem("name");
-                        el.SetAttribute("name", temp0.Value);
-                        el.SetAttribute("value", temp2.Value);
+                        XmlNode nameAttr = xn.Attributes.GetNamedItem("name");
+                        el.SetAttribute("name", nameAttr.Value);
+                        el.SetAttribute("value", valueAttr.Value);
                     }
                     pelem.AppendChild(el);
                 }

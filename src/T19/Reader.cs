@@ -7,49 +7,49 @@ using MasterOpc.Torvonix;
 namespace MasterOpc.T19
 {
     /// <summary>
-    /// ”казатель внутренней переменной алгоритма 
+    /// Указатель внутренней переменной алгоритма 
     /// </summary>
     public class TAlgParamDescriptor : NameProcessor
     {
         /// <summary>
-        /// Ќаименование переменной
+        /// Наименование переменной
         /// </summary>
         public string Name;
         /// <summary>
-        /// ”казатель внутренней переменной алгоритма 
+        /// Указатель внутренней переменной алгоритма 
         /// </summary>        
         public string SName;
         /// <summary>
-        /// ѕорядковий номер переменной в базе данных
+        /// Порядковий номер переменной в базе данных
         /// </summary>
         public int Num;
         /// <summary>
-        /// ƒолгота поля в архиве
+        /// Долгота поля в архиве
         /// </summary>
         public int ArraySize;
         /// <summary>
-        /// ѕорядковый номер переменной в алгоритме
+        /// Порядковый номер переменной в алгоритме
         /// </summary>
         public int NumInAlg;
         /// <summary>
-        /// Ѕитовое поле признаков:
-        /// 0 - значение переменной вычисл¤емое или входное;
-        /// 1 - переменна¤ массив а содержит пол≥матрицу хни¤ и≥е¤;
-        /// 2 - обновл¤емое после каждого расчета значение переменной;
-        /// 3 - обновл¤емое значение параметра
+        /// Битовое поле признаков:
+        /// 0 - значение переменной вычисляемое или входное;
+        /// 1 - переменная массив а содержит поліматрицу хния иіея;
+        /// 2 - обновляемое после каждого расчета значение переменной;
+        /// 3 - обновляемое значение параметра
         /// </summary>
         public byte ParamConstant;
         public byte Len;
         /// <summary>
-        /// ‘ормат представлени¤ переменной. 
-        /// ≈сли 7-ой бит установлен, то строка; если 6-ой бит установлен, то указывает на тип даты или времени;если 5-ой бит установлен, то дата в виде 0xaammdd, иначе 0xddmmaa; если 4-ой бит установлен, то указывает на тип времени:hms или hm;3-ий от 0 бит указывает длину слова. 
-        /// ≈сли 7-ой бит сброшен и при этом 15 бит установлен указывает тип числового значени¤:с плавающей точкой - 1 или целое - 0; 
-        /// 14 бит указывает знаковый или беззнаковый тип значени¤ формата: 1 - беззнаковый; 0 - знаковый; 13 бит указывает число битов представлени¤ целого числа - 1: 32 бита; 0:16 бит; 12 бит - указывает пор¤док байтов значени¤ целого слова: 1 младшие байты впереди старших; 0 младшие, старше. 
-        /// Ѕиты с 6-ого по 0 несут информацию о длине слова фиксированного пор¤дка: 9 - 39 разр¤дов; 8 - 38 разр¤дов и т.д.; 0 - 32 разр¤да.
+        /// Формат представления переменной. 
+        /// Если 7-ой бит установлен, то строка; если 6-ой бит установлен, то указывает на тип даты или времени;если 5-ой бит установлен, то дата в виде 0xaammdd, иначе 0xddmmaa; если 4-ой бит установлен, то указывает на тип времени:hms или hm;3-ий от 0 бит указывает длину слова. 
+        /// Если 7-ой бит сброшен и при этом 15 бит установлен указывает тип числового значения:с плавающей точкой - 1 или целое - 0; 
+        /// 14 бит указывает знаковый или беззнаковый тип значения формата: 1 - беззнаковый; 0 - знаковый; 13 бит указывает число битов представления целого числа - 1: 32 бита; 0:16 бит; 12 бит - указывает порядок байтов значения целого слова: 1 младшие байты впереди старших; 0 младшие, старше. 
+        /// Биты с 6-ого по 0 несут информацию о длине слова фиксированного порядка: 9 - 39 разрядов; 8 - 38 разрядов и т.д.; 0 - 32 разряда.
         /// </summary>
         public byte FormatType;
         /// <summary>
-        /// “ип и направление переменной
+        /// Тип и направление переменной
         /// </summary>
         public byte InOut;
         /// <summary>
@@ -74,38 +74,38 @@ namespace MasterOpc.T19
     }
     
     /// <summary>
-    /// ѕараметры алгоритмов хранитс¤ в файлах c расширением .alg их количество может быть до 256.
+    /// Параметры алгоритмов хранится в файлах c расширением .alg их количество может быть до 256.
     /// </summary>
     public class TAlgDescriptor : NameProcessor
     {
         /// <summary>
-        /// Ќаименование алгоритма
+        /// Наименование алгоритма
         /// </summary>
         public string Name;
         /// <summary>
-        /// —окращенна¤ форма имени
+        /// Сокращенная форма имени
         /// </summary>
         public string SName;
         /// <summary>
-        /// –егистрационный номер алгоритма
+        /// Регистрационный номер алгоритма
         /// </summary>
         public int Number;
         /// <summary>
-        /// „исло алгоритмов
+        /// Число алгоритмов
         /// </summary>
         public int NumParams;
         /// <summary>
-        /// —писок переменных алгоритмов
+        /// Список переменных алгоритмов
         /// </summary>
         public ArrayList Params = new ArrayList();
 
         private byte[] FileContent;
 
         /// <summary>
-        /// ‘уникци¤ чтени¤ файла с описаним tsk
+        /// Фуникция чтения файла с описаним tsk
         /// </summary>
-        /// <param name="_PathToBD">ѕуть к директории tsk файлов</param>
-        /// <param name="number">Ќомер файла</param>
+        /// <param name="_PathToBD">Путь к директории tsk файлов</param>
+        /// <param name="number">Номер файла</param>
         public void ReadFromFile(string _PathToBD, int number)
         {
             string fn = GetFullFN(_PathToBD, number);
@@ -123,7 +123,7 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ парсинга загруженного файла
+        /// Функция парсинга загруженного файла
         /// </summary>
         private void ParseFileContent()
         {
@@ -142,51 +142,51 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ƒлина заголовка
+        /// Длина заголовка
         /// </summary>
         private const int HeaderLen = 70;
         /// <summary>
-        /// ƒлина дискриптора алгоритма
+        /// Длина дискриптора алгоритма
         /// </summary>
         private const int AlgParamDescriptorLen = 72;
     }
 
     /// <summary>
-    /// ѕеременна¤ задачи
+    /// Переменная задачи
     /// </summary>
     public class TParamDescriptor : NameProcessor
     {
         /// <summary>
-        /// Ќаименование параметра
+        /// Наименование параметра
         /// </summary>
         public string Name;
         /// <summary>
-        /// —окращенна¤ форма имени
+        /// Сокращенная форма имени
         /// </summary>
         public string SName;
         /// <summary>
-        /// Ќомер
+        /// Номер
         /// </summary>
         public int Num;        
         /// <summary>
-        /// ¬ыходна¤ переменна¤
+        /// Выходная переменная
         /// </summary>
         public bool Output = false;
 
         /// <summary>
-        /// ”ровень доступа дл¤ чтени¤
+        /// Уровень доступа для чтения
         /// </summary>
         public uint ReadAccesSLevel;
         /// <summary>
-        /// ”ровень доступа дл¤ записи, битова¤ маска
+        /// Уровень доступа для записи, битовая маска
         /// </summary>
         public uint WriteAccesSLevel;
         /// <summary>
-        /// ѕорѕордковый номер параметра в алгоритме
+        /// ПорПордковый номер параметра в алгоритме
         /// </summary>
         public int NumInAlg;
         /// <summary>
-        /// ѕринадлежит ли параметр архивной задаче
+        /// Принадлежит ли параметр архивной задаче
         /// </summary>
         public TArchType ArchType;
 
@@ -195,10 +195,10 @@ namespace MasterOpc.T19
         public byte FormatType;
         public byte Len;
         /// <summary>
-        /// ўитает информацию о переменной из массива
+        /// Щитает информацию о переменной из массива
         /// </summary>
-        /// <param name="content">ћассив</param>
-        /// <param name="startindex">—тартовый индекс</param>
+        /// <param name="content">Массив</param>
+        /// <param name="startindex">Стартовый индекс</param>
         public void ReadFrom(byte[] content, int startindex)
         {
             Name = ProcessName(System.Text.Encoding.Default.GetString(content, startindex+3, 50));
@@ -322,53 +322,53 @@ namespace MasterOpc.T19
     }
 
     /// <summary>
-    /// «адача - ассоциируетс¤ с алгоритмом
+    /// Задача - ассоциируется с алгоритмом
     /// </summary>
     public class TTaskDescriptor : NameProcessor
     {
         /// <summary>
-        /// Ќаименование задачи
+        /// Наименование задачи
         /// </summary>
         public string Name;
         /// <summary>
-        /// —окращенна¤ форма имени
+        /// Сокращенная форма имени
         /// </summary>
         public string SName;
         /// <summary>
-        /// Ќомер задачи
+        /// Номер задачи
         /// </summary>
         public int Num;
         /// <summary>
-        /// Ќомер алгоритма
+        /// Номер алгоритма
         /// </summary>
         public int AlgNumber;
         /// <summary>
-        /// ”становка в 1 указывает на то, что это текуща¤ задача, уникальна¤ дл¤ версии прибора
+        /// Установка в 1 указывает на то, что это текущая задача, уникальная для версии прибора
         /// </summary>
         public int TaskType;
         /// <summary>
-        /// „исло параметров в задаче
+        /// Число параметров в задаче
         /// </summary>
         public int NumParams;
         /// <summary>
-        /// ћассив параметров задачи
+        /// Массив параметров задачи
         /// </summary>
         public System.Collections.ArrayList Params = new System.Collections.ArrayList();
         /// <summary>
-        /// явл¤етс¤ ли задача архивной
+        /// является ли задача архивной
         /// </summary>
         private bool ImArchTask = false;
         /// <summary>
-        /// явл¤етс¤ ли задача системной
+        /// является ли задача системной
         /// </summary>
         public bool ImSysTask = false;
 
 
         /// <summary>
-        /// ‘ункци¤ еинициализации из массива
+        /// Функция еинициализации из массива
         /// </summary>
-        /// <param name="content">ћассив</param>
-        /// <param name="startindex">—тартовый индекс</param>
+        /// <param name="content">Массив</param>
+        /// <param name="startindex">Стартовый индекс</param>
         public void ReadFrom(byte[] content, int startindex)
         {
             Name = ProcessName(System.Text.Encoding.Default.GetString(content, startindex + 1, 50));
@@ -387,7 +387,7 @@ namespace MasterOpc.T19
             
         }
         /// <summary>
-        /// заполннение данных t19 босновываетс¤ на алгоритмах
+        /// заполннение данных t19 босновывается на алгоритмах
         /// </summary>
         /// <param name="ad"></param>
         public void FillParamsFromAlg(TAlgDescriptor ad)
@@ -445,64 +445,64 @@ namespace MasterOpc.T19
     }
 
     /// <summary>
-    /// —труктура задачи T19 (.tsk) файла
+    /// Структура задачи T19 (.tsk) файла
     /// </summary>
     public class TTskReader : NameProcessor
     {
         /// <summary>
-        /// Ќаименование задачи
+        /// Наименование задачи
         /// </summary>
         public string Name;
         /// <summary>
-        /// Ќаименование задачи QText
+        /// Наименование задачи QText
         /// </summary>
         public string SName;
         /// <summary>
-        /// „исло задач
+        /// Число задач
         /// </summary>
         public int NumTasks;
         /// <summary>
-        /// ‘абричный номер
+        /// Фабричный номер
         /// </summary>
         public int FactoryNumber;
         /// <summary>
-        /// —етевой номер
+        /// Сетевой номер
         /// </summary>
         public int NetNumber;
         /// <summary>
-        /// Ќомер модул¤
+        /// Номер модуля
         /// </summary>
         public int ModuleNumber;
         /// <summary>
-        /// »м¤ модул¤ QText
+        /// Имя модуля QText
         /// </summary>
         public string ModuleName;
         /// <summary>
-        /// –азмер шапки задачи
+        /// Размер шапки задачи
         /// </summary>
         public const int TaskHeaderLen = 128;
         /// <summary>
-        /// –азмер строки задачи
+        /// Размер строки задачи
         /// </summary>
         public const int TaskDescriptorLen = 80;
         /// <summary>
-        /// –азмер строки параметра задачи
+        /// Размер строки параметра задачи
         /// </summary>
         public const int ParamDescriptorLen = 84;
         /// <summary>
-        /// ѕуть к директории task файлов
+        /// Путь к директории task файлов
         /// </summary>
         private string PathToBD;
         /// <summary>
-        /// —истемных задач
+        /// Системных задач
         /// </summary>
         public int NumSysTasks;
         /// <summary>
-        /// —одержимое .tsk файла
+        /// Содержимое .tsk файла
         /// </summary>
         private byte[] TskFileContent;
         /// <summary>
-        /// ћассив задач - главный массив в котором хранитс¤ все нужное дл¤ директории и списка параметров
+        /// Массив задач - главный массив в котором хранится все нужное для директории и списка параметров
         /// </summary>
         public System.Collections.ArrayList Tasks = new System.Collections.ArrayList();
 
@@ -512,7 +512,7 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ чтени¤ из файла
+        /// Функция чтения из файла
         /// </summary>
         /// <param name="fn">fn - файл конфигурации.</param>
         public void ReadFromFile(string fn)
@@ -532,7 +532,7 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ получени¤ информации о модуле
+        /// Функция получения информации о модуле
         /// </summary>
         private void GetModuleInfo()
         {
@@ -545,7 +545,7 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ парсинга модул¤
+        /// Функция парсинга модуля
         /// </summary>
         private void ParseModuleTskFileContent()
         {
@@ -582,7 +582,7 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ парсинга задачи
+        /// Функция парсинга задачи
         /// </summary>
         private void ParseTskFileContent()
         {
@@ -601,9 +601,9 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// ‘ункци¤ создает информацию дл¤ файлы конфигурации
+        /// Функция создает информацию для файлы конфигурации
         /// </summary>
-        /// <returns>ќписание файла конфигурации.</returns>
+        /// <returns>Описание файла конфигурации.</returns>
         public string GetConfigContent()
         {
             string rt = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><Config>";
@@ -616,10 +616,10 @@ namespace MasterOpc.T19
         }
 
         /// <summary>
-        /// «амена конфигурационного xml файла на библиотечный.
+        /// Замена конфигурационного xml файла на библиотечный.
         /// </summary> 
-        /// <param name="pelem">Ѕиблиотечный xml.</param>   
-        /// <param name="nr">Ќычальный узел конфигурационного xml</param>         
+        /// <param name="pelem">Библиотечный xml.</param>   
+        /// <param name="nr">Нычальный узел конфигурационного xml</param>         
         private static void ConvertNode(XmlDocument Doc1, XmlElement pelem, XmlNode nr)
         {
             foreach (XmlNode xn in nr.ChildNodes)

@@ -215,7 +215,7 @@ namespace MasterOpc.T17
                 {
                     // Up to three attempts. The loop has no increment: success leaves via break,
                     // and each failure decrements the counter.
-                    for (byte RepeatCount3 = 3; RepeatCount3 > 0; )
+                    for (byte RepeatCount = 3; RepeatCount > 0; )
                     {
                         try
                         {
@@ -225,7 +225,7 @@ namespace MasterOpc.T17
                             // One 8-byte read covers 64 discrete points, and every value of this
                             // channel is updated from it.
                             byte[] val = Parent.ReadLongParam(adr2, 8);
-                            if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount3));
+                            if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount));
 
                             foreach (ChannelValue cd in ChannelValues)
                             {
@@ -255,10 +255,10 @@ namespace MasterOpc.T17
                         catch (Exception ex)
                         {
                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message);
-                            RepeatCount3--;
+                            RepeatCount--;
                             // After the third failure every value is set to false with
                             // SensorFailure quality.
-                            if (RepeatCount3 == 0)
+                            if (RepeatCount == 0)
                             {
                                 foreach (ChannelValue cd in ChannelValues)
                                 {
@@ -271,7 +271,7 @@ namespace MasterOpc.T17
                 }
                 else
                 {
-                    for (byte RepeatCount3 = 3; RepeatCount3 > 0; )
+                    for (byte RepeatCount = 3; RepeatCount > 0; )
                     {
                         try
                         {
@@ -279,7 +279,7 @@ namespace MasterOpc.T17
                             // polled bits and the written image share one layout.
                             UInt16 adr2 = (UInt16)((Number << 8) | 16457);
                             byte[] val = Parent.ReadLongParam(adr2, 8);
-                            if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount3));
+                            if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount));
 
                             foreach (ChannelValue cd in ChannelValues)
                             {
@@ -305,8 +305,8 @@ namespace MasterOpc.T17
                         catch (Exception ex)
                         {
                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message);
-                            RepeatCount3--;
-                            if (RepeatCount3 == 0)
+                            RepeatCount--;
+                            if (RepeatCount == 0)
                             {
                                 foreach (ChannelValue cd in ChannelValues)
                                 {
@@ -327,8 +327,8 @@ namespace MasterOpc.T17
             {
                 if (cd.IsDate)
                 {
-                byte RepeatCount3 = 3;
-                while (RepeatCount3 > 0)
+                byte RepeatCount = 3;
+                while (RepeatCount > 0)
                 {
                     try
                     {
@@ -350,12 +350,12 @@ namespace MasterOpc.T17
                     catch (Exception ex)
                     {
                             Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message + " параметр: " + cd.Number);
-                            RepeatCount3--;
+                            RepeatCount--;
                     }
                     }
                     // The counter reaches 0 only when all three attempts failed. An empty string
                     // with SensorFailure is published then.
-                    if (RepeatCount3 == 0)
+                    if (RepeatCount == 0)
                     {
                         cd.LastValue = new OpcValue("", OpcQuality.SensorFailure, DateTime.UtcNow);
                         cd.Callback.OnData(cd.LastValue);
@@ -364,8 +364,8 @@ namespace MasterOpc.T17
                 else
                     if (cd.IsTime)
                     {
-                        byte RepeatCount3 = 3;
-                        while (RepeatCount3 > 0)
+                        byte RepeatCount = 3;
+                        while (RepeatCount > 0)
                         {
                             try
                             {
@@ -385,10 +385,10 @@ namespace MasterOpc.T17
                             catch (Exception ex)
                             {
                                 Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message + " параметр: " + cd.Number);
-                                RepeatCount3--;
+                                RepeatCount--;
 }
                         }
-                        if (RepeatCount3 == 0)
+                        if (RepeatCount == 0)
                         {
                             cd.LastValue = new OpcValue("", OpcQuality.SensorFailure, DateTime.UtcNow);
                             cd.Callback.OnData(cd.LastValue);
@@ -441,8 +441,8 @@ namespace MasterOpc.T17
                         }
                         else
                         {
-                            byte RepeatCount3 = 3;
-                            while (RepeatCount3 > 0)
+                            byte RepeatCount = 3;
+                            while (RepeatCount > 0)
                             {
                                 try
                                 {
@@ -462,7 +462,7 @@ namespace MasterOpc.T17
                                         cd.LastValue = new OpcValue(f, OpcQuality.Good, DateTime.UtcNow);
                                         cd.Callback.OnData(cd.LastValue);
                                     }
-                                    if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount3) + ", параметр: " + cd.Number);
+                                    if (Verbose) Services.Logger.AddMessage(Options.Context.ConfigurationName + " опрос окончен, RepeatCount=" + (3 - RepeatCount) + ", параметр: " + cd.Number);
                                     break;
                                 }
                                 catch (ThreadAbortException ex)
@@ -472,10 +472,10 @@ namespace MasterOpc.T17
                                 catch (Exception ex)
                                 {
                                     Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message + " параметр: " + cd.Number);
-                                    RepeatCount3--;
+                                    RepeatCount--;
                                 }
                             }
-                            if (RepeatCount3 == 0)
+                            if (RepeatCount == 0)
                             {
                                 // A failure is published as 0.0 even for integer values.
                                 cd.LastValue = new OpcValue(0.0, OpcQuality.SensorFailure, DateTime.UtcNow);

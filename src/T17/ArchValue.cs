@@ -243,8 +243,8 @@ namespace MasterOpc.T17
 				if (InDiapasone)
 				{
 					//Опрашиваем контроллер несколько раз
-					int RegistrationsByController = 3;
-					while (RegistrationsByController > 0)
+					int RepeatCount = 3;
+					while (RepeatCount > 0)
 					{
 						try
 						{
@@ -303,14 +303,14 @@ namespace MasterOpc.T17
 								throw;
 
 							Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-							RegistrationsByController--;
+							RepeatCount--;
 							continue;
 						}
 						break;
 					}
 					// After three failures the scan stops and returns whatever was collected
 					// before.
-					if (RegistrationsByController == 0)
+					if (RepeatCount == 0)
 					{
 						//случилось исключение в попытках опроса контроллера
 						// считаем, что прочитали все в предыдущем цикле
@@ -358,7 +358,7 @@ namespace MasterOpc.T17
 			// j takes 0, 32, 64 and 96; 96 is still tested, so all four blocks are read.
 			for (byte j = 0; j <= 96; j = (byte)(j + 32))
 			{
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера
+				int RepeatCount = 3;	//Число попыток опроса контроллера
 				int shift = 0;
 				switch (j)
 				{
@@ -392,7 +392,7 @@ namespace MasterOpc.T17
 				if (InDiapasone)
 				{
 					//Опрашиваем контроллер несколько раз
-					while (RegistrationsByController > 0)
+					while (RepeatCount > 0)
 					{
 						try
 						{
@@ -446,12 +446,12 @@ namespace MasterOpc.T17
 								throw;
 
 							Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-							RegistrationsByController--;
+							RepeatCount--;
 							continue;
 						}
 						break;
 					}
-					if (RegistrationsByController == 0)
+					if (RepeatCount == 0)
 					{
 						//случилось исключение в попытках опроса контроллера
 						// считаем, что прочитали все в предыдущем цикле
@@ -575,8 +575,8 @@ namespace MasterOpc.T17
 			}
 			if (InDiapasone)
 			{
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-				while (RegistrationsByController > 0)
+				int RepeatCount = 3;	//Число попыток опроса контроллера 
+				while (RepeatCount > 0)
 				{
 					try
 					{
@@ -651,12 +651,12 @@ namespace MasterOpc.T17
 							throw;
 
 						Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-						RegistrationsByController--;
+						RepeatCount--;
 						continue;
 					}
 					break;
 				}
-				if (RegistrationsByController == 0)
+				if (RepeatCount == 0)
 				{
 					//случилось исключение в попытках опроса контроллера
 					// считаем, что прочитали все в предыдущем цикле
@@ -741,8 +741,8 @@ namespace MasterOpc.T17
 		/// </summary>
 		private OpcValue ReadMonthArchForNumber(int i, int year)
 		{
-			int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-			while (RegistrationsByController > 0)
+			int RepeatCount = 3;	//Число попыток опроса контроллера 
+			while (RepeatCount > 0)
 			{
 				try
 				{
@@ -769,7 +769,7 @@ namespace MasterOpc.T17
 						throw;
 
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-					RegistrationsByController--;
+					RepeatCount--;
 					continue;
 				}
 			}
@@ -889,8 +889,8 @@ namespace MasterOpc.T17
 			{
 				// Block index is in the high byte; 0x30 and the archive number fill the low byte.
 				ushort n = (ushort)(0x30 | arch_number | (i << 8));
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-				while (RegistrationsByController > 0)
+				int RepeatCount = 3;	//Число попыток опроса контроллера 
+				while (RepeatCount > 0)
 				{
 					try
 					{
@@ -964,12 +964,12 @@ namespace MasterOpc.T17
 							throw;
 
 						Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-						RegistrationsByController--;
+						RepeatCount--;
 						continue;
 					}
 					break;
 				}
-				if (RegistrationsByController == 0)
+				if (RepeatCount == 0)
 				{
 					//случилось исключение в попытках опроса контроллера
 					// считаем, что прочитали все в предыдущем цикле

@@ -277,17 +277,17 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(hourdata, i * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(hourdata, i * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(hourdata, i * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(hourdata, i * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
 									// Moving the advise start forward keeps later ticks from
 									// sending the same hour twice; a Read leaves it.
@@ -424,17 +424,17 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(HourArchivData, index * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(HourArchivData, index * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(HourArchivData, index * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(HourArchivData, index * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
 									if (!ReadProcess) AdviseStartTime = adt;
 								}
@@ -601,13 +601,13 @@ namespace MasterOpc.T17
 							{
                                 if (IntegerType)
                                 {
-                                    int constant = T17float.ConvertToInt(MonArchivData, i * 4);
-                                    tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                    int value = T17float.ConvertToInt(MonArchivData, i * 4);
+                                    tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                 }
                                 else
                                 {
-                                    float constant = T17float.Convert(MonArchivData, i * 4);
-                                    tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                    float value = T17float.Convert(MonArchivData, i * 4);
+                                    tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                 }
 								if (!ReadProcess) AdviseStartTime = adt;
 							}
@@ -632,13 +632,13 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(MonArchivData, i * 4);
-                                        tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(MonArchivData, i * 4);
+                                        tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(MonArchivData, i * 4);
-                                        tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(MonArchivData, i * 4);
+                                        tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                     }
 									if (!ReadProcess) AdviseStartTime = adt;
 								}
@@ -752,15 +752,15 @@ namespace MasterOpc.T17
 					byte[] MonArchivData = Parent.ReadShortParam(n);
                     if (IntegerType)
                     {
-                        int constant = T17float.ConvertToInt(MonArchivData);
+                        int value = T17float.ConvertToInt(MonArchivData);
                         // выясняем конец месяца
-                        return new OpcValue(constant, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
+                        return new OpcValue(value, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
                     }
                     else
                     {
-                        float constant = T17float.Convert(MonArchivData);
+                        float value = T17float.Convert(MonArchivData);
                         // выясняем конец месяца
-                        return new OpcValue(constant, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
+                        return new OpcValue(value, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
                     }
 				}
 				catch(Exception ex)
@@ -918,13 +918,13 @@ namespace MasterOpc.T17
 									{
                                         if (IntegerType)
                                         {
-                                            int constant = T17float.ConvertToInt(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            int value = T17float.ConvertToInt(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
                                         else
                                         {
-                                            float constant = T17float.Convert(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            float value = T17float.Convert(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
 										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}
@@ -944,13 +944,13 @@ namespace MasterOpc.T17
 									{
                                         if (IntegerType)
                                         {
-                                            int constant = T17float.ConvertToInt(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            int value = T17float.ConvertToInt(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
                                         else
                                         {
-                                            float constant = T17float.Convert(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            float value = T17float.Convert(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
 										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}

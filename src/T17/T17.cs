@@ -831,7 +831,7 @@ namespace MasterOpc.T17
         public bool IntegerType;
         public bool Verbose;
         ChannelT17 Parent;
-        PipeT17 Parent2;
+        PipeT17 PipeParent;
         public bool IsWriteable;
         public bool IsDate;
         public bool IsTime;
@@ -855,7 +855,7 @@ namespace MasterOpc.T17
 			{
 			   	// These are exact type checks, so a subclass of either parent sets neither field.
 			   	if (_Parent.GetType()==typeof(ChannelT17)) Parent=(ChannelT17)_Parent;
-			   	if (_Parent.GetType()==typeof(PipeT17)) Parent2=(PipeT17)_Parent;
+			   	if (_Parent.GetType()==typeof(PipeT17)) PipeParent=(PipeT17)_Parent;
 			}
 			Options = options;
 			Callback = callback;
@@ -908,7 +908,7 @@ namespace MasterOpc.T17
         public void OnChange()
         {
             if (Parent != null) Parent.Parent.OnChange(this);
-            if (Parent2 != null) Parent2.Parent.OnChangePipe(this);
+            if (PipeParent != null) PipeParent.Parent.OnChangePipe(this);
         }
 
         #endregion

@@ -134,11 +134,11 @@ namespace MasterOpc.T17
 				{
 					if (Parent.PipeFails[Number])
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(true), OpcQuality.Good, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
 					}
 					else
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(false), OpcQuality.Good, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
 					}
 					
 					ch.Callback.OnData(ch.LastValue);
@@ -161,14 +161,14 @@ namespace MasterOpc.T17
 							{
 								int dt1 = T17float.ConvertToInt(mDatas);
 								
-								ch.LastValue = new InSAT.OPC.OpcValue((object)(dt1), OpcQuality.Good, DateTime.UtcNow);
+								ch.LastValue = new InSAT.OPC.OpcValue(dt1, OpcQuality.Good, DateTime.UtcNow);
 								ch.Callback.OnData(ch.LastValue);
 							}
 							else
 							{	
 								float flValue = T17float.Convert(mDatas);
 								
-								ch.LastValue = new InSAT.OPC.OpcValue((object)(flValue), OpcQuality.Good, DateTime.UtcNow);
+								ch.LastValue = new InSAT.OPC.OpcValue(flValue, OpcQuality.Good, DateTime.UtcNow);
 								ch.Callback.OnData(ch.LastValue);
 							}
 
@@ -190,7 +190,7 @@ namespace MasterOpc.T17
 					// leaves through break with at least 1 left.
 					if (RepeatCount == 0)
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(0.0), OpcQuality.SensorFailure, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(0.0, OpcQuality.SensorFailure, DateTime.UtcNow);
 						ch.Callback.OnData(ch.LastValue);
 					}
 				}

@@ -152,7 +152,7 @@ namespace MasterOpc.T17
                     return;
                 }
 			    
-                if ((string)Options.Properties.Find("AutoLoadChannels").Value.ToString() == "True") {
+                if (Options.Properties.Find("AutoLoadChannels").Value.ToString() == "True") {
                     // The saved tree is loaded first. The type and interval are then read from the
                     // device, and a failure there is only logged, so a file-based start still
                     // completes.
@@ -167,7 +167,7 @@ namespace MasterOpc.T17
                     }
                     
                 }
-			    if ((string)Options.Properties.Find("AutoReadChannels").Value.ToString() == "True") {
+			    if (Options.Properties.Find("AutoReadChannels").Value.ToString() == "True") {
 			        // This scan runs synchronously on the calling thread. ConfigReading is set first,
 			        // as Execute does, so that its loops run.
 			        ConfigReading = true;
@@ -201,7 +201,7 @@ namespace MasterOpc.T17
 				// The name is tried as given, then with ".t_cfg" added, then appended straight to
 				// the current directory. No separator is inserted, so the last form only matches a
 				// name that starts with one. If none exist, nothing changes.
-				filename = (string)Options.Properties.Find("AutoLoadChannelsFileName").Value.ToString();
+				filename = Options.Properties.Find("AutoLoadChannelsFileName").Value.ToString();
 			    if (!File.Exists(filename)) {
 			        if (!File.Exists(filename + ".t_cfg")) {
 			            if (!File.Exists(Directory.GetCurrentDirectory() + filename)) {
@@ -718,7 +718,7 @@ namespace MasterOpc.T17
 				bool exists = false;
 				// The high nibble of the first byte is the sensor class and the low nibble is the
 				// measured quantity.
-				switch ((byte)((buf[0] & 0xF0) >> 4)) {
+				switch ((buf[0] & 0xF0) >> 4) {
 					case 1:
 						description = "Аналоговый датчик без хранения";
 						exists = true;

@@ -101,7 +101,7 @@ namespace MasterOpc.T17
 				ChannelPropertys.Remove(element);
 				Archives.Remove(element);
 			}
-			catch (Exception exQ)
+			catch (Exception)
 			{
 				
 			}

@@ -523,8 +523,7 @@ namespace MasterOpc.T17
         #region Статическая конфигурация
         public static string GetFullConfig(bool IsAlarmModule, bool IsDiskret, bool IsInput, bool IsWriteableOnSerialSensor)
         {
-            string ss = "<?xml version=\"1.0\" encoding=\"utf-8\" ?><Config>" + GetFullConfigElementsOnly(IsAlarmModule, IsDiskret, IsInput, IsWriteableOnSerialSensor) + "</Config>";
-            return (ss);
+            return ("<?xml version=\"1.0\" encoding=\"utf-8\" ?><Config>" + GetFullConfigElementsOnly(IsAlarmModule, IsDiskret, IsInput, IsWriteableOnSerialSensor) + "</Config>");
         }
 
         public static string GetFullConfigElementsOnly(bool IsAlarmModule, bool IsDiskret, bool IsInput, bool IsWriteableOnSerialSensor)

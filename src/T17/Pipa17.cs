@@ -406,7 +406,6 @@ namespace MasterOpc.T17
 
 		public static byte[] ConvertBack(Single srcf)
 		{
-			uint checksum = 0;
 			// Zero is encoded separately because the general path always forces the hidden
 			// mantissa bit on.
 			if (srcf == 0)
@@ -428,7 +427,7 @@ namespace MasterOpc.T17
 			cv2r[1] = tmp[2];
 			// These are the eight IEEE exponent bits of srcf * 4. For 1.0f this is 1 + 0x80 =
 			// 0x81, so the output is 81 40 00 00, which Convert reads back as 1.0.
-			uint exp = ((uint)(cv[2] & 0x80) >> 7) + ((uint)(cv[3] & 0x7F) << 1) + checksum;
+			uint exp = ((uint)(cv[2] & 0x80) >> 7) + ((uint)(cv[3] & 0x7F) << 1);
 			cv2r[0] = (byte)exp;
 			if ((cv[3] & 0x80) == 0x80)
 				cv2r[1] |= 0x80;

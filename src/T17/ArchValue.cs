@@ -243,8 +243,8 @@ namespace MasterOpc.T17
 				if (InDiapasone)
 				{
 					//Опрашиваем контроллер несколько раз
-					int RegistrationsByController = 3;
-					while (RegistrationsByController > 0)
+					int RepeatCount = 3;
+					while (RepeatCount > 0)
 					{
 						try
 						{
@@ -277,17 +277,17 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(hourdata, i * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(hourdata, i * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(hourdata, i * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(hourdata, i * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
 									// Moving the advise start forward keeps later ticks from
 									// sending the same hour twice; a Read leaves it.
@@ -303,14 +303,14 @@ namespace MasterOpc.T17
 								throw;
 
 							Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-							RegistrationsByController--;
+							RepeatCount--;
 							continue;
 						}
 						break;
 					}
 					// After three failures the scan stops and returns whatever was collected
 					// before.
-					if (RegistrationsByController == 0)
+					if (RepeatCount == 0)
 					{
 						//случилось исключение в попытках опроса контроллера
 						// считаем, что прочитали все в предыдущем цикле
@@ -358,7 +358,7 @@ namespace MasterOpc.T17
 			// j takes 0, 32, 64 and 96; 96 is still tested, so all four blocks are read.
 			for (byte j = 0; j <= 96; j = (byte)(j + 32))
 			{
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера
+				int RepeatCount = 3;	//Число попыток опроса контроллера
 				int shift = 0;
 				switch (j)
 				{
@@ -392,7 +392,7 @@ namespace MasterOpc.T17
 				if (InDiapasone)
 				{
 					//Опрашиваем контроллер несколько раз
-					while (RegistrationsByController > 0)
+					while (RepeatCount > 0)
 					{
 						try
 						{
@@ -424,17 +424,17 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(HourArchivData, index * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(HourArchivData, index * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(HourArchivData, index * 4);
-                                        tmp[count++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(HourArchivData, index * 4);
+                                        tmp[count++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                         if (Verbose)
-                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + constant);
+                                            Services.Logger.AddMessage(Options.Context.ConfigurationName + " added value(" + adt + ") = " + value);
                                     }
 									if (!ReadProcess) AdviseStartTime = adt;
 								}
@@ -446,12 +446,12 @@ namespace MasterOpc.T17
 								throw;
 
 							Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-							RegistrationsByController--;
+							RepeatCount--;
 							continue;
 						}
 						break;
 					}
-					if (RegistrationsByController == 0)
+					if (RepeatCount == 0)
 					{
 						//случилось исключение в попытках опроса контроллера
 						// считаем, что прочитали все в предыдущем цикле
@@ -575,8 +575,8 @@ namespace MasterOpc.T17
 			}
 			if (InDiapasone)
 			{
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-				while (RegistrationsByController > 0)
+				int RepeatCount = 3;	//Число попыток опроса контроллера 
+				while (RepeatCount > 0)
 				{
 					try
 					{
@@ -601,13 +601,13 @@ namespace MasterOpc.T17
 							{
                                 if (IntegerType)
                                 {
-                                    int constant = T17float.ConvertToInt(MonArchivData, i * 4);
-                                    tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                    int value = T17float.ConvertToInt(MonArchivData, i * 4);
+                                    tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                 }
                                 else
                                 {
-                                    float constant = T17float.Convert(MonArchivData, i * 4);
-                                    tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                    float value = T17float.Convert(MonArchivData, i * 4);
+                                    tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                 }
 								if (!ReadProcess) AdviseStartTime = adt;
 							}
@@ -632,13 +632,13 @@ namespace MasterOpc.T17
 								{
                                     if (IntegerType)
                                     {
-                                        int constant = T17float.ConvertToInt(MonArchivData, i * 4);
-                                        tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        int value = T17float.ConvertToInt(MonArchivData, i * 4);
+                                        tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                     }
                                     else
                                     {
-                                        float constant = T17float.Convert(MonArchivData, i * 4);
-                                        tmp[ind++] = new OpcValue(constant, OpcQuality.Good, adt.ToUniversalTime());
+                                        float value = T17float.Convert(MonArchivData, i * 4);
+                                        tmp[ind++] = new OpcValue(value, OpcQuality.Good, adt.ToUniversalTime());
                                     }
 									if (!ReadProcess) AdviseStartTime = adt;
 								}
@@ -651,12 +651,12 @@ namespace MasterOpc.T17
 							throw;
 
 						Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-						RegistrationsByController--;
+						RepeatCount--;
 						continue;
 					}
 					break;
 				}
-				if (RegistrationsByController == 0)
+				if (RepeatCount == 0)
 				{
 					//случилось исключение в попытках опроса контроллера
 					// считаем, что прочитали все в предыдущем цикле
@@ -741,8 +741,8 @@ namespace MasterOpc.T17
 		/// </summary>
 		private OpcValue ReadMonthArchForNumber(int i, int year)
 		{
-			int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-			while (RegistrationsByController > 0)
+			int RepeatCount = 3;	//Число попыток опроса контроллера 
+			while (RepeatCount > 0)
 			{
 				try
 				{
@@ -752,15 +752,15 @@ namespace MasterOpc.T17
 					byte[] MonArchivData = Parent.ReadShortParam(n);
                     if (IntegerType)
                     {
-                        int constant = T17float.ConvertToInt(MonArchivData);
+                        int value = T17float.ConvertToInt(MonArchivData);
                         // выясняем конец месяца
-                        return new OpcValue(constant, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
+                        return new OpcValue(value, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
                     }
                     else
                     {
-                        float constant = T17float.Convert(MonArchivData);
+                        float value = T17float.Convert(MonArchivData);
                         // выясняем конец месяца
-                        return new OpcValue(constant, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
+                        return new OpcValue(value, OpcQuality.Good, new DateTime(year, i + 1, DateTime.DaysInMonth(year, i + 1)).ToUniversalTime());
                     }
 				}
 				catch(Exception ex)
@@ -769,7 +769,7 @@ namespace MasterOpc.T17
 						throw;
 
 					Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-					RegistrationsByController--;
+					RepeatCount--;
 					continue;
 				}
 			}
@@ -889,8 +889,8 @@ namespace MasterOpc.T17
 			{
 				// Block index is in the high byte; 0x30 and the archive number fill the low byte.
 				ushort n = (ushort)(0x30 | arch_number | (i << 8));
-				int RegistrationsByController = 3;	//Число попыток опроса контроллера 
-				while (RegistrationsByController > 0)
+				int RepeatCount = 3;	//Число попыток опроса контроллера 
+				while (RepeatCount > 0)
 				{
 					try
 					{
@@ -918,13 +918,13 @@ namespace MasterOpc.T17
 									{
                                         if (IntegerType)
                                         {
-                                            int constant = T17float.ConvertToInt(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            int value = T17float.ConvertToInt(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
                                         else
                                         {
-                                            float constant = T17float.Convert(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            float value = T17float.Convert(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
 										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}
@@ -944,13 +944,13 @@ namespace MasterOpc.T17
 									{
                                         if (IntegerType)
                                         {
-                                            int constant = T17float.ConvertToInt(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            int value = T17float.ConvertToInt(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
                                         else
                                         {
-                                            float constant = T17float.Convert(HourArchivData, j * 4);
-                                            tmp[ind++] = new OpcValue(constant, OpcQuality.Good, tmptime3.ToUniversalTime());
+                                            float value = T17float.Convert(HourArchivData, j * 4);
+                                            tmp[ind++] = new OpcValue(value, OpcQuality.Good, tmptime3.ToUniversalTime());
                                         }
 										if (!ReadProcess) AdviseStartTime = tmptime3;
 									}
@@ -964,12 +964,12 @@ namespace MasterOpc.T17
 							throw;
 
 						Services.Logger.AddMessage(Options.Context.ConfigurationName + " Exception: " + ex.Message );
-						RegistrationsByController--;
+						RepeatCount--;
 						continue;
 					}
 					break;
 				}
-				if (RegistrationsByController == 0)
+				if (RepeatCount == 0)
 				{
 					//случилось исключение в попытках опроса контроллера
 					// считаем, что прочитали все в предыдущем цикле

@@ -101,7 +101,7 @@ namespace MasterOpc.T17
 				ChannelPropertys.Remove(element);
 				Archives.Remove(element);
 			}
-			catch (Exception exQ)
+			catch (Exception)
 			{
 				
 			}
@@ -134,11 +134,11 @@ namespace MasterOpc.T17
 				{
 					if (Parent.PipeFails[Number])
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(true), OpcQuality.Good, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(true, OpcQuality.Good, DateTime.UtcNow);
 					}
 					else
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(false), OpcQuality.Good, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(false, OpcQuality.Good, DateTime.UtcNow);
 					}
 					
 					ch.Callback.OnData(ch.LastValue);
@@ -161,14 +161,14 @@ namespace MasterOpc.T17
 							{
 								int dt1 = T17float.ConvertToInt(mDatas);
 								
-								ch.LastValue = new InSAT.OPC.OpcValue((object)(dt1), OpcQuality.Good, DateTime.UtcNow);
+								ch.LastValue = new InSAT.OPC.OpcValue(dt1, OpcQuality.Good, DateTime.UtcNow);
 								ch.Callback.OnData(ch.LastValue);
 							}
 							else
 							{	
 								float flValue = T17float.Convert(mDatas);
 								
-								ch.LastValue = new InSAT.OPC.OpcValue((object)(flValue), OpcQuality.Good, DateTime.UtcNow);
+								ch.LastValue = new InSAT.OPC.OpcValue(flValue, OpcQuality.Good, DateTime.UtcNow);
 								ch.Callback.OnData(ch.LastValue);
 							}
 
@@ -190,7 +190,7 @@ namespace MasterOpc.T17
 					// leaves through break with at least 1 left.
 					if (RepeatCount == 0)
 					{
-						ch.LastValue = new InSAT.OPC.OpcValue((object)(0.0), OpcQuality.SensorFailure, DateTime.UtcNow);
+						ch.LastValue = new InSAT.OPC.OpcValue(0.0, OpcQuality.SensorFailure, DateTime.UtcNow);
 						ch.Callback.OnData(ch.LastValue);
 					}
 				}
@@ -406,7 +406,6 @@ namespace MasterOpc.T17
 
 		public static byte[] ConvertBack(Single srcf)
 		{
-			uint checksum = 0;
 			// Zero is encoded separately because the general path always forces the hidden
 			// mantissa bit on.
 			if (srcf == 0)
@@ -428,7 +427,7 @@ namespace MasterOpc.T17
 			cv2r[1] = tmp[2];
 			// These are the eight IEEE exponent bits of srcf * 4. For 1.0f this is 1 + 0x80 =
 			// 0x81, so the output is 81 40 00 00, which Convert reads back as 1.0.
-			uint exp = ((uint)(cv[2] & 0x80) >> 7) + ((uint)(cv[3] & 0x7F) << 1) + checksum;
+			uint exp = ((uint)(cv[2] & 0x80) >> 7) + ((uint)(cv[3] & 0x7F) << 1);
 			cv2r[0] = (byte)exp;
 			if ((cv[3] & 0x80) == 0x80)
 				cv2r[1] |= 0x80;

@@ -36,7 +36,7 @@ namespace MasterOpc.T17
 		/// <summary>
 		/// A missing Password property leaves WritePassword at whatever the base class set.
 		/// </summary>
-		public ServerT17(InSAT.MasterOpc.Common.IElementOptions options, InSAT.MasterOpc.Common.IItemCallback callback, Torvonix.CommunicationChannel ss) : base(options, callback, ss) {
+		public ServerT17(InSAT.MasterOpc.Common.IElementOptions options, InSAT.MasterOpc.Common.IItemCallback callback, Torvonix.CommunicationChannel parent) : base(options, callback, parent) {
             try {
                 WritePassword = Options.Properties.Find("Password").Value.ToString();
             }

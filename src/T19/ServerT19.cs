@@ -22,8 +22,8 @@ namespace MasterOpc.T19
         private bool InPriorityParamsProcess = false;
         public bool NeedReadT19Params = true;
 
-        public ServerT19(IElementOptions options, IItemCallback callback, MasterOpc.Torvonix.CommunicationChannel ss)
-            : base(options, callback, ss)
+        public ServerT19(IElementOptions options, IItemCallback callback, MasterOpc.Torvonix.CommunicationChannel parent)
+            : base(options, callback, parent)
         {
             // Parameter numbers are sent byte-reversed in every request this server makes.
             NumbersIsReversed = true;

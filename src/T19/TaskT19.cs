@@ -179,9 +179,9 @@ namespace MasterOpc.T19
             return Parent.ReadShortParam(ParamNumber);
         }
 
-        public byte[] ReadLongParam(UInt16 ParamNumber, int DL)
+        public byte[] ReadLongParam(UInt16 ParamNumber, int DesiredLen)
         {
-            return Parent.ReadLongParam(ParamNumber, DL);
+            return Parent.ReadLongParam(ParamNumber, DesiredLen);
         }
         public byte[] ReadIndexedParams(UInt16 ParamNumber, UInt16 Index, byte Quantity)
         {

@@ -99,11 +99,11 @@ namespace MasterOpc.Torvonix
             /// Each option is read on its own and any missing or unparsable value keeps the field's
             /// default, so one bad property does not stop construction.
             /// </summary>
-            public TTecon(IElementOptions options, IItemCallback callback, CommunicationChannel ss)
+            public TTecon(IElementOptions options, IItemCallback callback, CommunicationChannel parent)
             {
                 Options = options;
                 Callback = callback;
-                Parent = ss;
+                Parent = parent;
 
                 try
                 {
@@ -258,9 +258,9 @@ namespace MasterOpc.Torvonix
                 }
             }
 
-            public byte[] ReadLongParam(UInt16 ParamNumber, int DL)
+            public byte[] ReadLongParam(UInt16 ParamNumber, int DesiredLen)
             {
-                return Parent.ReadLongParam(Number, MtpNumber, ParamNumber, DL, NumbersIsReversed);
+                return Parent.ReadLongParam(Number, MtpNumber, ParamNumber, DesiredLen, NumbersIsReversed);
             }
 
             /// <summary>
